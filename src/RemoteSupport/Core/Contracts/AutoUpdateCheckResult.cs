@@ -1,0 +1,11 @@
+namespace RemoteSupport.Core.Contracts;
+
+/// <summary>
+/// Latest version and manifest may be null, for example on failed checks.
+/// </summary>
+public sealed record AutoUpdateCheckResult(
+    AutoUpdateCheckOutcome Outcome,
+    Version CurrentVersion,
+    Version? LatestVersion,
+    AgentUpdateManifestDto? Manifest,
+    string? ErrorMessage = null);

@@ -1,0 +1,42 @@
+using System;
+using System.Security.Cryptography;
+
+namespace RemoteSupport.App.Services
+{
+    internal sealed record PreparedBgr24TilePatch(int[] TileIndices, byte[] CompressedBytes, int UncompressedLength) : IDisposable
+    {
+        internal ScreenImageFormat PayloadFormat { get; init; } = ScreenImageFormat.Bgr24Tiles;
+
+        internal DesktopCopyRect[] CopyRects { get; init; } = Array.Empty<DesktopCopyRect>();
+
+        internal bool IsCrispQuality { get; init; } = true;
+
+        internal bool IsRefinementOnly { get; init; }
+
+        internal bool IsHalfScaleAtlas { get; init; }
+
+        internal long PreparationToken { get; init; }
+
+        internal long SourceSequence { get; init; }
+
+        internal long CaptureEpoch { get; init; }
+
+        internal DesktopCaptureBackend? Backend { get; init; }
+
+        internal int[] CommitTileIndices { get; init; } = Array.Empty<int>();
+
+        internal long[] CommitGenerations { get; init; } = Array.Empty<long>();
+
+        public void Dispose()
+        {
+            if (PayloadFormat == ScreenImageFormat.Bgr24Tiles)
+            {
+                int length = CompressedBytes.Length;
+                if (length > 0 && length <= 65536)
+                {
+                    CryptographicOperations.ZeroMemory(CompressedBytes);
+                }
+            }
+        }
+    }
+}
