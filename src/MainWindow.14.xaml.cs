@@ -456,7 +456,7 @@ public partial class MainWindow : Window
                                         for (var i = 0; i < incrementalBatch.Count; i++)
                                         {
                                                 var f = incrementalBatch[i].Frame;
-                                                if (f.ImageFormat == ScreenImageFormat.JpegTiles
+                                                if (f.ImageFormat == WirePayloadKind.JpegTiles
                                                         && f.ImageBytes.Length > 0)
                                                 {
                                                         batchHasJpegPatch = true;
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
                                         // are not recorded here.
                                         for (var i = 0; i < incrementalBatch.Count; i++)
                                         {
-                                                if (incrementalBatch[i].Frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                                if (incrementalBatch[i].Frame.ImageFormat == WirePayloadKind.JpegTiles)
                                                 {
                                                         _operator.RecordFrameDecoded(incrementalBatch[i].Frame.Sequence);
                                                 }

@@ -130,7 +130,7 @@ public partial class MainWindow : Window
                                     firstPatch.TileSize,
                                     tileIndex,
                                     tileColumns);
-                                if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                                 {
                                     // patchTileIndex is the tile's position within its own frame,
                                     // which is also its slot in that frame's decoded atlas.
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                 var tileCount = patch.TileIndices.Count;
                 // Offsets are built only for raw BGR24 tiles. JPEG tiles are located through the
                 // decoded atlas instead.
-                var offsets = frame.ImageFormat is ScreenImageFormat.Bgr24Tiles && tileCount > 0
+                var offsets = frame.ImageFormat is WirePayloadKind.DeflateBgr24Tiles && tileCount > 0
                     ? new int[tileCount]
                     : null;
                 var offset = 0;
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
                     throw new InvalidDataException("The decoded tile payload length changed.");
                 }
 
-                if (frame.ImageFormat == ScreenImageFormat.Bgr24Tiles)
+                if (frame.ImageFormat == WirePayloadKind.DeflateBgr24Tiles)
                 {
                     if (offset != frame.ImageBytes.Length)
                     {
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
                     }
                     collectedOffsets[frameIndex] = offsets!;
                 }
-                else if (frame.ImageFormat is ScreenImageFormat.JpegTiles)
+                else if (frame.ImageFormat is WirePayloadKind.JpegTiles)
                 {
                     // A JPEG frame with no tiles may still carry copy rectangles, but it must not
                     // carry image bytes.
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
                 // their JPEG decoded. With copy rectangles, every frame's tiles are drawn, so all
                 // of them are decoded.
                 if (!hasCopyRects && !winningSubBatchIndices[frameIndex]) continue;
-                if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                 {
                     decodedAtlases[frameIndex] = JpegTileAtlasCodec.DecodeToPooledBgr24(
                         frame.ImageBytes,
@@ -512,7 +512,7 @@ public partial class MainWindow : Window
 
                                 var tileCount = patch.TileIndices.Count;
                                 if (tileCount == 0) continue;
-                                if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                                 {
                                     // In the copy path, tiles are taken in patch order, so the
                                     // atlas slot is tileOffset.
@@ -633,7 +633,7 @@ public partial class MainWindow : Window
                                     firstPatch.TileSize,
                                     tileIndex,
                                     tileColumns);
-                                if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                                 {
                                     var jpegAtlas = preparedBatch.DecodedJpegAtlases[frameIndex]
                                         ?? throw new InvalidDataException("Missing decoded JPEG tile atlas.");

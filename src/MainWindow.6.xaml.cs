@@ -148,7 +148,7 @@ public partial class MainWindow
     {
         // Only tile payloads between 1 byte and 64 KiB are zeroed. Other formats and larger
         // payloads are left as they are.
-        if (frame.ImageFormat == ScreenImageFormat.Bgr24Tiles)
+        if (frame.ImageFormat == WirePayloadKind.DeflateBgr24Tiles)
         {
             int length = frame.ImageBytes.Length;
             if (length > 0 && length <= 64 * 1024)

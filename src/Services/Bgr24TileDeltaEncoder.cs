@@ -1343,7 +1343,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         // generations.
         if (encodedTileIndices.Length == 0)
         {
-            patch = CreatePreparedPatch([], [], 0, ScreenImageFormat.Bgr24Tiles, state);
+            patch = CreatePreparedPatch([], [], 0, WirePayloadKind.DeflateBgr24Tiles, state);
             return TileDeltaPreparationKind.Patch;
         }
 
@@ -1371,7 +1371,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                 encodedTileIndices,
                 compressed,
                 estimatedUncompressedBytes,
-                ScreenImageFormat.Bgr24Tiles,
+                WirePayloadKind.DeflateBgr24Tiles,
                 state);
             return TileDeltaPreparationKind.Patch;
         }
@@ -1484,7 +1484,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                 IsCrispQuality: true,
                 isRefinementOnly);
             _lastPreparedCommit = copyOnlyState;
-            patch = CreatePreparedPatch([], [], 0, ScreenImageFormat.JpegTiles, copyOnlyState);
+            patch = CreatePreparedPatch([], [], 0, WirePayloadKind.JpegTiles, copyOnlyState);
             return TileDeltaPreparationKind.Patch;
         }
 
@@ -1531,7 +1531,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                         tileIndices,
                         compressed,
                         uncompressedLength,
-                        ScreenImageFormat.Bgr24Tiles,
+                        WirePayloadKind.DeflateBgr24Tiles,
                         losslessState);
                     return TileDeltaPreparationKind.Patch;
                 }
@@ -1621,7 +1621,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
             tileIndices,
             compressedTileBytes,
             uncompressedLength,
-            ScreenImageFormat.JpegTiles,
+            WirePayloadKind.JpegTiles,
             state,
             isHalfScaleAtlas: useHalfScaleAtlas);
         return TileDeltaPreparationKind.Patch;
@@ -2140,7 +2140,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         int[] tileIndices,
         byte[] compressedBytes,
         int uncompressedLength,
-        ScreenImageFormat payloadFormat,
+        WirePayloadKind payloadFormat,
         PreparedCommitState commitState,
         bool isHalfScaleAtlas = false)
     {

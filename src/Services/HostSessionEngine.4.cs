@@ -313,7 +313,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     encoder,
                     processedInputs,
                     highLatencyOrCongestedWan);
-                Bgr24TileDelta? deferredMotionDelta = null;
+                PreparedBgr24TilePatch? deferredMotionDelta = null;
                 // With a pending resync, no delta is prepared and deferredMotionDelta stays null,
                 // so the key-frame branch is taken below.
                 var changed = previewFirstIdlePreviewMotion || resyncPending
@@ -418,7 +418,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     // With nothing visible to send, only a cursor shape change can produce a
                     // frame. It is sent as a cursor-only patch when a base exists, the next
                     // sequence would be past that base, and hard credit is available.
-                    if (changed == TileDeltaPreparationKind.NoVisibleChange)
+                    if (changed == TileDeltaPreparationKind.Unchanged)
                     {
                         if (incrementalTileDeltaV2Enabled
                             && remoteCursorV1Enabled
@@ -491,7 +491,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                                         || deferredMotionDelta.CompressedBytes.Length
                                                         <= V2KeyFramePromotionPatchBytesThreshold)
                                                        && deferredMotionDelta.UncompressedLength <= 25165824
-                                                       && (deferredMotionDelta.PayloadFormat != ScreenImageFormat.Bgr24Tiles
+                                                       && (deferredMotionDelta.PayloadFormat != WirePayloadKind.DeflateBgr24Tiles
                                                            || deferredMotionDelta.CompressedBytes.Length
                                                            <= 25231368)
                                                        && deferredMotionDelta.CompressedBytes.Length + 1
@@ -568,7 +568,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     await _protocol.WriteJsonAndImageAsync(
                                             stream,
                                             keyFrameMessage,
-                                            ScreenImageFormat.Jpeg,
+                                            WirePayloadKind.JpegImage,
                                             keyFrameJpeg,
                                             cancellationToken)
                                         .ConfigureAwait(false);

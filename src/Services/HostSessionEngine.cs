@@ -197,7 +197,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     var preparation = resyncPending
                         ? TileDeltaPreparationKind.KeyFrameRequired
                         : useMotionPreview
-                            ? TileDeltaPreparationKind.NoChanges
+                            ? TileDeltaPreparationKind.Unchanged
                             : encoder.Prepare(
                                 surface,
                                 jpegTileDeltaV3Enabled & recentDrag,
@@ -296,7 +296,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         preparation = TileDeltaPreparationKind.KeyFrameRequired;
                     }
 
-                    if (preparation == TileDeltaPreparationKind.NoChanges)
+                    if (preparation == TileDeltaPreparationKind.Unchanged)
                     {
                         // Cursor-only update when the cursor shape changed but the pixels did not.
                         if (incrementalTileDeltaV2Enabled && remoteCursorV1Enabled && encoder.HasKeyFrame
@@ -348,7 +348,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         || preparedPatch is null
                         || incrementalTileDeltaV2Enabled && !jpegTileDeltaV3Enabled && preparedPatch.CompressedBytes.Length > V2KeyFramePromotionPatchBytesThreshold
                         || preparedPatch.UncompressedLength > 24 * 1024 * 1024
-                        || preparedPatch.PayloadFormat == ScreenImageFormat.Bgr24Tiles && preparedPatch.CompressedBytes.Length > 25_231_368
+                        || preparedPatch.PayloadFormat == WirePayloadKind.DeflateBgr24Tiles && preparedPatch.CompressedBytes.Length > 25_231_368
                         || preparedPatch.CompressedBytes.Length + 1 > _options.MaxFrameBytes)
                     {
                         // Credit is reserved before encoding and before taking the gate, so
@@ -400,7 +400,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                             ImageLength = previewBytes.Length,
                                             CursorShape = frameCursorShape
                                         },
-                                        ScreenImageFormat.Jpeg,
+                                        WirePayloadKind.JpegImage,
                                         previewBytes,
                                         cancellationToken).ConfigureAwait(false);
                                     // The shape is recorded only after the write returns. If the
@@ -646,7 +646,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     IsMotionPreview = true,
                     CursorShape = cursorShape
                 },
-                ScreenImageFormat.Jpeg,
+                WirePayloadKind.JpegImage,
                 jpegBytes,
                 cancellationToken).ConfigureAwait(false);
             cursorSync.LastSentShape = nextCursorShape;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Services;
 

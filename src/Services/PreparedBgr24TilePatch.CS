@@ -5,7 +5,7 @@ namespace RemoteSupport.App.Services
 {
     internal sealed record PreparedBgr24TilePatch(int[] TileIndices, byte[] CompressedBytes, int UncompressedLength) : IDisposable
     {
-        internal ScreenImageFormat PayloadFormat { get; init; } = ScreenImageFormat.Bgr24Tiles;
+        internal WirePayloadKind PayloadFormat { get; init; } = WirePayloadKind.DeflateBgr24Tiles;
 
         internal DesktopCopyRect[] CopyRects { get; init; } = Array.Empty<DesktopCopyRect>();
 
@@ -29,7 +29,7 @@ namespace RemoteSupport.App.Services
 
         public void Dispose()
         {
-            if (PayloadFormat == ScreenImageFormat.Bgr24Tiles)
+            if (PayloadFormat == WirePayloadKind.DeflateBgr24Tiles)
             {
                 int length = CompressedBytes.Length;
                 if (length > 0 && length <= 65536)

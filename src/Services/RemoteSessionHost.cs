@@ -35,7 +35,7 @@ public sealed record CapturedScreenFrame(
     DateTimeOffset CapturedAt,
     int PixelWidth,
     int PixelHeight,
-    ScreenImageFormat ImageFormat,
+    WirePayloadKind ImageFormat,
     byte[] ImageBytes,
     long ProcessedInputSequence = 0,
     ScreenTilePatch? TilePatch = null,
@@ -52,7 +52,7 @@ public sealed record CapturedScreenFrame(
 
     public int PixelHeight { get; init; } = PixelHeight;
 
-    public ScreenImageFormat ImageFormat { get; init; } = ImageFormat;
+    public WirePayloadKind ImageFormat { get; init; } = ImageFormat;
 
     public byte[] ImageBytes { get; init; } = ImageBytes;
 

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Collections.Generic;
 using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Services;
 

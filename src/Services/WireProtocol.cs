@@ -136,7 +136,7 @@ public sealed class LengthPrefixedMessageProtocol
 
     public ValueTask WriteImageAsync(
         Stream stream,
-        ScreenImageFormat imageFormat,
+        WirePayloadKind imageFormat,
         ReadOnlyMemory<byte> imageBytes,
         CancellationToken cancellationToken = default)
         => WriteFrameAsync(stream, ToWirePayloadKind(imageFormat), imageBytes, cancellationToken);
@@ -148,7 +148,7 @@ public sealed class LengthPrefixedMessageProtocol
     public async ValueTask WriteJsonAndImageAsync<T>(
         Stream stream,
         T message,
-        ScreenImageFormat imageFormat,
+        WirePayloadKind imageFormat,
         ReadOnlyMemory<byte> imageBytes,
         CancellationToken cancellationToken = default)
     {
@@ -209,14 +209,14 @@ public sealed class LengthPrefixedMessageProtocol
         await WriteFrameAsync(stream, imageKind, imageBytes, cancellationToken).ConfigureAwait(false);
     }
 
-    private static WirePayloadKind ToWirePayloadKind(ScreenImageFormat imageFormat)
+    private static WirePayloadKind ToWirePayloadKind(WirePayloadKind imageFormat)
         => imageFormat switch
         {
-            ScreenImageFormat.Png => WirePayloadKind.PngImage,
-            ScreenImageFormat.Jpeg => WirePayloadKind.JpegImage,
-            ScreenImageFormat.Bgr24Tiles => WirePayloadKind.DeflateBgr24Tiles,
-            ScreenImageFormat.JpegTiles => WirePayloadKind.JpegTiles,
-            ScreenImageFormat.H264AccessUnit => WirePayloadKind.H264AccessUnit,
+            WirePayloadKind.PngImage => WirePayloadKind.PngImage,
+            WirePayloadKind.JpegImage => WirePayloadKind.JpegImage,
+            WirePayloadKind.DeflateBgr24Tiles => WirePayloadKind.DeflateBgr24Tiles,
+            WirePayloadKind.JpegTiles => WirePayloadKind.JpegTiles,
+            WirePayloadKind.H264AccessUnit => WirePayloadKind.H264AccessUnit,
             _ => throw new ArgumentOutOfRangeException(nameof(imageFormat))
         };
 

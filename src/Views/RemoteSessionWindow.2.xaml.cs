@@ -615,7 +615,7 @@ public partial class RemoteSessionWindow : Window
                                         tileIndex,
                                         tileColumns);
                                     if (capturedFrame.ImageFormat ==
-                                        ScreenImageFormat.JpegTiles)
+                                        WirePayloadKind.JpegTiles)
                                     {
                                         var atlas = targetItem.PreparedBatch
                                                 .DecodedJpegAtlases[frameIndex]

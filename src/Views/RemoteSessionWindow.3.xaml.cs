@@ -84,7 +84,7 @@ namespace RemoteSupport.App.Views
                     int payloadTileCount = patch.TileIndices.Count;
                     // Offsets are kept only for BGR24 frames with tiles. JPEG tiles take their
                     // offsets from the decoded atlas instead.
-                    int[]? frameBgr24Offsets = frame.ImageFormat == ScreenImageFormat.Bgr24Tiles && payloadTileCount > 0
+                    int[]? frameBgr24Offsets = frame.ImageFormat == WirePayloadKind.DeflateBgr24Tiles && payloadTileCount > 0
                         ? new int[payloadTileCount]
                         : null;
                     int unpackedByteCount = 0;
@@ -114,7 +114,7 @@ namespace RemoteSupport.App.Views
                         throw new InvalidDataException("The decoded tile payload length changed.");
                     }
 
-                    if (frame.ImageFormat == ScreenImageFormat.Bgr24Tiles)
+                    if (frame.ImageFormat == WirePayloadKind.DeflateBgr24Tiles)
                     {
                         // BGR24 payloads are raw, so their byte count must equal the unpacked
                         // length exactly for the precomputed offsets to be valid.
@@ -124,7 +124,7 @@ namespace RemoteSupport.App.Views
                         }
                         bgr24Offsets[batchIndex] = frameBgr24Offsets!;
                     }
-                    else if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                    else if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                     {
                         // A JPEG patch with no tiles must carry no bytes.
                         if (payloadTileCount == 0 && frame.ImageBytes.Length != 0)
@@ -172,7 +172,7 @@ namespace RemoteSupport.App.Views
                     {
                         continue;
                     }
-                    if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                    if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                     {
                         decodedJpeg[batchIndex] = JpegTileAtlasCodec.DecodeToPooledBgr24(
                             frame.ImageBytes,
@@ -319,7 +319,7 @@ namespace RemoteSupport.App.Views
                                 {
                                     continue;
                                 }
-                                if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                                 {
                                     var preparedJpeg = preparedBatch.DecodedJpegAtlases[batchIndex] ??
                                         throw new InvalidDataException("Missing decoded JPEG tile atlas.");
@@ -421,7 +421,7 @@ namespace RemoteSupport.App.Views
                                         firstPatch.TileSize,
                                         tileIndex,
                                         tileColumns);
-                                    if (frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                                    if (frame.ImageFormat == WirePayloadKind.JpegTiles)
                                     {
                                         var preparedJpeg = preparedBatch.DecodedJpegAtlases[batchIndex] ??
                                             throw new InvalidDataException("Missing decoded JPEG tile atlas.");
@@ -757,7 +757,7 @@ namespace RemoteSupport.App.Views
         {
             // Only BGR24 tile payloads of 1 to 65536 bytes are zeroed. Other formats and larger
             // buffers are left as they are.
-            if (frame.ImageFormat == ScreenImageFormat.Bgr24Tiles)
+            if (frame.ImageFormat == WirePayloadKind.DeflateBgr24Tiles)
             {
                 int length = frame.ImageBytes.Length;
                 if (length > 0 && length <= 65536)

@@ -415,7 +415,7 @@ public partial class RemoteSessionWindow
                         var captured = incrementalBatch[i].Frame;
                         // Work moves to the thread pool only when some frame carries JPEG tile
                         // bytes; otherwise the batch is prepared inline.
-                        if (captured.ImageFormat == ScreenImageFormat.JpegTiles && captured.ImageBytes.Length > 0)
+                        if (captured.ImageFormat == WirePayloadKind.JpegTiles && captured.ImageBytes.Length > 0)
                         {
                             hasJpegTiles = true;
                             break;
@@ -433,7 +433,7 @@ public partial class RemoteSessionWindow
 
                     for (var i = 0; i < incrementalBatch.Count; i++)
                     {
-                        if (incrementalBatch[i].Frame.ImageFormat == ScreenImageFormat.JpegTiles)
+                        if (incrementalBatch[i].Frame.ImageFormat == WirePayloadKind.JpegTiles)
                         {
                             _operator.RecordFrameDecoded(incrementalBatch[i].Frame.Sequence);
                         }

@@ -1,5 +1,13 @@
 namespace RemoteSupport.Core.Contracts;
 
+public enum AutoUpdateCheckOutcome
+{
+    UpToDate,
+    UpdateAvailable,
+    ManifestUnavailable,
+    Error,
+}
+
 /// <summary>
 /// Latest version and manifest may be null, for example on failed checks.
 /// </summary>

@@ -4,6 +4,15 @@ using System.Text;
 
 namespace RemoteSupport.Server.Engine.Security;
 
+public enum AccessCodeValidationResult
+{
+    Missing,
+    Accepted,
+    Incorrect,
+    Expired,
+    Consumed,
+}
+
 public sealed record OneTimeAccessCode(
     string Code,
     string DisplayCode,
@@ -40,6 +49,28 @@ public sealed class OneTimeCodeService
         {
             lock (_gate)
                 return _expectedHash is null ? null : _expiresAt;
+        }
+    }
+
+    /// <summary>
+    /// Replaces any live code with a fresh random one from Alphabet. Only its hash is kept; the
+    /// plain code goes back to the caller once.
+    /// </summary>
+    public OneTimeAccessCode IssueRandom(TimeSpan lifetime)
+    {
+        if (lifetime <= TimeSpan.Zero)
+            throw new ArgumentOutOfRangeException(nameof(lifetime));
+
+        var code = RandomNumberGenerator.GetString(Alphabet, CodeLength);
+        var codeBytes = Encoding.ASCII.GetBytes(code);
+        lock (_gate)
+        {
+            ClearHashNoLock();
+            _expectedHash = SHA256.HashData(codeBytes);
+            _expiresAt = _timeProvider.GetUtcNow().Add(lifetime);
+            _consumed = false;
+            CryptographicOperations.ZeroMemory(codeBytes);
+            return new OneTimeAccessCode(code, FormatForDisplay(code), _expiresAt);
         }
     }
 
