@@ -1,4 +1,3 @@
-using RemoteSupport.Shared;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
@@ -207,11 +206,11 @@ internal sealed class AdaptiveDesktopChangeCaptureSession : IDesktopChangeCaptur
             }, cancellationToken).ConfigureAwait(false);
 
             return CompleteGdiCapture(
-                captured.length,
+                _sequence + 1,
                 captured.capturedAt,
                 captured.width,
                 captured.height,
-                captured.stride,
+                captured.length,
                 _gdiComposite!,
                 captured.secureFallback);
         }
