@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using RemoteSupport.App.Compatibility;
 
 namespace RemoteSupport.App.Services;
 
@@ -1165,7 +1164,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             MediaFoundationH264Interop.AttrSetUInt32(
                 outputType,
                 MediaFoundationH264Interop.MF_MT_MPEG2_PROFILE,
-                MediaFoundationH264Interop.eAVEncH264VProfile_Baseline);
+                MediaFoundationH264Interop.eAVEncH264VProfile_Base);
 
             var outputTypeHr = MediaFoundationH264Interop.MftSetOutputType(
                 _mft,

@@ -53,6 +53,7 @@ internal static class MediaFoundationH264Interop
     public const uint MFT_ENUM_FLAG_SYNCMFT = 0x00000001;
     public const uint MFT_ENUM_FLAG_HARDWARE = 0x00000004;
     public const uint MFT_ENUM_FLAG_SORTANDFILTER = 0x00000040;
+    public const uint MF_16_BYTE_ALIGNMENT = 0x0000000F;
 
     public static readonly Guid CLSID_CMSH264EncoderMFT = new("6ca50344-051a-4ded-9779-a43305165e35");
     public static readonly Guid CLSID_CMSH264DecoderMFT = new("62ce7e72-4c71-4d20-b15d-452831a87d9d");
@@ -226,6 +227,237 @@ internal static class MediaFoundationH264Interop
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static unsafe nint* VTable(nint comPtr) => *(nint**)comPtr;
+
+    // COM vtable wrappers. Slot numbers count the IUnknown methods (0-2) first. IMFAttributes
+    // methods take slots 3-32, so IMFActivate and IMFSample continue from 33. Each returns the
+    // HRESULT.
+
+    /// <summary>
+    /// Releases a non-zero interface pointer and clears it, so a second call does nothing.
+    /// </summary>
+    public static unsafe void SafeRelease(ref nint comPtr)
+    {
+        var pointer = comPtr;
+        comPtr = 0;
+        if (pointer != 0)
+        {
+            _ = ((delegate* unmanaged[Stdcall]<nint, uint>)VTable(pointer)[2])(pointer);
+        }
+    }
+
+    public static unsafe int QueryInterface(nint comPtr, in Guid iid, out nint result)
+    {
+        nint value = 0;
+        int hr;
+        fixed (Guid* riid = &iid)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)VTable(comPtr)[0])(comPtr, riid, &value);
+        }
+
+        result = value;
+        return hr;
+    }
+
+    // IMFActivate
+
+    public static unsafe int ActivateObject(nint activate, in Guid iid, out nint result)
+    {
+        nint value = 0;
+        int hr;
+        fixed (Guid* riid = &iid)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)VTable(activate)[33])(activate, riid, &value);
+        }
+
+        result = value;
+        return hr;
+    }
+
+    public static unsafe int ActivateShutdownObject(nint activate) =>
+        ((delegate* unmanaged[Stdcall]<nint, int>)VTable(activate)[34])(activate);
+
+    // IMFTransform
+
+    public static unsafe int MftGetOutputStreamInfo(nint transform, uint streamId, out MFT_OUTPUT_STREAM_INFO info)
+    {
+        MFT_OUTPUT_STREAM_INFO value = default;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, uint, MFT_OUTPUT_STREAM_INFO*, int>)VTable(transform)[7])(transform, streamId, &value);
+        info = value;
+        return hr;
+    }
+
+    public static unsafe int MftGetAttributes(nint transform, out nint attributes)
+    {
+        nint value = 0;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int>)VTable(transform)[8])(transform, &value);
+        attributes = value;
+        return hr;
+    }
+
+    public static unsafe int MftGetInputAvailableType(nint transform, uint streamId, uint typeIndex, out nint mediaType) =>
+        GetTransformType(transform, 13, streamId, typeIndex, out mediaType);
+
+    public static unsafe int MftGetOutputAvailableType(nint transform, uint streamId, uint typeIndex, out nint mediaType) =>
+        GetTransformType(transform, 14, streamId, typeIndex, out mediaType);
+
+    public static unsafe int MftSetInputType(nint transform, uint streamId, nint mediaType, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)VTable(transform)[15])(transform, streamId, mediaType, flags);
+
+    public static unsafe int MftSetOutputType(nint transform, uint streamId, nint mediaType, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)VTable(transform)[16])(transform, streamId, mediaType, flags);
+
+    public static unsafe int MftGetOutputCurrentType(nint transform, uint streamId, out nint mediaType)
+    {
+        nint value = 0;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)VTable(transform)[18])(transform, streamId, &value);
+        mediaType = value;
+        return hr;
+    }
+
+    public static unsafe int MftProcessMessage(nint transform, uint message, nint param) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, int>)VTable(transform)[23])(transform, message, param);
+
+    public static unsafe int MftProcessInput(nint transform, uint streamId, nint sample, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)VTable(transform)[24])(transform, streamId, sample, flags);
+
+    /// <summary>
+    /// Processes exactly one output buffer.
+    /// </summary>
+    public static unsafe int MftProcessOutput(nint transform, uint flags, ref MFT_OUTPUT_DATA_BUFFER outputBuffer, out uint status)
+    {
+        uint value = 0;
+        int hr;
+        fixed (MFT_OUTPUT_DATA_BUFFER* buffers = &outputBuffer)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, uint, uint, MFT_OUTPUT_DATA_BUFFER*, uint*, int>)VTable(transform)[25])(transform, flags, 1, buffers, &value);
+        }
+
+        status = value;
+        return hr;
+    }
+
+    private static unsafe int GetTransformType(nint transform, int slot, uint streamId, uint typeIndex, out nint mediaType)
+    {
+        nint value = 0;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, uint, uint, nint*, int>)VTable(transform)[slot])(transform, streamId, typeIndex, &value);
+        mediaType = value;
+        return hr;
+    }
+
+    // IMFAttributes (also media types and samples)
+
+    public static unsafe int AttrGetUInt32(nint attributes, in Guid key, out uint value)
+    {
+        uint result = 0;
+        int hr;
+        fixed (Guid* guid = &key)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, uint*, int>)VTable(attributes)[7])(attributes, guid, &result);
+        }
+
+        value = result;
+        return hr;
+    }
+
+    public static unsafe int AttrGetUInt64(nint attributes, in Guid key, out ulong value)
+    {
+        ulong result = 0;
+        int hr;
+        fixed (Guid* guid = &key)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, ulong*, int>)VTable(attributes)[8])(attributes, guid, &result);
+        }
+
+        value = result;
+        return hr;
+    }
+
+    public static unsafe int AttrGetGuid(nint attributes, in Guid key, out Guid value)
+    {
+        Guid result = default;
+        int hr;
+        fixed (Guid* guid = &key)
+        {
+            hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)VTable(attributes)[10])(attributes, guid, &result);
+        }
+
+        value = result;
+        return hr;
+    }
+
+    public static unsafe int AttrSetUInt32(nint attributes, in Guid key, uint value)
+    {
+        fixed (Guid* guid = &key)
+        {
+            return ((delegate* unmanaged[Stdcall]<nint, Guid*, uint, int>)VTable(attributes)[21])(attributes, guid, value);
+        }
+    }
+
+    public static unsafe int AttrSetUInt64(nint attributes, in Guid key, ulong value)
+    {
+        fixed (Guid* guid = &key)
+        {
+            return ((delegate* unmanaged[Stdcall]<nint, Guid*, ulong, int>)VTable(attributes)[22])(attributes, guid, value);
+        }
+    }
+
+    public static unsafe int AttrSetGuid(nint attributes, in Guid key, in Guid value)
+    {
+        fixed (Guid* guid = &key)
+        fixed (Guid* guidValue = &value)
+        {
+            return ((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)VTable(attributes)[24])(attributes, guid, guidValue);
+        }
+    }
+
+    // ICodecAPI
+
+    public static unsafe int CodecApiSetValue(nint codecApi, in Guid api, PropVariantData value)
+    {
+        fixed (Guid* guid = &api)
+        {
+            return ((delegate* unmanaged[Stdcall]<nint, Guid*, PropVariantData*, int>)VTable(codecApi)[9])(codecApi, guid, &value);
+        }
+    }
+
+    // IMFMediaBuffer
+
+    public static unsafe int BufferLock(nint buffer, out byte* data, out uint maxLength, out uint currentLength)
+    {
+        byte* pointer = null;
+        uint max = 0;
+        uint current = 0;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, byte**, uint*, uint*, int>)VTable(buffer)[3])(buffer, &pointer, &max, &current);
+        data = pointer;
+        maxLength = max;
+        currentLength = current;
+        return hr;
+    }
+
+    public static unsafe int BufferUnlock(nint buffer) =>
+        ((delegate* unmanaged[Stdcall]<nint, int>)VTable(buffer)[4])(buffer);
+
+    public static unsafe int BufferSetCurrentLength(nint buffer, uint currentLength) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, int>)VTable(buffer)[6])(buffer, currentLength);
+
+    // IMFSample
+
+    public static unsafe int SampleSetTime(nint sample, long time100Ns) =>
+        ((delegate* unmanaged[Stdcall]<nint, long, int>)VTable(sample)[36])(sample, time100Ns);
+
+    public static unsafe int SampleSetDuration(nint sample, long duration100Ns) =>
+        ((delegate* unmanaged[Stdcall]<nint, long, int>)VTable(sample)[38])(sample, duration100Ns);
+
+    public static unsafe int SampleConvertToContiguousBuffer(nint sample, out nint buffer)
+    {
+        nint value = 0;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int>)VTable(sample)[41])(sample, &value);
+        buffer = value;
+        return hr;
+    }
+
+    public static unsafe int SampleAddBuffer(nint sample, nint buffer) =>
+        ((delegate* unmanaged[Stdcall]<nint, nint, int>)VTable(sample)[42])(sample, buffer);
 
     /// <summary>
     /// Layout of UINT64 attributes such as MF_MT_FRAME_SIZE (width high, height low) and
