@@ -160,7 +160,19 @@ internal sealed class DxgiDesktopDuplicationCaptureSession : IAsyncDisposable
         var waitMilliseconds = maximumWait == Timeout.InfiniteTimeSpan
             ? uint.MaxValue
             : (uint)Math.Min(maximumWait.TotalMilliseconds, int.MaxValue);
-        return new ValueTask<CapturedDesktopChangeSet>(Task.Run(() => Capture(waitMilliseconds), cancellationToken));
+        return new ValueTask<CapturedDesktopChangeSet>(Task.Run(() =>
+        {
+            try
+            {
+                return Capture(waitMilliseconds);
+            }
+            catch (SharpGenException exception)
+            {
+                // A lost device or texture fails inside Direct3D; the caller treats it like lost
+                // access and falls back to GDI.
+                throw new DesktopCaptureUnavailableException("Desktop duplication failed: " + exception.Message);
+            }
+        }, cancellationToken));
     }
 
     private CapturedDesktopChangeSet Capture(uint waitMilliseconds)
