@@ -57,6 +57,7 @@ public sealed class ManagedDevice(string id) : INotifyPropertyChanged
             if (Set(ref _status, value))
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StatusText)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsConnectable)));
             }
         }
     }
@@ -67,6 +68,12 @@ public sealed class ManagedDevice(string id) : INotifyPropertyChanged
         ManagedDeviceStatus.Connected => "접속 중",
         _ => "오프라인"
     };
+
+    /// <summary>
+    /// A session can be asked for: the device is online and its policy lets an operator in.
+    /// </summary>
+    public bool IsConnectable => Status == ManagedDeviceStatus.Online
+        && AccessPolicy is ManagedDeviceAccessPolicy.UnattendedAllowed or ManagedDeviceAccessPolicy.ApprovalRequired;
 
     /// <summary>
     /// True while this app has a session window open to the device.

@@ -1,6 +1,13 @@
 using System.Timers;
-using RemoteSupport.Protocol;
 namespace RemoteSupport.App.Services;
+
+public enum ManagedDevicePresenceState
+{
+    Connecting,
+    Online,
+    Degraded,
+    Unauthorized,
+}
 
 /// <summary>Normalized remote device presence state derived from the latest authenticated heartbeat result.</summary>
 public sealed record ManagedDevicePresenceStatus(
@@ -9,7 +16,7 @@ public sealed record ManagedDevicePresenceStatus(
     int ConsecutiveFailures,
     string? ErrorCode = null);
 
-/// <summary>Raised only when <see cref="ManagedDevicePresenceTracker.Status"/> actually changes.</summary>
+/// <summary>Raised only when <see cref="ManagedDevicePresenceService.Status"/> actually changes.</summary>
 public sealed class ManagedDevicePresenceChangedEventArgs : EventArgs
 {
     public ManagedDevicePresenceChangedEventArgs(ManagedDevicePresenceStatus status)

@@ -186,6 +186,6 @@ internal static partial class ManagementContractValidation
 }
 
 public sealed record ManagementSettingsLoadResult(
-    ManagementClientConfiguration Configuration,
+    ManagementClientConfiguration? Configuration,
     bool RecoveredFromInvalidFile,
     string? ErrorMessage = null);

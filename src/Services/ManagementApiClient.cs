@@ -8,6 +8,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using RemoteSupport.App.Models;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Services;
 
@@ -110,10 +111,10 @@ public sealed class ManagementApiClient : IDisposable
         // value fails enrollment as a whole.
         var heartbeatInterval = ParseHeartbeatInterval(response.HeartbeatIntervalSeconds);
         return new ManagementDeviceEnrollment(
-            DeviceId: response.DeviceId,
-            Credential: ManagementCredential.FromPlaintext(response.DeviceCredential),
-            EnrolledAtUtc: response.EnrolledAtUtc,
-            HeartbeatInterval: heartbeatInterval);
+            deviceId: response.DeviceId,
+            credential: ManagementCredential.FromPlaintext(response.DeviceCredential),
+            enrolledAtUtc: response.EnrolledAtUtc,
+            heartbeatInterval: heartbeatInterval);
     }
 
     public Task<ManagementHeartbeatReceipt> SendHeartbeatAsync(
@@ -197,7 +198,7 @@ public sealed class ManagementApiClient : IDisposable
         {
             throw new ArgumentException("The managed-device identifier is malformed.", nameof(deviceId));
         }
-        var normalizedOperatorName = ManagementContractValidation.NormalizeText(operatorName, maximumLength: 100, allowEmpty: true);
+        var normalizedOperatorName = ManagementContractValidation.NormalizeText(operatorName, maximumLength: 100);
         // A fresh operator key pair is made for every connect request. The public half goes to the
         // server so the device can seal the access code to it, and the private half stays here
         // until this method returns.
@@ -635,15 +636,15 @@ public sealed class ManagementApiClient : IDisposable
         };
         return new ManagedDevice(item.Id)
         {
-            Name = ManagementContractValidation.NormalizeText(item.Name, maximumLength: 120, allowEmpty: false),
-            SiteName = ManagementContractValidation.NormalizeText(item.SiteName, maximumLength: 120, allowEmpty: false),
-            GroupName = ManagementContractValidation.NormalizeText(item.GroupName, maximumLength: 120, allowEmpty: false),
-            AgentVersion = ManagementContractValidation.NormalizeText(item.AgentVersion, maximumLength: 64, allowEmpty: false),
-            OperatingSystem = ManagementContractValidation.NormalizeText(item.OperatingSystem, maximumLength: 160, allowEmpty: false),
+            Name = ManagementContractValidation.NormalizeText(item.Name, maximumLength: 120),
+            SiteName = ManagementContractValidation.NormalizeText(item.SiteName, maximumLength: 120),
+            GroupName = ManagementContractValidation.NormalizeText(item.GroupName, maximumLength: 120),
+            AgentVersion = ManagementContractValidation.NormalizeText(item.AgentVersion, maximumLength: 64),
+            OperatingSystem = ManagementContractValidation.NormalizeText(item.OperatingSystem, maximumLength: 160),
             LastSeenAt = item.LastSeenAtUtc?.ToUniversalTime(),
             Status = status,
             AccessPolicy = accessPolicy,
-            CurrentOperatorName = ManagementContractValidation.NormalizeText(item.CurrentOperatorName, maximumLength: 100, allowEmpty: false)
+            CurrentOperatorName = ManagementContractValidation.NormalizeText(item.CurrentOperatorName, maximumLength: 100)
         };
     }
 
@@ -662,7 +663,7 @@ public sealed class ManagementApiClient : IDisposable
         {
             throw new ManagementProtocolException("The management server returned an invalid pending session relay URI.");
         }
-        var operatorName = ManagementContractValidation.NormalizeText(dto.OperatorName, maximumLength: 100, allowEmpty: false);
+        var operatorName = ManagementContractValidation.NormalizeText(dto.OperatorName, maximumLength: 100);
         // An empty or whitespace operator name is replaced by a fixed display name, so the grant
         // always has a non-empty name.
         if (operatorName.Length == 0)

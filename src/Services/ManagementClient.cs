@@ -114,7 +114,7 @@ public sealed class ManagementClientConfiguration
     /// unchanged.
     /// </summary>
     public ManagementClientConfiguration WithOperatorCredential(
-        ManagementCredential credential)
+        ManagementCredential? credential)
     {
         return new ManagementClientConfiguration(
             ServerUri,

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -96,6 +97,66 @@ public sealed class ManagementSettingsStore
         }
     }
 
+    public ManagementSettingsLoadResult Load()
+    {
+        if (!File.Exists(_filePath))
+        {
+            return new ManagementSettingsLoadResult(Configuration: null, RecoveredFromInvalidFile: false);
+        }
+
+        byte[]? encrypted = null;
+        byte[]? payload = null;
+        try
+        {
+            encrypted = File.ReadAllBytes(_filePath);
+            payload = ProtectedData.Unprotect(encrypted, OptionalEntropy, DataProtectionScope.CurrentUser);
+            var document = JsonSerializer.Deserialize<PersistedSettings>(payload, JsonOptions);
+            if (document is null
+                || document.SchemaVersion != CurrentSchemaVersion
+                || !Uri.TryCreate(document.ServerUrl, UriKind.Absolute, out var serverUri))
+            {
+                return InvalidResult("The management settings file has an unsupported format.");
+            }
+
+            // The same checks as on first entry apply: a credential or enrollment that would be
+            // refused now makes the whole file invalid.
+            var operatorCredential = string.IsNullOrWhiteSpace(document.OperatorCredential)
+                ? null
+                : ManagementCredential.FromPlaintext(document.OperatorCredential);
+            var enrollment = document.Device is null
+                ? null
+                : new ManagementDeviceEnrollment(
+                    document.Device.DeviceId,
+                    ManagementCredential.FromPlaintext(document.Device.Credential),
+                    document.Device.EnrolledAtUtc,
+                    TimeSpan.FromSeconds(document.Device.HeartbeatIntervalSeconds));
+            return new ManagementSettingsLoadResult(
+                new ManagementClientConfiguration(serverUri, operatorCredential, enrollment),
+                RecoveredFromInvalidFile: false);
+        }
+        catch (Exception exception) when (
+            exception is CryptographicException
+            || exception is JsonException
+            || exception is ArgumentException
+            || exception is IOException
+            || exception is UnauthorizedAccessException)
+        {
+            return InvalidResult(exception.Message);
+        }
+        finally
+        {
+            if (payload is not null)
+            {
+                CryptographicOperations.ZeroMemory(payload);
+            }
+
+            if (encrypted is not null)
+            {
+                CryptographicOperations.ZeroMemory(encrypted);
+            }
+        }
+    }
+
     public void Delete()
     {
         try
@@ -112,8 +173,8 @@ public sealed class ManagementSettingsStore
     private static ManagementSettingsLoadResult InvalidResult(string message)
         => new(
             Configuration: null,
-            WasInvalid: true,
-            RecoveryMessage: message);
+            RecoveredFromInvalidFile: true,
+            ErrorMessage: message);
 
     /// <summary>
     /// These property names are the stored format; renaming one breaks reading existing files.
