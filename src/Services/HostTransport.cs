@@ -131,3 +131,175 @@ internal sealed class TcpHostTransportListener : IHostTransportListener
         return ValueTask.CompletedTask;
     }
 }
+
+/// <summary>
+/// The UDP media channel of one session. Every datagram is
+/// [channel id: 8, big-endian][HMAC-SHA256(session secret, rest): first 16 bytes][type: 1][body].
+/// The supporter binds with the bind token (type 1); the host then sends wire frames (the same
+/// bytes as on the session stream) in fragments (type 2: [sequence 8][index 2][count 2][bytes]).
+/// The supporter acknowledges key frames (type 3: [sequence 8]) and may send wheel input
+/// (type 4: [sequence 8][reliable fence 8][RemoteInputEvent JSON]) and pointer moves
+/// (type 5: [reliable fence 8][RemoteInputEvent JSON]).
+/// </summary>
+internal sealed class UdpSessionChannel : IDisposable
+{
+    public const byte BindType = 1;
+    public const byte FrameFragmentType = 2;
+    public const byte KeyFrameAcknowledgementType = 3;
+    public const byte WheelInputType = 4;
+    public const byte MouseMoveType = 5;
+    public const int MaxFragmentBytes = 1200;
+    private const int HeaderLength = 8 + 16 + 1;
+    private const int MaxLargeFrameFragments = 1024;
+    private static readonly TimeSpan KeyFrameAcknowledgementTimeout = TimeSpan.FromMilliseconds(750);
+
+    private readonly Socket _socket;
+    private readonly ulong _channelId;
+    private readonly byte[] _secret;
+    private readonly byte[] _bindToken;
+    private readonly bool _largeFrames;
+    private readonly TimeProvider _timeProvider;
+    private readonly object _gate = new();
+    private IPEndPoint? _peer;
+    private long _unacknowledgedKeyFrame;
+    private long _unacknowledgedKeyFrameSentAt;
+
+    public UdpSessionChannel(Socket socket, ulong channelId, byte[] secret, byte[] bindToken, bool largeFrames, TimeProvider timeProvider)
+    {
+        _socket = socket;
+        _channelId = channelId;
+        _secret = secret;
+        _bindToken = bindToken;
+        _largeFrames = largeFrames;
+        _timeProvider = timeProvider;
+    }
+
+    /// <summary>True once the supporter has bound its address.</summary>
+    public bool IsActive => Volatile.Read(ref _peer) is not null;
+
+    /// <summary>
+    /// Sends one wire frame in fragments. Without large frames only a frame that fits one
+    /// datagram is sent; false means the caller sends it on the stream instead.
+    /// </summary>
+    public async ValueTask<bool> TrySendFrameAsync(ReadOnlyMemory<byte> wireBytes, long sequence, bool isKeyFrame, CancellationToken cancellationToken)
+    {
+        IPEndPoint? peer = Volatile.Read(ref _peer);
+        int count = (wireBytes.Length + MaxFragmentBytes - 1) / MaxFragmentBytes;
+        if (peer is null || count == 0 || count > (_largeFrames ? MaxLargeFrameFragments : 1))
+        {
+            return false;
+        }
+
+        for (var index = 0; index < count; index++)
+        {
+            ReadOnlyMemory<byte> part = wireBytes.Slice(index * MaxFragmentBytes, Math.Min(MaxFragmentBytes, wireBytes.Length - index * MaxFragmentBytes));
+            var body = new byte[12 + part.Length];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(body, sequence);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(8), (ushort)index);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(10), (ushort)count);
+            part.Span.CopyTo(body.AsSpan(12));
+            await _socket.SendToAsync(Seal(FrameFragmentType, body), SocketFlags.None, peer, cancellationToken).ConfigureAwait(false);
+        }
+
+        if (isKeyFrame)
+        {
+            lock (_gate)
+            {
+                _unacknowledgedKeyFrame = sequence;
+                _unacknowledgedKeyFrameSentAt = _timeProvider.GetTimestamp();
+            }
+        }
+        return true;
+    }
+
+    /// <summary>True once when a key frame sent here was not acknowledged in time (a lost datagram).</summary>
+    public bool ConsumeExpiredUnackedKeyFrame()
+    {
+        lock (_gate)
+        {
+            if (_unacknowledgedKeyFrame == 0 || _timeProvider.GetElapsedTime(_unacknowledgedKeyFrameSentAt) < KeyFrameAcknowledgementTimeout)
+            {
+                return false;
+            }
+
+            _unacknowledgedKeyFrame = 0;
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Returns the next authenticated input datagram (wheel or move). Bind and key-frame
+    /// acknowledgements are handled here; anything forged or malformed is dropped.
+    /// </summary>
+    public async ValueTask<(byte Type, byte[] Body)> ReceiveInputAsync(CancellationToken cancellationToken)
+    {
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            SocketReceiveFromResult received = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.IPv6Any, 0), cancellationToken)
+                .ConfigureAwait(false);
+            if (!TryOpen(buffer.AsSpan(0, received.ReceivedBytes), out byte type, out byte[] body))
+            {
+                continue;
+            }
+
+            switch (type)
+            {
+                case BindType:
+                    if (System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(body, _bindToken))
+                    {
+                        Volatile.Write(ref _peer, (IPEndPoint)received.RemoteEndPoint);
+                    }
+                    break;
+                case KeyFrameAcknowledgementType when body.Length == 8:
+                    long sequence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(body);
+                    lock (_gate)
+                    {
+                        if (sequence >= _unacknowledgedKeyFrame)
+                        {
+                            _unacknowledgedKeyFrame = 0;
+                        }
+                    }
+                    break;
+                case WheelInputType or MouseMoveType when IsActive:
+                    return (type, body);
+            }
+        }
+    }
+
+    private byte[] Seal(byte type, byte[] body)
+    {
+        var datagram = new byte[HeaderLength + body.Length];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(datagram, _channelId);
+        datagram[24] = type;
+        body.CopyTo(datagram, HeaderLength);
+        byte[] mac = System.Security.Cryptography.HMACSHA256.HashData(_secret, datagram.AsSpan(24));
+        mac.AsSpan(0, 16).CopyTo(datagram.AsSpan(8));
+        return datagram;
+    }
+
+    private bool TryOpen(ReadOnlySpan<byte> datagram, out byte type, out byte[] body)
+    {
+        type = 0;
+        body = [];
+        if (datagram.Length < HeaderLength || System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(datagram) != _channelId)
+        {
+            return false;
+        }
+
+        byte[] mac = System.Security.Cryptography.HMACSHA256.HashData(_secret, datagram[24..]);
+        if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(mac.AsSpan(0, 16), datagram.Slice(8, 16)))
+        {
+            return false;
+        }
+
+        type = datagram[24];
+        body = datagram[HeaderLength..].ToArray();
+        return true;
+    }
+
+    public void Dispose()
+    {
+        _socket.Dispose();
+    }
+}
