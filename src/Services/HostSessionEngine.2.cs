@@ -9,9 +9,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Windows;
 using RemoteSupport.App.Models;
-using RemoteSupport.Codecs;
-using RemoteSupport.Contracts;
-using RemoteSupport.Input;
 
 namespace RemoteSupport.App.Services;
 

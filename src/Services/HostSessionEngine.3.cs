@@ -3,8 +3,6 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using RemoteSupport.Protocol;
-using RemoteSupport.Protocol.Png;
 
 namespace RemoteSupport.App.Services;
 
@@ -25,7 +23,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             {
                 if (input.Kind == RemoteInputKind.MouseMove)
                 {
-                    var timestamp = btr.GetTimestamp();
+                    var timestamp = _timeProvider.GetTimestamp();
                     if (_pressedMouseButtonMask != 0)
                     {
                         Volatile.Write(ref _lastDragInputTimestamp, timestamp);
@@ -33,7 +31,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         // moves wake it at most every 6 ms.
                         if (_wakeOnNextDragMove ||
                             _lastHoverHintTimestamp == 0 ||
-                            btr.GetElapsedTime(_lastHoverHintTimestamp, timestamp) >= DragCaptureWakeMinInterval)
+                            _timeProvider.GetElapsedTime(_lastHoverHintTimestamp, timestamp) >= DragCaptureWakeMinInterval)
                         {
                             _wakeOnNextDragMove = false;
                             _lastHoverHintTimestamp = timestamp;
@@ -41,7 +39,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         }
                     }
                     else if (_lastHoverHintTimestamp == 0 ||
-                             btr.GetElapsedTime(_lastHoverHintTimestamp, timestamp) >= HoverCaptureWakeMinInterval)
+                             _timeProvider.GetElapsedTime(_lastHoverHintTimestamp, timestamp) >= HoverCaptureWakeMinInterval)
                     {
                         _lastHoverHintTimestamp = timestamp;
                         AdvanceCaptureHint();
@@ -54,7 +52,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
                 if (input.Kind == RemoteInputKind.MouseWheel)
                 {
-                    Volatile.Write(ref _lastWheelInputTimestamp, btr.GetTimestamp());
+                    Volatile.Write(ref _lastWheelInputTimestamp, _timeProvider.GetTimestamp());
                     AdvanceCaptureHint();
                 }
                 else if (input.Kind == RemoteInputKind.MouseButton)

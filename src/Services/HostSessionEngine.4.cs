@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Security;
 using System.Security.Cryptography;
-using RemoteSupport.Protocol;
 
 namespace RemoteSupport.App.Services;
 
@@ -12,27 +11,24 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     /// state or ViewScreen. Each outer pass sends at most one frame. The inner loop repeats a
     /// capture only for the single input-settle retry and exits with break after pacing.
     /// </summary>
-    private async Task RunStreamingLoopAsync(
+    private async Task CaptureDesktopChangeLoopAsync(
         SslStream stream,
-        WindowsScreenCaptureService captureFactory,
-        UdpSessionChannelState udpChannelState,
-        RemoteInputMapper inputMapper,
-        HostFrameAcknowledgementTracker frameAcknowledgements,
-        ProcessedInputTracker processedInputs,
-        InteractiveHostDesktop desktop,
-        HostResyncSignal resyncSignal,
         Guid sessionId,
-        int monitorSelection,
-        bool jpegTileDeltaV3Enabled,
-        bool incrementalTileDeltaV2Enabled,
+        IDesktopChangeCaptureFactory captureFactory,
+        FrameAcknowledgementTracker frameAcknowledgements,
+        ProcessedInputTracker processedInputs,
+        ScreenResyncSignal resyncSignal,
         bool motionPreviewJpegV1Enabled,
-        bool webRtcTransportV1Enabled,
-        bool h264HybridStreamV1Enabled,
-        bool remoteCursorV1Enabled,
-        bool desktopCopyRectV1Enabled,
+        bool incrementalTileDeltaV2Enabled,
+        bool jpegTileDeltaV3Enabled,
         bool jpegTileMotionHalfScaleV1Enabled,
-        CancellationToken cancellationToken,
-        IFaultInjector? faultInjector)
+        bool desktopCopyRectV1Enabled,
+        bool h264HybridStreamV1Enabled,
+        bool webRtcTransportV1Enabled,
+        SessionUdpMediaState udpChannelState,
+        bool remoteCursorV1Enabled,
+        SessionMonitorSelectionState monitorSelection,
+        CancellationToken cancellationToken)
     {
         // Tile-delta capture settings override the general screen capture settings when
         // configured.
@@ -79,7 +75,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         var hotSkipIdleBypass = false;
         // Reset per streaming run. The cursor-only check below derives the next wire sequence from
         // it.
-        lastWireFrameSequence = 0;
+        var lastWireFrameSequence = 0L;
 
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -134,7 +130,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 hotSkipIdleBypass = false;
                 var captured = await capture.CaptureAsync(captureWaitBudget, cancellationToken)
                     .ConfigureAwait(false);
-                var changes = monitorProjector.Project(captured, monitorSelection);
+                var changes = monitorProjector.Project(captured, monitorSelection.SelectedMonitorIndex);
                 encoder.Observe(changes);
 
                 // Without v2, input that lands during capture gets one settle delay and a
@@ -246,7 +242,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         && h264Frame.AnnexBBytes.Length > 0
                         && h264Frame.AnnexBBytes.Length + 1 <= _options.MaxFrameBytes)
                     {
-                        var h264StreamFrameSequence = NextWireFrameSequence(changes.Sequence);
+                        var h264StreamFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                         var h264Sent = await SendH264FrameAsync(
                                 stream,
                                 sessionId,
@@ -264,7 +260,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                 bypassTransportHold)
                             .ConfigureAwait(false);
                         // A write that did not complete ends streaming for this session.
-                        if (!h264Sent.Written)
+                        if (!h264Sent.sent)
                         {
                             return;
                         }
@@ -291,7 +287,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     encoder,
                                     processedInputs,
                                     highLatencyOrCongestedWan),
-                                h264Sent.UdpChannel || webRtcTransportV1Enabled
+                                h264Sent.h264KeyLaneDelivered || webRtcTransportV1Enabled
                                     ? MinimumUdpMotionFrameInterval
                                     : frameAcknowledgements.IsHighLatencyWan
                                         ? MinimumHalfScaleWanMotionFrameInterval
@@ -365,7 +361,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                 }
 
                                 var previewFrameSequence =
-                                    NextWireFrameSequence(changes.Sequence);
+                                    NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                                 if (!await SendMotionPreviewAsync(
                                         stream,
                                         sessionId,
@@ -430,7 +426,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                 cursorSyncState.LastSentShape,
                                 out _) is not null)
                         {
-                            var cursorOnlyFrameSequence = NextWireFrameSequence(changes.Sequence);
+                            var cursorOnlyFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                             if (!await TrySendCursorOnlyTilePatchAsync(
                                     stream,
                                     sessionId,
@@ -541,7 +537,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     // The wire sequence is allocated only on the path that
                                     // actually writes, so a settle retry consumes no sequence
                                     // number.
-                                    keyFrameSequence = NextWireFrameSequence(changes.Sequence);
+                                    keyFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                                     var keyFrameCursorError = SampleCursorShapeDelta(
                                         remoteCursorV1Enabled,
                                         cursorSyncState.LastSentShape,
@@ -552,7 +548,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     frameAcknowledgements.Expect(
                                         keyFrameSequence,
                                         keyFrameJpeg.Length,
-                                        allowKeyFrame: true);
+                                        isBarrier: true);
                                     var keyFrameMessage = new ControlMessage
                                     {
                                         Type = ControlMessageType.ScreenFrameInfo,
@@ -612,7 +608,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         // what stops the next capture from demanding another key frame.
                         encoder.InstallKeyFrame(
                             changes,
-                            targetFrameSequence: keyFrameSequence);
+                            wireBaseFrameSequence: keyFrameSequence);
                         // The H.264 stream must restart from the new base, so its next frame is
                         // requested as a key frame.
                         h264Encoder?.RequestKeyFrame();
@@ -633,7 +629,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             && silentSeedFrame.AnnexBBytes.Length + 1 <= _options.MaxFrameBytes)
                         {
                             var silentSeedStreamFrameSequence =
-                                NextWireFrameSequence(changes.Sequence);
+                                NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                             if (!(await SendH264FrameAsync(
                                     stream,
                                     sessionId,
@@ -649,7 +645,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     cursorSyncState,
                                     cancellationToken,
                                     false)
-                                .ConfigureAwait(false)).Written)
+                                .ConfigureAwait(false)).sent)
                             {
                                 return;
                             }
@@ -688,7 +684,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             }
                             else
                             {
-                                var patchFrameSequence = NextWireFrameSequence(changes.Sequence);
+                                var patchFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
                                 var patchCursorError = SampleCursorShapeDelta(
                                     remoteCursorV1Enabled,
                                     cursorSyncState.LastSentShape,

@@ -10,9 +10,7 @@ using System.Security.Cryptography;
 using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Threading;
-using RemoteSupport.App.Diagnostics;
 using RemoteSupport.App.Models;
-using RemoteSupport.App.Protocol;
 using SharpGen.Runtime;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
@@ -25,7 +23,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     /// Each outer pass sends at most one frame, then waits out the frame cadence before capturing
     /// again.
     /// </summary>
-    private async Task RunScreenFrameLoopAsync(
+    private async Task CaptureLoopAsync(
         SslStream stream,
         Guid sessionId,
         FrameAcknowledgementTracker frameAcknowledgements,

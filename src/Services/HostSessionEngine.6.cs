@@ -2,7 +2,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using RemoteSupport.Protocol;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Services;
 

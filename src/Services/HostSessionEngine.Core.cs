@@ -762,6 +762,12 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         RemoteFileReceiver fileReceiver,
         CancellationToken cancellationToken)
     {
+        // Without UDP there is nothing to wait for before the dedicated input channel is offered.
+        if (!udpMediaTransportV1Enabled)
+        {
+            udpReady.TrySetResult();
+        }
+
         while (!cancellationToken.IsCancellationRequested)
         {
             WireFrame? frame = await _protocol.ReadFrameAsync(stream, cancellationToken).ConfigureAwait(false);
@@ -790,12 +796,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             {
                 case ControlMessageType.FrameAcknowledgement:
                     frameAcknowledgements.TryAcknowledge(message.FrameSequence);
-                    // The first presented frame shows the supporter's side is up; the UDP offer
-                    // waits for it when no dedicated input channel reports readiness instead.
-                    if (udpMediaTransportV1Enabled && !dedicatedInputChannelV1Enabled)
-                    {
-                        udpReady.TrySetResult();
-                    }
+                    // The first presented frame shows the supporter has taken up the session
+                    // (and the UDP offer sent before it); the dedicated input channel follows.
+                    udpReady.TrySetResult();
                     break;
                 case ControlMessageType.Input:
                     if (message.Input is null)
@@ -805,7 +808,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     // Without ControlInput the input is refused: it is never queued or injected.
                     if (controlAllowed)
                     {
-                        inputCoalescer.EnqueueInput(message.Input, message.InputSequence);
+                        // With a dedicated input channel, input here is the fallback copy.
+                        inputCoalescer.EnqueueInput(message.Input, message.InputSequence, dedicatedInputChannelV1Enabled);
                     }
                     break;
                 case ControlMessageType.ClipboardText:
@@ -832,7 +836,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     break;
                 case ControlMessageType.SelectMonitor:
                     if (multiMonitorV1Enabled && message.SelectedMonitorIndex is int selected &&
-                        selected >= 0 && selected < _remoteInputService.GetMonitors().Count &&
+                        selected >= -1 && selected < _remoteInputService.GetMonitors().Count &&
                         selected != monitorSelection.SelectedMonitorIndex)
                     {
                         monitorSelection.SelectedMonitorIndex = selected;
@@ -1140,7 +1144,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
     /// <summary>
     /// Sends the monitor list at the start and again whenever the displays change. A selection that
-    /// no longer exists falls back to monitor 0, with a full resync.
+    /// no longer exists falls back to the whole desktop (-1), with a full resync.
     /// </summary>
     private async Task MonitorDisplayTopologyLoopAsync(
         SslStream stream,
@@ -1158,7 +1162,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             {
                 if (monitorSelection.SelectedMonitorIndex >= monitors.Length)
                 {
-                    monitorSelection.SelectedMonitorIndex = 0;
+                    monitorSelection.SelectedMonitorIndex = -1;
                     resyncSignal.Request();
                     processedInputs.RequestCaptureWake();
                 }

@@ -385,7 +385,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     var frameCursorShape = SampleCursorShapeDelta(remoteCursorV1Enabled, cursorSync.LastSentShape, out var nextCursorShape);
                                     // Expect is registered before the write, so an acknowledgement
                                     // that arrives quickly still matches.
-                                    frameAcknowledgements.Expect(keyFrameWireSeq, previewBytes.Length, isKeyFrame: true);
+                                    frameAcknowledgements.Expect(keyFrameWireSeq, previewBytes.Length, isBarrier: true);
                                     await _protocol.WriteJsonAndImageAsync(
                                         stream,
                                         new ControlMessage
@@ -498,7 +498,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             {
                                 var wireSequence = NextWireSequence(surface.Sequence, ref lastWireFrameSequence);
                                 var wireCursorShape = SampleCursorShapeDelta(remoteCursorV1Enabled, cursorSync.LastSentShape, out var wireNextCursorShape);
-                                // The third argument is isKeyFrame. In v1 every patch is tracked
+                                // The third argument is isBarrier. In v1 every patch is tracked
                                 // as one; in v2 only patches carrying copy rects are.
                                 frameAcknowledgements.Expect(
                                     wireSequence,
@@ -630,7 +630,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 return false;
 
             var cursorShape = SampleCursorShapeDelta(remoteCursorV1Enabled, cursorSync.LastSentShape, out var nextCursorShape);
-            frameAcknowledgements.Expect(frameSequence, jpegBytes.Length, isKeyFrame: true);
+            frameAcknowledgements.Expect(frameSequence, jpegBytes.Length, isBarrier: true);
             await _protocol.WriteJsonAndImageAsync(
                 stream,
                 new ControlMessage

@@ -48,7 +48,6 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
     private const int SM_YVIRTUALSCREEN = 77;
     private const int SM_CXVIRTUALSCREEN = 78;
     private const int SM_CYVIRTUALSCREEN = 79;
-    private const uint MONITORINFOF_PRIMARY = 1;
 
     private readonly object _gate = new();
     private readonly HashSet<ushort> _pressedKeys = new();
@@ -110,27 +109,8 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
         }
     }
 
-    public IReadOnlyList<RemoteMonitorInfo> GetMonitors()
-    {
-        var monitors = new List<RemoteMonitorInfo>();
-        EnumDisplayMonitors(nint.Zero, nint.Zero, (monitor, _, _, _) =>
-        {
-            var info = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
-            if (GetMonitorInfoW(monitor, ref info))
-            {
-                monitors.Add(new RemoteMonitorInfo(
-                    monitors.Count,
-                    info.szDevice,
-                    info.rcMonitor.Left,
-                    info.rcMonitor.Top,
-                    info.rcMonitor.Right - info.rcMonitor.Left,
-                    info.rcMonitor.Bottom - info.rcMonitor.Top,
-                    (info.dwFlags & MONITORINFOF_PRIMARY) != 0));
-            }
-            return true;
-        }, nint.Zero);
-        return monitors;
-    }
+    /// <summary>The same list, in the same order, as the capture's monitor projection uses.</summary>
+    public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => MonitorSubregionProjector.EnumerateMonitors();
 
     public void Apply(RemoteInputEvent input, RemoteMonitorInfo? targetMonitor)
     {
@@ -299,37 +279,9 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
         public nint dwExtraInfo;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct MONITORINFOEX
-    {
-        public int cbSize;
-        public RECT rcMonitor;
-        public RECT rcWork;
-        public uint dwFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string szDevice;
-    }
-
-    private delegate bool MonitorEnumProc(nint monitor, nint hdc, nint rect, nint data);
-
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, [In] INPUT[] inputs, int size);
 
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
-    private static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc callback, nint data);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool GetMonitorInfoW(nint monitor, ref MONITORINFOEX info);
 }
