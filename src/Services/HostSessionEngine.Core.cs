@@ -1691,8 +1691,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
     /// <summary>
     /// The cursor shape to send with the next frame, or null when it has not changed since the
-    /// last one sent (or the feature is off). The shape travels as Base64 of UTF-8 JSON
-    /// {"shape":"IBeam"}, named like WPF's Cursors.
+    /// last one sent (or the feature is off). The shape travels as its name, as the viewer
+    /// reads it (RemoteCursorShapeDetector): WPF's Cursors names such as "Arrow" or "IBeam", or
+    /// "None" while the cursor is hidden.
     /// </summary>
     private static string? SampleCursorShapeDelta(bool enabled, string? lastSentShape, out string? nextShape)
     {
@@ -1708,14 +1709,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             return null;
         }
 
-        string encoded = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { shape = shapeName }));
-        if (string.Equals(encoded, lastSentShape, StringComparison.Ordinal))
+        if (string.Equals(shapeName, lastSentShape, StringComparison.Ordinal))
         {
             return null;
         }
 
-        nextShape = encoded;
-        return encoded;
+        nextShape = shapeName;
+        return shapeName;
     }
 
     /// <summary>Names the host's current system cursor by comparing it with the standard cursors.</summary>
