@@ -133,6 +133,22 @@ public sealed class HostSessionTests : IDisposable
         Assert.Equal(RemoteSessionState.WaitingForOperator, host.State);
     }
 
+    [Fact]
+    public async Task ClipboardTextCrossesBothWaysWithoutEchoingBack()
+    {
+        var clipboard = new MemoryClipboard();
+        await using var host = new HostSessionEngine(new PaintedScreen(), clipboard, _input, _receiveDirectory);
+        host.ApprovalRequested += (_, _) => _ = host.ApproveAsync(allowView: true, allowControl: true);
+        var invitation = await host.StartAsync(Options(), CancellationToken.None);
+        await using var supporter = await Supporter.ConnectAsync(this, invitation.Port, invitation.AccessCode);
+        Assert.True((await supporter.HelloAsync(invitation.AccessCode, clipboard: true)).ClipboardSyncV1Enabled);
+
+        await supporter.SendAsync(new ControlMessage { Type = ControlMessageType.ClipboardText, ClipboardText = "from supporter" });
+        await WaitUntilAsync(() => clipboard.Text == "from supporter");
+        clipboard.CopyOnHost("from host");
+        Assert.Equal("from host", (await supporter.NextAsync(ControlMessageType.ClipboardText)).ClipboardText);
+    }
+
     private HostSessionEngine CreateHost()
         => new(new PaintedScreen(), new NoOpRemoteClipboardService(), _input, _receiveDirectory);
 
@@ -172,6 +188,49 @@ public sealed class HostSessionTests : IDisposable
         public ValueTask<CapturedScreenFrame> CaptureVirtualDesktopAsync(CancellationToken cancellationToken = default)
             => ValueTask.FromResult(new CapturedScreenFrame(
                 Interlocked.Increment(ref _sequence), DateTimeOffset.UtcNow, 64, 48, WirePayloadKind.JpegImage, Image));
+    }
+
+    /// <summary>The test's clipboard: text only, with a sequence number like the system one.</summary>
+    private sealed class MemoryClipboard : IRemoteClipboardService
+    {
+        private uint _sequence = 1;
+
+        public string? Text { get; private set; }
+
+        public void CopyOnHost(string text)
+        {
+            Text = text;
+            _sequence++;
+        }
+
+        public uint GetSequenceNumber() => _sequence;
+
+        public bool HasImage() => false;
+
+        public bool TryGetUnicodeText(out string text)
+        {
+            text = Text ?? string.Empty;
+            return Text is not null;
+        }
+
+        public bool TrySetUnicodeText(string text, out uint sequenceNumber)
+        {
+            CopyOnHost(text);
+            sequenceNumber = _sequence;
+            return true;
+        }
+
+        public bool TryGetPngImage(out byte[]? pngBytes)
+        {
+            pngBytes = null;
+            return false;
+        }
+
+        public bool TrySetPngImage(byte[] pngBytes, out uint sequenceNumber)
+        {
+            sequenceNumber = 0;
+            return false;
+        }
     }
 
     /// <summary>Where the host's input lands instead of SendInput.</summary>
@@ -222,10 +281,11 @@ public sealed class HostSessionTests : IDisposable
             }
         }
 
-        public async Task<ControlMessage> HelloAsync(string accessCode)
+        public async Task<ControlMessage> HelloAsync(string accessCode, bool clipboard = false)
         {
             await SendAsync(new ControlMessage
             {
+                SupportsClipboardSyncV1 = clipboard,
                 Type = ControlMessageType.Hello,
                 AccessCode = accessCode,
                 Operator = new OperatorIdentity("Tester", "test|00:00"),
