@@ -616,6 +616,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 _activeSessionCancellation = sessionCancellation;
             }
 
+            // Connected before the supporter learns it was accepted, so nothing it sends next
+            // finds the host still awaiting approval.
+            if (!TryTransitionUnlessEnding(RemoteSessionState.Connected))
+            {
+                return true;
+            }
+
             await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
@@ -648,11 +655,6 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             finally
             {
                 _sendGate.Release();
-            }
-
-            if (!TryTransitionUnlessEnding(RemoteSessionState.Connected))
-            {
-                return true;
             }
 
             sessionStarted = true;
