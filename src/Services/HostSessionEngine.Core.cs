@@ -131,6 +131,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(options);
         var protocol = new LengthPrefixedMessageProtocol(options.MaxFrameBytes);
+        RemoteSessionState previous;
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -138,9 +139,12 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             {
                 throw new InvalidOperationException("The host session is already running.");
             }
+
+            previous = _state;
+            _state = RemoteSessionState.Starting;
         }
 
-        Transition(RemoteSessionState.Starting);
+        StateChanged?.Invoke(this, new RemoteSessionStateChangedEventArgs(previous, RemoteSessionState.Starting));
         EphemeralServerIdentity? identity = null;
         IHostTransportListener? listener = null;
         try
@@ -170,12 +174,14 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 _lifetimeCancellation = lifetimeCancellation;
                 _requestedEndReason = null;
                 CurrentInvitation = invitation;
+                // Waiting before the loop runs, so a supporter arriving at once moves on from here.
+                _state = RemoteSessionState.WaitingForOperator;
                 EphemeralServerIdentity startedIdentity = identity;
                 IHostTransportListener startedListener = listener;
                 _listenerTask = Task.Run(() => ListenLoopAsync(startedIdentity, startedListener, lifetimeCancellation.Token));
             }
 
-            Transition(RemoteSessionState.WaitingForOperator);
+            StateChanged?.Invoke(this, new RemoteSessionStateChangedEventArgs(RemoteSessionState.Starting, RemoteSessionState.WaitingForOperator));
             return invitation;
         }
         catch
@@ -334,14 +340,23 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         TryCancel(sessionCancellation);
         TryCancel(lifetimeCancellation);
         listener?.Abort();
+        // The engine reaches Ended when the listener has finished, even if this caller stops
+        // waiting first.
+        await CompleteEndingAsync(listenerTask, reason).WaitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task CompleteEndingAsync(Task listenerTask, string reason)
+    {
         try
         {
-            await listenerTask.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await listenerTask.ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (Exception exception)
         {
+            AgentDiagnosticsLog.WriteException("host-session-end", exception);
         }
 
+        RemoteSessionState previous;
         lock (_gate)
         {
             previous = _state;
