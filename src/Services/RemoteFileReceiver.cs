@@ -32,7 +32,7 @@ internal sealed class RemoteFileReceiver : IDisposable
     {
         if (string.IsNullOrWhiteSpace(transferId) || transferId.Length > 128)
             throw new RemoteProtocolException("The file transfer id is invalid.");
-        if (totalBytes is not >= 0 and <= MaxFileBytes)
+        if (totalBytes is not (>= 0 and <= MaxFileBytes))
             throw new RemoteProtocolException("The file size is invalid.");
         if (totalChunks is not >= 0 || (long)totalChunks.Value * MaxChunkBytes < totalBytes.Value || (totalBytes.Value > 0) != (totalChunks.Value > 0))
             throw new RemoteProtocolException("The file chunk count is invalid.");
