@@ -177,11 +177,15 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
         }
     }
 
+    /// <summary>
+    /// Windows refuses injection into a more privileged window (or the secure desktop); that input
+    /// is lost and logged, and the session goes on.
+    /// </summary>
     private static void Send(params INPUT[] inputs)
     {
         if (SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>()) != inputs.Length)
         {
-            throw new InvalidOperationException($"SendInput failed ({Marshal.GetLastPInvokeError()}).");
+            AgentDiagnosticsLog.WriteEvent("host-input", $"SendInput was refused ({Marshal.GetLastPInvokeError()}).");
         }
     }
 
