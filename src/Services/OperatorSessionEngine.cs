@@ -241,6 +241,11 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
             if (!reply.Accepted)
             {
+                lock (_gate)
+                {
+                    _connectCancellation = null;
+                }
+
                 await stream.DisposeAsync().ConfigureAwait(false);
                 TransitionTo(RemoteSessionState.Idle);
                 return new OperatorConnectionResult(false, Guid.Empty, SessionPermissions.None, reply.Reason ?? "The host declined the connection.");
@@ -689,13 +694,21 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
         }
     }
 
-    public Task SelectMonitorAsync(int monitorIndex, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Shows one monitor, or all of them with -1. The host lists monitors only when they change,
+    /// so the selection is kept here once it was sent.
+    /// </summary>
+    public async Task SelectMonitorAsync(int monitorIndex, CancellationToken cancellationToken = default)
     {
         var sessionId = SessionId;
-        return SendAsync(sessionId, (stream, token) => _protocol.WriteJsonAsync(
+        await SendAsync(sessionId, (stream, token) => _protocol.WriteJsonAsync(
             stream,
             new ControlMessage { Type = ControlMessageType.SelectMonitor, SessionId = sessionId, SelectedMonitorIndex = monitorIndex },
-            token), cancellationToken);
+            token), cancellationToken).ConfigureAwait(false);
+        lock (_gate)
+        {
+            _selectedMonitorIndex = monitorIndex;
+        }
     }
 
     /// <summary>
@@ -829,12 +842,10 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     private async Task FinishSessionAsync(string? remoteReason, Exception? error)
     {
         Stream? stream;
-        CancellationTokenSource? sessionCancellation;
         string reason;
         lock (_gate)
         {
             stream = _stream;
-            sessionCancellation = _sessionCancellation;
             _stream = null;
             _sessionCancellation = null;
             _receiveTask = null;
@@ -851,7 +862,6 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             await stream.DisposeAsync().ConfigureAwait(false);
         }
 
-        sessionCancellation?.Dispose();
         foreach (var transferId in _pendingTransfers.Keys)
         {
             if (_pendingTransfers.TryRemove(transferId, out var pending))

@@ -180,7 +180,7 @@ public sealed class HostSessionTests : IDisposable
     }
 
     /// <summary>The test's screen: one small image, the same every time.</summary>
-    private sealed class PaintedScreen : IScreenCaptureService
+    internal sealed class PaintedScreen : IScreenCaptureService
     {
         public static readonly byte[] Image = [0xFF, 0xD8, 1, 2, 3, 4, 0xFF, 0xD9];
         private long _sequence;
@@ -191,7 +191,7 @@ public sealed class HostSessionTests : IDisposable
     }
 
     /// <summary>The test's clipboard: text only, with a sequence number like the system one.</summary>
-    private sealed class MemoryClipboard : IRemoteClipboardService
+    internal sealed class MemoryClipboard : IRemoteClipboardService
     {
         private uint _sequence = 1;
 
@@ -234,7 +234,7 @@ public sealed class HostSessionTests : IDisposable
     }
 
     /// <summary>Where the host's input lands instead of SendInput.</summary>
-    private sealed class RecordingInput : IRemoteInputService
+    internal sealed class RecordingInput : IRemoteInputService
     {
         public ConcurrentQueue<RemoteInputEvent> AppliedQueue { get; } = new();
         public IReadOnlyList<RemoteInputEvent> Applied => [.. AppliedQueue];

@@ -1,0 +1,186 @@
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using RemoteSupport.App.Services;
+
+namespace RemoteSupport.App.Tests;
+
+/// <summary>
+/// The supporter's engine against the real host engine on loopback, with the host tests' painted
+/// screen, input sink and clipboard.
+/// </summary>
+public sealed class OperatorSessionTests : IAsyncLifetime
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+    private readonly string _receiveDirectory = Path.Combine(Path.GetTempPath(), "operator-session-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly HostSessionTests.RecordingInput _input = new();
+    private readonly HostSessionTests.MemoryClipboard _clipboard = new();
+    private readonly OperatorSessionEngine _operator = new();
+    private HostSessionEngine _host = null!;
+
+    public Task InitializeAsync()
+    {
+        _host = new HostSessionEngine(new HostSessionTests.PaintedScreen(), _clipboard, _input, _receiveDirectory);
+        _host.ApprovalRequested += (_, _) => _ = _host.ApproveAsync(allowView: true, allowControl: true);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _operator.DisposeAsync();
+        await _host.DisposeAsync();
+        if (Directory.Exists(_receiveDirectory))
+        {
+            Directory.Delete(_receiveDirectory, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task ApprovedSupporterSeesThePaintedScreenAndEndingClosesBothSides()
+    {
+        var firstFrame = new TaskCompletionSource<ScreenFrameReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _operator.FrameReceived += (_, e) =>
+        {
+            firstFrame.TrySetResult(e);
+            e.MarkAccepted();
+        };
+        var operatorEnded = new TaskCompletionSource<RemoteSessionEndedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _operator.SessionEnded += (_, e) => operatorEnded.TrySetResult(e);
+        var hostEnded = new TaskCompletionSource<RemoteSessionEndedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _host.SessionEnded += (_, e) => hostEnded.TrySetResult(e);
+
+        var result = await ConnectAsync();
+        Assert.True(result.Approved);
+        Assert.Equal(RemoteSessionState.Connected, _operator.State);
+        Assert.Equal(result.SessionId, _operator.SessionId);
+        Assert.Equal(SessionPermissions.ViewScreen | SessionPermissions.ControlInput, _operator.GrantedPermissions);
+
+        var frame = await firstFrame.Task.WaitAsync(Timeout);
+        Assert.Equal(result.SessionId, frame.SessionId);
+        Assert.Equal(WirePayloadKind.JpegImage, frame.Frame.ImageFormat);
+        Assert.Equal(HostSessionTests.PaintedScreen.Image, frame.Frame.ImageBytes);
+        Assert.Equal((64, 48), (frame.Frame.PixelWidth, frame.Frame.PixelHeight));
+        Assert.True(_operator.TryPresentCurrentFrame(frame.SessionId, frame.Frame.Sequence, () => { }));
+        Assert.False(_operator.TryPresentCurrentFrame(frame.SessionId, frame.Frame.Sequence - 1, () => { }));
+
+        await _operator.EndAsync("done");
+        Assert.Equal("done", (await operatorEnded.Task.WaitAsync(Timeout)).Reason);
+        Assert.Equal(RemoteSessionState.Ended, _operator.State);
+        Assert.Equal("done", (await hostEnded.Task.WaitAsync(Timeout)).Reason);
+        Assert.Equal(RemoteSessionState.Idle, _host.State);
+    }
+
+    [Fact]
+    public async Task MouseAndKeyActionsReachTheHostInput()
+    {
+        await ConnectAsync();
+
+        await _operator.SendActionBatchAsync(
+        [
+            OutboundOperatorAction.FromInput(RemoteInputEvent.MouseButtonEvent(0.5, 0.25, RemoteMouseButton.Left, true)),
+            OutboundOperatorAction.FromInput(RemoteInputEvent.Key(0x41, true))
+        ], CancellationToken.None);
+
+        await WaitUntilAsync(() => _input.Applied.Count == 2);
+        Assert.Equal([RemoteInputKind.MouseButton, RemoteInputKind.Key], _input.Applied.Select(e => e.Kind));
+    }
+
+    [Fact]
+    public async Task ClipboardTextCrossesBothWays()
+    {
+        var received = new TaskCompletionSource<RemoteClipboardReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _operator.ClipboardReceived += (_, e) => received.TrySetResult(e);
+        var result = await ConnectAsync();
+        Assert.True(_operator.ClipboardSyncV1Enabled);
+
+        await _operator.SendActionBatchAsync([OutboundOperatorAction.FromClipboard("from supporter")], CancellationToken.None);
+        await WaitUntilAsync(() => _clipboard.Text == "from supporter");
+
+        _clipboard.CopyOnHost("from host");
+        var clip = await received.Task.WaitAsync(Timeout);
+        Assert.Equal("from host", clip.Text);
+        Assert.Equal(result.SessionId, clip.SessionId);
+    }
+
+    [Fact]
+    public async Task SentFileArrivesSavedOnTheHost()
+    {
+        await ConnectAsync();
+        Assert.True(_operator.FileTransferV1Enabled);
+        // Larger than one chunk, so it travels in two.
+        byte[] content = RandomNumberGenerator.GetBytes(300_000);
+        string source = Path.Combine(Path.GetTempPath(), "operator-file-" + Guid.NewGuid().ToString("N") + ".bin");
+        await File.WriteAllBytesAsync(source, content);
+        var reports = new List<RemoteFileTransferProgress>();
+        try
+        {
+            var ack = await _operator.SendFileAsync(source, new SynchronousProgress(reports.Add)).WaitAsync(Timeout);
+
+            Assert.True(ack.Succeeded, ack.ErrorMessage);
+            Assert.Equal(Path.GetFileName(source), Path.GetFileName(ack.SavedDisplayPath));
+            Assert.Equal(content, await File.ReadAllBytesAsync(Path.Combine(_receiveDirectory, Path.GetFileName(source))));
+            Assert.Equal(new RemoteFileTransferProgress(content.Length, content.Length), reports[^1]);
+        }
+        finally
+        {
+            File.Delete(source);
+        }
+    }
+
+    [Fact]
+    public async Task WrongCodeFailsTheCertificatePinAndARefusalIsAnUnapprovedResult()
+    {
+        var invitation = await _host.StartAsync(Options(), CancellationToken.None);
+        string wrongCode = invitation.AccessCode[..^1] + (invitation.AccessCode[^1] == 'A' ? 'B' : 'A');
+
+        await Assert.ThrowsAsync<AuthenticationException>(() => _operator.ConnectAsync(Connection(invitation.Port, wrongCode), CancellationToken.None));
+        Assert.Equal(RemoteSessionState.Faulted, _operator.State);
+
+        // The same engine tries again with the right code; this time the host's user says no.
+        await using var refusingHost = new HostSessionEngine(new HostSessionTests.PaintedScreen(), _clipboard, _input, _receiveDirectory);
+        refusingHost.ApprovalRequested += (_, _) => _ = refusingHost.RejectAsync("not now");
+        var refusing = await refusingHost.StartAsync(Options(), CancellationToken.None);
+        var result = await _operator.ConnectAsync(Connection(refusing.Port, refusing.AccessCode), CancellationToken.None);
+        Assert.False(result.Approved);
+        Assert.Equal("not now", result.Reason);
+        Assert.Equal(RemoteSessionState.Idle, _operator.State);
+    }
+
+    private async Task<OperatorConnectionResult> ConnectAsync()
+    {
+        var invitation = await _host.StartAsync(Options(), CancellationToken.None);
+        using var timeout = new CancellationTokenSource(Timeout);
+        return await _operator.ConnectAsync(Connection(invitation.Port, invitation.AccessCode), timeout.Token);
+    }
+
+    private static HostSessionOptions Options() => new()
+    {
+        TransportKind = SessionTransportKind.DirectTcp,
+        Port = 0,
+        FrameInterval = TimeSpan.FromMilliseconds(20)
+    };
+
+    private static OperatorConnectionOptions Connection(int port, string accessCode) => new()
+    {
+        Host = "127.0.0.1",
+        Port = port,
+        AccessCode = accessCode,
+        Operator = new OperatorIdentity("Tester", "test|00:00"),
+        // The host reads its cursor through user32, which these machines do not have.
+        EnableRemoteCursorV1 = false
+    };
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow + Timeout;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
+            await Task.Delay(20);
+        }
+    }
+
+    private sealed class SynchronousProgress(Action<RemoteFileTransferProgress> report) : IProgress<RemoteFileTransferProgress>
+    {
+        public void Report(RemoteFileTransferProgress value) => report(value);
+    }
+}
