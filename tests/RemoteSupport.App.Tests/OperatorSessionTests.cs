@@ -1,6 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using RemoteSupport.App.Services;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Tests;
 
@@ -143,6 +146,74 @@ public sealed class OperatorSessionTests : IAsyncLifetime
         Assert.False(result.Approved);
         Assert.Equal("not now", result.Reason);
         Assert.Equal(RemoteSessionState.Idle, _operator.State);
+    }
+
+    [Fact]
+    public async Task DeflatedTilePatchArrivesAsThePaintedPixelsAndABrokenOneEndsTheSession()
+    {
+        // The host engine's tile loop reads the desktop through user32, so the host here is the
+        // program's own TLS transport and protocol speaking the tile-delta mode.
+        using var identity = EphemeralServerIdentity.Create();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var protocol = new LengthPrefixedMessageProtocol();
+        var frames = new TaskCompletionSource<ScreenFrameReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _operator.FrameReceived += (_, e) => frames.TrySetResult(e);
+        var ended = new TaskCompletionSource<RemoteSessionEndedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _operator.SessionEnded += (_, e) => ended.TrySetResult(e);
+
+        var connect = _operator.ConnectAsync(Connection(((IPEndPoint)listener.LocalEndpoint).Port, identity.AccessCode.Code), CancellationToken.None);
+        using var accepted = await listener.AcceptTcpClientAsync();
+        await using var host = await SecureTransport.AuthenticateServerAsync(accepted.GetStream(), identity.Certificate, CancellationToken.None);
+        var hello = protocol.DeserializeJson<ControlMessage>((await protocol.ReadFrameAsync(host))!);
+        Assert.True(hello.ScreenCapabilities.HasFlag(ScreenTransferCapabilities.TileDeltaBgr24V1));
+        var sessionId = Guid.NewGuid();
+        await protocol.WriteJsonAsync(host, new ControlMessage
+        {
+            Type = ControlMessageType.HelloResult,
+            Accepted = true,
+            SessionId = sessionId,
+            Permissions = SessionPermissions.ViewScreen,
+            ScreenTransferMode = ScreenTransferMode.TileDeltaBgr24V1,
+            IncrementalTileDeltaV2Enabled = true
+        });
+        Assert.True((await connect).Approved);
+
+        // Tile 1 of a 256x128 screen in 128-pixel tiles, painted one colour.
+        byte[] tile = new byte[128 * 128 * 3];
+        for (var i = 0; i < tile.Length; i += 3)
+        {
+            (tile[i], tile[i + 1], tile[i + 2]) = ((byte)0x20, (byte)0xC0, (byte)0x40);
+        }
+        var patch = new ControlMessage
+        {
+            Type = ControlMessageType.ScreenTilePatchInfo,
+            SessionId = sessionId,
+            FrameSequence = 2,
+            BaseFrameSequence = 1,
+            PixelWidth = 256,
+            PixelHeight = 128,
+            TileSize = 128,
+            TileIndices = [1],
+            UncompressedLength = tile.Length,
+            IsIncrementalTilePatch = true
+        };
+        byte[] compressed = Bgr24TileDeltaCodec.Compress(tile);
+        await protocol.WriteJsonAndImageAsync(host, patch with { ImageLength = compressed.Length }, WirePayloadKind.DeflateBgr24Tiles, compressed);
+
+        var received = await frames.Task.WaitAsync(Timeout);
+        Assert.Equal(tile, received.Frame.ImageBytes);
+        Assert.Equal([1], received.Frame.TilePatch!.TileIndices);
+        Assert.True(received.Frame.TilePatch.IsIncremental);
+        received.MarkAccepted();
+        var acknowledgement = protocol.DeserializeJson<ControlMessage>((await protocol.ReadFrameAsync(host))!);
+        Assert.Equal((ControlMessageType.FrameAcknowledgement, 2L), (acknowledgement.Type, acknowledgement.FrameSequence));
+
+        // A payload that inflates to other than its declared size is a protocol fault.
+        byte[] shortPayload = Bgr24TileDeltaCodec.Compress(tile.AsSpan(0, tile.Length - 3));
+        await protocol.WriteJsonAndImageAsync(host, patch with { FrameSequence = 3, ImageLength = shortPayload.Length }, WirePayloadKind.DeflateBgr24Tiles, shortPayload);
+        Assert.IsType<RemoteProtocolException>((await ended.Task.WaitAsync(Timeout)).Error);
+        Assert.Equal(RemoteSessionState.Ended, _operator.State);
     }
 
     private async Task<OperatorConnectionResult> ConnectAsync()
