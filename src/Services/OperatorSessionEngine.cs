@@ -265,7 +265,16 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             // Connected is published before the first frame can be read, so a frame handler that
             // checks State and SessionId accepts it.
             TransitionTo(RemoteSessionState.Connected);
-            _receiveTask = Task.Run(() => ReceiveLoopAsync(stream, reply.SessionId, sessionCancellation.Token), CancellationToken.None);
+            var receiveTask = Task.Run(() => ReceiveLoopAsync(stream, reply.SessionId, sessionCancellation.Token), CancellationToken.None);
+            lock (_gate)
+            {
+                // A session that already finished has cleared its stream; its task is not kept.
+                if (ReferenceEquals(_stream, stream))
+                {
+                    _receiveTask = receiveTask;
+                }
+            }
+
             return new OperatorConnectionResult(true, reply.SessionId, reply.Permissions, reply.Reason ?? string.Empty);
         }
         catch (Exception exception)
@@ -353,10 +362,9 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
                 await HandleSessionMessageAsync(stream, sessionId, message, cancellationToken).ConfigureAwait(false);
             }
         }
-        catch (Exception exception) when (cancellationToken.IsCancellationRequested)
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
         {
             // The session was ended here; reading from the closed stream is expected to fail.
-            _ = exception;
         }
         catch (Exception exception)
         {
@@ -798,7 +806,15 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
         if (!connected)
         {
-            connectCancellation?.Cancel();
+            try
+            {
+                connectCancellation?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The connection attempt finished in the meantime.
+            }
+
             return;
         }
 
