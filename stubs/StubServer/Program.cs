@@ -14,5 +14,7 @@ if (string.IsNullOrWhiteSpace(operatorKey))
 }
 
 app.MapManagement(operatorKey);
+app.MapRelay();
+app.MapQuickSupport();
 app.Run();
 return 0;

@@ -1,0 +1,63 @@
+using System.IO;
+using System.Net.WebSockets;
+using System.Text;
+
+namespace RemoteSupport.App.Services;
+
+public static partial class WebSocketRelayConnector
+{
+    /// <summary>
+    /// Opens this side's end of a relay route (see <see cref="RelayProtocol"/>) and returns, once
+    /// the relay has paired it with the other side, a stream whose bytes the relay passes through
+    /// unchanged; TLS then runs inside it as over TCP. A host waits here until a supporter
+    /// arrives. A relay that refuses or closes before pairing raises
+    /// <see cref="RelayConnectionException"/>; an unreachable relay raises
+    /// <see cref="WebSocketException"/>.
+    /// </summary>
+    public static async Task<Stream> ConnectAsync(
+        Uri relayUri,
+        string routeId,
+        string role,
+        CancellationToken cancellationToken)
+    {
+        var socket = new ClientWebSocket();
+        socket.Options.CollectHttpResponseDetails = true;
+        try
+        {
+            try
+            {
+                await socket.ConnectAsync(RelayProtocol.CreateRouteUri(relayUri, routeId, role), cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (WebSocketException exception) when (socket.HttpStatusCode != 0)
+            {
+                // The relay answered, but not with an upgrade.
+                throw new RelayConnectionException(
+                    $"HTTP {(int)socket.HttpStatusCode} {socket.HttpStatusCode}", exception);
+            }
+
+            var buffer = new byte[64];
+            var result = await socket.ReceiveAsync(buffer.AsMemory(), cancellationToken).ConfigureAwait(false);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                throw new RelayConnectionException(
+                    string.IsNullOrWhiteSpace(socket.CloseStatusDescription)
+                        ? "The relay closed the connection."
+                        : socket.CloseStatusDescription);
+            }
+
+            if (result.MessageType != WebSocketMessageType.Text || !result.EndOfMessage ||
+                Encoding.ASCII.GetString(buffer, 0, result.Count) != RelayProtocol.PairedMessage)
+            {
+                throw new RelayConnectionException("The relay sent an unexpected message.");
+            }
+
+            return WebSocketStream.Create(socket, WebSocketMessageType.Binary, ownsWebSocket: true);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+    }
+}
