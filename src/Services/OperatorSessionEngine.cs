@@ -287,7 +287,8 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     {
         if (options.TransportKind == SessionTransportKind.InternetRelay)
         {
-            throw new NotSupportedException("Relayed sessions are not available in this build.");
+            return await WebSocketRelayConnector.ConnectAsync(
+                options.RelayUri!, options.RelayRouteId!, RelayProtocol.OperatorRole, cancellationToken).ConfigureAwait(false);
         }
 
         // A dual-mode socket reaches both IPv4 and IPv6 hosts, by address or by name.

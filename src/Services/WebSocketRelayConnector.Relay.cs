@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
 
@@ -6,6 +7,12 @@ namespace RemoteSupport.App.Services;
 
 public static partial class WebSocketRelayConnector
 {
+    private static readonly HttpMessageInvoker RelayInvoker = new(new SocketsHttpHandler
+    {
+        ConnectTimeout = TimeSpan.FromSeconds(8),
+        ConnectCallback = ConnectNoDelaySocketAsync
+    });
+
     /// <summary>
     /// Opens this side's end of a relay route (see <see cref="RelayProtocol"/>) and returns, once
     /// the relay has paired it with the other side, a stream whose bytes the relay passes through
@@ -26,7 +33,7 @@ public static partial class WebSocketRelayConnector
         {
             try
             {
-                await socket.ConnectAsync(RelayProtocol.CreateRouteUri(relayUri, routeId, role), cancellationToken)
+                await socket.ConnectAsync(RelayProtocol.CreateRouteUri(relayUri, routeId, role), RelayInvoker, cancellationToken)
                     .ConfigureAwait(false);
             }
             catch (WebSocketException exception) when (socket.HttpStatusCode != 0)
