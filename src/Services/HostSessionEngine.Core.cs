@@ -192,21 +192,23 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     }
 
     /// <summary>
-    /// The direct listener. Relayed hosting (InternetRelay) takes its listener from the relay
-    /// client, which reports the route id the supporter dials.
+    /// The direct listener, or for InternetRelay the relay listener on a new route id, the one
+    /// the supporter dials.
     /// </summary>
-    private static Task<(IHostTransportListener Listener, int Port, string? RelayRouteId)> CreateTransportListenerAsync(
+    private static async Task<(IHostTransportListener Listener, int Port, string? RelayRouteId)> CreateTransportListenerAsync(
         HostSessionOptions options,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (options.TransportKind == SessionTransportKind.InternetRelay)
         {
-            throw new RelayConnectionException("The internet relay is not available.");
+            RelayHostTransportListener relayListener = await RelayHostTransportListener.StartAsync(options.RelayUri!, cancellationToken)
+                .ConfigureAwait(false);
+            return (relayListener, 0, relayListener.RouteId);
         }
 
         TcpHostTransportListener tcpListener = TcpHostTransportListener.Start(options.Port);
-        return Task.FromResult<(IHostTransportListener, int, string?)>((tcpListener, tcpListener.Port, null));
+        return (tcpListener, tcpListener.Port, null);
     }
 
     /// <summary>Up, non-loopback unicast addresses, IPv4 first, for the LAN invitation.</summary>

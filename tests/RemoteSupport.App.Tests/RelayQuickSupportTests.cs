@@ -10,31 +10,55 @@ namespace RemoteSupport.App.Tests;
 public class RelayQuickSupportTests
 {
     [Fact]
-    public async Task RelayedStreamCarriesTlsPinnedToTheCode()
+    public async Task SupporterReachesARelayedHostByRouteIdAndCode()
     {
         using var server = await StubServerProcess.StartAsync();
         var relayUri = new Uri($"ws://127.0.0.1:{server.Port}/relay");
-        using var identity = EphemeralServerIdentity.Create();
-        var routeId = RelayProtocol.CreateRouteId();
+        var receiveDirectory = Path.Combine(Path.GetTempPath(), "relay-tests-" + Guid.NewGuid().ToString("N"));
+        await using var host = new HostSessionEngine(new OneImageScreen(), new NoOpRemoteClipboardService(), new NoInput(), receiveDirectory);
+        host.ApprovalRequested += (_, _) => _ = host.ApproveAsync(allowView: true, allowControl: false);
+        var invitation = await host.StartAsync(new HostSessionOptions
+        {
+            TransportKind = SessionTransportKind.InternetRelay,
+            RelayUri = relayUri,
+            FrameInterval = TimeSpan.FromMilliseconds(20)
+        }, CancellationToken.None);
+        Assert.Equal(SessionTransportKind.InternetRelay, invitation.TransportKind);
+        Assert.True(RelayProtocol.IsBase64UrlIdentifier(invitation.RelayRouteId, RelayProtocol.RouteIdLength));
 
-        var hostEnd = WebSocketRelayConnector.ConnectAsync(relayUri, routeId, RelayProtocol.HostRole, CancellationToken.None);
-        var operatorStream = await ConnectOperatorWhenHostWaitsAsync(relayUri, routeId);
-        await using var hostStream = await hostEnd;
+        OperatorConnectionOptions Options(string code) => new()
+        {
+            TransportKind = SessionTransportKind.InternetRelay,
+            Host = relayUri.Host,
+            RelayUri = relayUri,
+            RelayRouteId = invitation.RelayRouteId,
+            AccessCode = code,
+            Operator = new OperatorIdentity("Supporter", "test-device"),
+            // The host reads its cursor shape from user32, which this machine does not have.
+            EnableRemoteCursorV1 = false
+        };
 
-        var hostTls = SecureTransport.AuthenticateServerAsync(hostStream, identity.Certificate, CancellationToken.None);
-        await using var operatorTls = await SecureTransport.AuthenticatePinnedClientAsync(
-            operatorStream, "relay", identity.AccessCode.DisplayCode, TimeProvider.System, CancellationToken.None);
-        await using var hostSecured = await hostTls;
+        // A wrong code fails the pinned TLS inside the relayed stream; the host then waits on its
+        // route again.
+        await using (var guesser = new OperatorSessionEngine())
+        {
+            var wrongCode = invitation.AccessCode[..^1] + (invitation.AccessCode[^1] == 'A' ? 'B' : 'A');
+            await Assert.ThrowsAsync<AuthenticationException>(() => guesser.ConnectAsync(Options(wrongCode), CancellationToken.None));
+        }
 
-        await operatorTls.WriteAsync("hello"u8.ToArray());
-        await operatorTls.FlushAsync();
-        var received = new byte[5];
-        await hostSecured.ReadExactlyAsync(received);
-        Assert.Equal("hello", Encoding.ASCII.GetString(received));
+        await using var supporter = new OperatorSessionEngine();
+        var frame = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        supporter.FrameReceived += (_, _) => frame.TrySetResult();
+        var result = await ConnectWhenHostWaitsAsync(supporter, Options(invitation.DisplayCode));
+        Assert.True(result.Approved);
+        Assert.Equal(SessionPermissions.ViewScreen, result.GrantedPermissions);
+        await frame.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await supporter.EndAsync("done");
 
         // A supporter on a route no host waits on is refused by the relay.
-        await Assert.ThrowsAsync<RelayConnectionException>(() => WebSocketRelayConnector.ConnectAsync(
-            relayUri, RelayProtocol.CreateRouteId(), RelayProtocol.OperatorRole, CancellationToken.None));
+        await using var stray = new OperatorSessionEngine();
+        await Assert.ThrowsAsync<RelayConnectionException>(() => stray.ConnectAsync(
+            Options(invitation.DisplayCode) with { RelayRouteId = RelayProtocol.CreateRouteId() }, CancellationToken.None));
     }
 
     [Fact]
@@ -94,13 +118,16 @@ public class RelayQuickSupportTests
         Assert.Equal("r1|s 1|홍길동|", await received.Task);
     }
 
-    private static async Task<Stream> ConnectOperatorWhenHostWaitsAsync(Uri relayUri, string routeId)
+    /// <summary>
+    /// After a failed attempt the host opens its route at the relay again a moment later.
+    /// </summary>
+    private static async Task<OperatorConnectionResult> ConnectWhenHostWaitsAsync(OperatorSessionEngine supporter, OperatorConnectionOptions options)
     {
         for (var attempt = 0; ; attempt++)
         {
             try
             {
-                return await WebSocketRelayConnector.ConnectAsync(relayUri, routeId, RelayProtocol.OperatorRole, CancellationToken.None);
+                return await supporter.ConnectAsync(options, CancellationToken.None);
             }
             catch (RelayConnectionException) when (attempt < 50)
             {
@@ -114,5 +141,25 @@ public class RelayQuickSupportTests
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
+    private sealed class OneImageScreen : IScreenCaptureService
+    {
+        public ValueTask<CapturedScreenFrame> CaptureVirtualDesktopAsync(CancellationToken cancellationToken = default)
+            => ValueTask.FromResult(new CapturedScreenFrame(
+                1, DateTimeOffset.UtcNow, 64, 48, WirePayloadKind.JpegImage, [0xFF, 0xD8, 1, 2, 0xFF, 0xD9]));
+    }
+
+    private sealed class NoInput : IRemoteInputService
+    {
+        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => [new RemoteMonitorInfo(0, "test", 0, 0, 64, 48, true)];
+
+        public void Apply(RemoteInputEvent input, RemoteMonitorInfo? targetMonitor)
+        {
+        }
+
+        public void ReleaseAll()
+        {
+        }
     }
 }
