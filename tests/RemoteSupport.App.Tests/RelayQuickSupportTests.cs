@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using System.Text;
 using RemoteSupport.App.Services;
-using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Tests;
 
