@@ -27,31 +27,51 @@ internal static class RelayEndpoints
             }
 
             var aborted = context.RequestAborted;
-            var end = new RelayEnd(await context.WebSockets.AcceptWebSocketAsync());
             if (role == "host")
             {
-                var waiting = new WaitingHost(end);
-                if (!waitingHosts.TryAdd(route!, waiting))
-                {
-                    await end.CloseAsync("A host is already waiting on this route.");
-                    return Results.Empty;
-                }
-
+                // The route is taken before the upgrade is answered, so a supporter who comes as
+                // soon as the host is connected finds it.
+                var waiting = new WaitingHost();
+                var taken = waitingHosts.TryAdd(route!, waiting);
                 try
                 {
-                    await PumpAsync(end, waiting.Operator, aborted);
+                    var hostEnd = new RelayEnd(await context.WebSockets.AcceptWebSocketAsync());
+                    if (!taken)
+                    {
+                        await hostEnd.CloseAsync("A host is already waiting on this route.");
+                        return Results.Empty;
+                    }
+
+                    waiting.End.SetResult(hostEnd);
+                    await PumpAsync(hostEnd, waiting.Operator, aborted);
                 }
                 finally
                 {
-                    waitingHosts.TryRemove(new KeyValuePair<string, WaitingHost>(route!, waiting));
+                    waiting.End.TrySetCanceled();
+                    if (taken)
+                    {
+                        waitingHosts.TryRemove(new KeyValuePair<string, WaitingHost>(route!, waiting));
+                    }
                 }
 
                 return Results.Empty;
             }
 
+            var end = new RelayEnd(await context.WebSockets.AcceptWebSocketAsync());
             if (!waitingHosts.TryRemove(route!, out var host) || !host.Operator.TrySetResult(end))
             {
                 await end.CloseAsync("No host is waiting on this route.");
+                return Results.Empty;
+            }
+
+            RelayEnd peer;
+            try
+            {
+                peer = await host.End.Task;
+            }
+            catch (OperationCanceledException)
+            {
+                await end.CloseAsync("The host left.");
                 return Results.Empty;
             }
 
@@ -60,14 +80,14 @@ internal static class RelayEndpoints
                 // The operator hears first: the host starts sending only after its own message.
                 // A side already gone ends the pump below.
                 await end.SendAsync(PairedMessage, WebSocketMessageType.Text, true, aborted);
-                await host.End.SendAsync(PairedMessage, WebSocketMessageType.Text, true, aborted);
+                await peer.SendAsync(PairedMessage, WebSocketMessageType.Text, true, aborted);
             }
             catch (Exception exception) when (exception is WebSocketException or OperationCanceledException)
             {
             }
 
             var paired = new TaskCompletionSource<RelayEnd>();
-            paired.SetResult(host.End);
+            paired.SetResult(peer);
             await PumpAsync(end, paired, aborted);
             return Results.Empty;
         });
@@ -111,9 +131,9 @@ internal static class RelayEndpoints
         }
     }
 
-    private sealed class WaitingHost(RelayEnd end)
+    private sealed class WaitingHost
     {
-        public RelayEnd End { get; } = end;
+        public TaskCompletionSource<RelayEnd> End { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public TaskCompletionSource<RelayEnd> Operator { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
