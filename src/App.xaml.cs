@@ -201,7 +201,7 @@ public partial class App : System.Windows.Application
         ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
         base.OnStartup(e);
         bool managementEnrolled = new Services.ManagementSettingsStore().Load().Configuration?.DeviceEnrollment is not null;
-        Services.AppSettings startupAppSettings = new Services.UserSettingsStore().Load().Settings;
+        Services.UserStartupSettings startupAppSettings = new Services.UserSettingsStore().Load().Settings;
         // Silent-start contract:
         // 1. Any provisioning request and any explicit background launch start in the tray.
         // 2. A Windows-login launch starts in the tray for enrolled devices, or when the user
@@ -324,7 +324,7 @@ public partial class App : System.Windows.Application
             Services.AgentDiagnosticsLog.WriteException(
                 "AppDomainUnhandledException",
                 exception,
-                details: $"IsTerminating={e.IsTerminating}");
+                context: $"IsTerminating={e.IsTerminating}");
         }
         else
         {
@@ -400,7 +400,7 @@ public partial class App : System.Windows.Application
                 launchOptions.GroupName ?? string.Empty,
                 GetAgentVersion(),
                 RuntimeInformation.OSDescription,
-                InstalledByUpdater: true);
+                SupportsUnattended: true);
 
             // A single 25 s budget covers the whole enrollment call.
             using var provisioningCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(25));

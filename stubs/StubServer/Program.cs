@@ -14,5 +14,6 @@ if (string.IsNullOrWhiteSpace(operatorKey))
 }
 
 app.MapManagement(operatorKey);
+app.MapUpdates();
 app.Run();
 return 0;

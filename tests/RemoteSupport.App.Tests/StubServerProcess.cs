@@ -24,7 +24,7 @@ public sealed class StubServerProcess : IDisposable
 
     public Uri BaseUri { get; }
 
-    public static async Task<StubServerProcess> StartAsync()
+    public static async Task<StubServerProcess> StartAsync(params string[] arguments)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "README.md")) || !Directory.Exists(Path.Combine(root, "stubs")))
@@ -45,6 +45,7 @@ public sealed class StubServerProcess : IDisposable
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            arguments.ToList().ForEach(info.ArgumentList.Add);
             var process = Process.Start(info) ?? throw new InvalidOperationException("The stub server did not start.");
             process.OutputDataReceived += static (_, _) => { };
             process.ErrorDataReceived += static (_, _) => { };
