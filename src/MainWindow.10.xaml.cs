@@ -200,9 +200,9 @@ namespace RemoteSupport.App
 
         private bool IsHostRoleActive()
         {
-            // Any non-Idle UI state counts as active even if the host session itself has already
+            // Any UI state but Ready counts as active even if the host session itself has already
             // stopped.
-            return _hostState != HostUiState.Idle ||
+            return _hostState != HostUiState.Ready ||
                 _host.State is RemoteSessionState.Starting or RemoteSessionState.WaitingForOperator or RemoteSessionState.Connected or RemoteSessionState.Connecting or RemoteSessionState.Reconnecting or RemoteSessionState.Stopping;
         }
 
@@ -553,7 +553,7 @@ namespace RemoteSupport.App
                 return true;
             }
 
-            return _hostState is HostUiState.WaitingForInvitation or HostUiState.OperatorConnected ||
+            return _hostState is HostUiState.Waiting or HostUiState.Connected ||
                 _host.State is RemoteSessionState.Connecting or RemoteSessionState.Connected or RemoteSessionState.Reconnecting;
         }
 

@@ -1,7 +1,5 @@
 using Microsoft.Win32;
-using RemoteSupport.App.Protocol;
 using RemoteSupport.App.Services;
-using RemoteSupport.App.Services.PlatformStartup;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -886,9 +884,9 @@ private sealed class PreparedIncrementalTileBatch : IDisposable
 /// <summary>
 /// A value type, so every caller that receives it gets its own copy of these fields.
 /// </summary>
-private readonly record struct DecodedH264BatchResult(
+private readonly partial record struct DecodedH264BatchResult(
     bool Succeeded,
     int LastDisplayableIndex,
-    ScreenDirtyRect[] MergedDirtyRects,
+    ScreenDirtyRect[]? MergedDirtyRects,
     int ModifiedTileCount);
 }

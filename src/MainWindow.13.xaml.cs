@@ -35,12 +35,6 @@ public partial class MainWindow : Window
 {
     private readonly partial record struct DecodedH264BatchResult
     {
-        public int ModifiedTileCount
-        {
-            get => ajn;
-            init => ajn = value;
-        }
-
         /// <summary>
         /// Failed sets LastDisplayableIndex to -1, below any valid index, with null rects and zero
         /// tiles. Because it is a property, each read builds a new value.

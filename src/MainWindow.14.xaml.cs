@@ -11,18 +11,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using RemoteSupport.Shared.Resilience;
-using RemoteSupport.Shared.Models;
-using RemoteSupport.Shared.Protocol;
-using RemoteSupport.Shared.Update;
-using RemoteSupport.Shared.Constants;
-using RemoteSupport.Shared.Utils;
-using RemoteSupport.App.Security;
 using RemoteSupport.App.Services;
-using RemoteSupport.App.Services.Clipboard;
-using RemoteSupport.App.Helpers;
-using RemoteSupport.ConnectionHost;
-using KeyboardMessage = RemoteSupport.Shared.Models.KeyboardMessage;
 
 namespace RemoteSupport.App;
 

@@ -239,6 +239,73 @@ public partial class MainWindow : Window
         return _managementRefreshTask;
     }
 
+    /// <summary>
+    /// Fills the managed list from the management server's inventory with the operator key. The
+    /// client and cancellation of the running services are captured, so a stop aborts the fetch
+    /// and a result for a replaced client is dropped.
+    /// </summary>
+    private async Task RefreshManagedDevicesAsync(bool showFeedback)
+    {
+        var client = _managementClient;
+        var credential = _managementConfiguration?.OperatorCredential;
+        var cancellation = _managementOperationCancellation;
+        if (client is null || credential is null || cancellation is null)
+        {
+            return;
+        }
+
+        _managementRefreshActive = true;
+        try
+        {
+            var snapshot = await client.GetDevicesAsync(credential, cancellation.Token);
+            if (_closing || _managementServicesStopping || !ReferenceEquals(client, _managementClient))
+            {
+                return;
+            }
+
+            // A device whose session window is still open keeps that mark across the refresh.
+            foreach (var device in snapshot.Devices)
+            {
+                device.IsLocallyOpen = _managedSessionWindows.TryGetValue(device.Id, out var window) && !window.IsClosingOrClosed;
+            }
+
+            ManagedDevices.ReplaceDevices(snapshot.Devices);
+            ManagedDevices.SetControlServerState(
+                ManagedControlServerState.Online,
+                $"관리 서버에서 장치 {snapshot.Devices.Count}대를 확인했습니다.");
+            if (showFeedback)
+            {
+                ShowToast("장치 목록을 새로 고쳤습니다.");
+            }
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception) when (!IsFatalException(exception))
+        {
+            if (_closing || !ReferenceEquals(client, _managementClient))
+            {
+                return;
+            }
+
+            var rejected = exception is ManagementApiException { StatusCode: System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden };
+            var message = rejected
+                ? "운영자 API 키가 거부되었습니다. 서버 설정을 확인하세요."
+                : $"관리 서버에서 장치목록을 가져오지 못했습니다: {FriendlyError(exception)}";
+            ManagedDevices.SetControlServerState(
+                rejected ? ManagedControlServerState.Offline : ManagedControlServerState.Degraded,
+                message);
+            if (showFeedback)
+            {
+                ShowToast(message);
+            }
+        }
+        finally
+        {
+            _managementRefreshActive = false;
+        }
+    }
+
     private void ManagedDevicePresence_StateChanged(object? sender, ManagedDevicePresenceChangedEventArgs e)
     {
         // Presence events may be raised from the background heartbeat task just
@@ -340,7 +407,7 @@ public partial class MainWindow : Window
                 CancelQuietly(_automaticHostRestartCancellation);
                 CancelQuietly(_hostStartCancellation);
                 if (_host.State is not (RemoteSessionState.Idle or RemoteSessionState.Ended) ||
-                    _hostState != HostUiState.Idle)
+                    _hostState != HostUiState.Ready)
                 {
                     // Makes the host end below skip its usual end-of-session UI. The flag is
                     // cleared on the next UI pass whatever the outcome.
@@ -614,13 +681,11 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            _userStartupSettings.PreferredRemoteView = preference;
-            PersistStartupSettings();
-            foreach (var (label, value) in RemoteViewOption.StandardOptions)
-            {
-                SetComboBoxValue(RemoteViewFitBox, value, "RemoteViewOption");
-                if (value == preference) break;
-            }
+            // The saved preference is written from the scale mode, and the scale combo then shows
+            // what was saved.
+            _remoteViewScaleMode = ToRemoteViewScaleMode(preference);
+            PersistUsabilityPreferences();
+            ApplyUsabilityPreferences();
         };
         window.SessionActivityChanged += (_, _) =>
         {
@@ -688,7 +753,7 @@ public partial class MainWindow : Window
 
         // Parses as (Waiting or Connecting) && !_hostEnding, so a host that is already ending is
         // not stopped a second time.
-        if (_hostState is HostUiState.Waiting or HostUiState.Connecting && !_hostEnding)
+        if (_hostState is HostUiState.Waiting or HostUiState.ApprovalPending && !_hostEnding)
         {
             // 현재 접속 대기 중인 호스트가 있으면 해당 대기만 종료하고 기다립니다.
             await StopWaitingAsync("원격 지원을 시작하기 위해 내 PC의 연결 대기를 중지했습니다.", false);

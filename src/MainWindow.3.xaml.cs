@@ -389,7 +389,7 @@ namespace RemoteSupport.App
                     await Task.Delay(AutomaticRestartDelays[Math.Min(attempt, AutomaticRestartDelays.Length - 1)], cancellation.Token);
                     // Another path already started or is running a session, so this loop stops
                     // instead of starting a second one.
-                    if (_hostState is HostUiState.Starting or HostUiState.Waiting or HostUiState.Approval or HostUiState.Connected)
+                    if (_hostState is HostUiState.Starting or HostUiState.Waiting or HostUiState.ApprovalPending or HostUiState.Connected)
                     {
                         return;
                     }
@@ -429,10 +429,10 @@ namespace RemoteSupport.App
                 StartWaitingButton.Content = "준비 취소 중…";
                 return;
             }
-            if (_hostState is HostUiState.Waiting or HostUiState.Approval)
+            if (_hostState is HostUiState.Waiting or HostUiState.ApprovalPending)
             {
                 StopAutomaticHostModeForCurrentRun();
-                await StopWaitingAsync("연결 대기를 중지했습니다.", renewOnFailure: true);
+                await StopWaitingAsync("연결 대기를 중지했습니다.", suppressAutomaticMode: true);
                 return;
             }
             if (_hostState == HostUiState.Connected)
@@ -459,7 +459,7 @@ namespace RemoteSupport.App
             _renewInvitationAfterStop = true;
             RenewInvitationButton.IsEnabled = false;
             RenewInvitationButton.Content = "새 코드 준비 중…";
-            await StopWaitingAsync("만료된 초대정보를 폐기했습니다.", renewOnFailure: false);
+            await StopWaitingAsync("만료된 초대정보를 폐기했습니다.", suppressAutomaticMode: false);
             // If the host did not reach Ending or Ended, the stop did not take effect, so the
             // renew flag and button are reset here.
             if (_host.State is not (RemoteSessionState.Ending or RemoteSessionState.Ended))
@@ -473,7 +473,7 @@ namespace RemoteSupport.App
         private async Task<bool> StartHostWaitingAsync(bool isAutomatic)
         {
             if (_closing || !_windowsSessionAvailable
-                || _hostState is HostUiState.Starting or HostUiState.Waiting or HostUiState.Approval or HostUiState.Connected)
+                || _hostState is HostUiState.Starting or HostUiState.Waiting or HostUiState.ApprovalPending or HostUiState.Connected)
             {
                 return false;
             }

@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         }
 
         // Manual LAN/relay code + invitation summary path.
-        if (!TryApplyOperatorInvitationText(showErrors: true))
+        if (!TryApplyOperatorInvitationText(showError: true))
         {
             return;
         }
@@ -182,9 +182,9 @@ public partial class MainWindow : Window
         // Avoid ambiguous states: a "waiting" host and an "outgoing" operator should not run together.
         // However, do not reset host state before identity checks above; otherwise invalid input could
         // silently stop waiting and create a confusing state for the other screen-sharing party.
-        if (_hostState is HostUiState.Ready or HostUiState.AwaitingApproval && !_hostEnding)
+        if (_hostState is HostUiState.Waiting or HostUiState.ApprovalPending && !_hostEnding)
         {
-            await StopWaitingAsync("원격 지원을 시작하기 위해 내 PC의 연결 대기를 중지했습니다.", unexpected: false);
+            await StopWaitingAsync("원격 지원을 시작하기 위해 내 PC의 연결 대기를 중지했습니다.", suppressAutomaticMode: false);
             await _host.WaitForCleanupAsync();
         }
         // Stopping the host awaits, so the window may have started closing meanwhile.

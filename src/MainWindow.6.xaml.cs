@@ -20,7 +20,6 @@ using Microsoft.Win32;
 using ClipboardMedia = System.Windows.Media;
 using Forms = System.Windows.Forms;
 using IOPath = System.IO.Path;
-using RemoteSupport.App.Native;
 using RemoteSupport.App.Services;
 
 namespace RemoteSupport.App;
@@ -1154,11 +1153,11 @@ public partial class MainWindow
             // view was visible.
             if (_pendingDeferredUpdate && !_closing)
             {
-                QueueAutoUpdateCheckAsync(interactive: false);
+                QueueAutoUpdateCheckAsync(manual: false);
             }
             else if (wasVisible && !_closing)
             {
-                QueueAutoUpdateCheckAsync(interactive: false);
+                QueueAutoUpdateCheckAsync(manual: false);
             }
         }
         catch (Exception exception)

@@ -132,7 +132,7 @@ public partial class MainWindow
                         UpdateOperatorTransferModeDisplay();
                         UpdateOperatorConnectionProgress(RemoteSessionState.Connected);
                         UpdateGlobalSessionBanner();
-                        QueueRemoteViewportRefresh(requestKeyFrame: true);
+                        QueueRemoteViewportRefresh(focusRemoteKeyboard: true);
                         ShowToast(
                             "✓ " + device.Name + " 원격 연결이 자동으로 복구되었습니다.");
                         return true;
@@ -250,7 +250,7 @@ public partial class MainWindow
     {
         StopRemoteInputSender();
         ClearLocalInputFeedback();
-        ExitRemoteFullScreen(restoreWindow: true);
+        ExitRemoteFullScreen(restoreWindowState: true);
         _remoteSharpnessTimer.Stop();
         _remoteMotionScalingActive = false;
         Interlocked.Exchange(ref _presentedFramesInWindow, 0);
@@ -468,7 +468,7 @@ public partial class MainWindow
     private void UpdateGlobalSessionBanner()
     {
         if ((_hostEnding || _hostLocalEndCompletionMessage is not null)
-            && _hostState != HostUiState.Stopped)
+            && _hostState != HostUiState.Ready)
         {
             GlobalSessionText.Text = _hostState == HostUiState.Connected
                 ? "원격 지원을 안전하게 종료하는 중…"

@@ -744,9 +744,9 @@ public partial class MainWindow : Window
 
             // Hosting and assisting cannot overlap, so waiting or an active host session is
             // stopped and its cleanup awaited first.
-            if (_hostState is HostUiState.Waiting or HostUiState.Active && !_hostEnding)
+            if (_hostState is HostUiState.Waiting or HostUiState.ApprovalPending && !_hostEnding)
             {
-                await StopWaitingAsync("원격 지원을 시작하기 위해 내 PC의 연결 대기를 중지했습니다.", showPrivacyMessage: false);
+                await StopWaitingAsync("원격 지원을 시작하기 위해 내 PC의 연결 대기를 중지했습니다.", suppressAutomaticMode: false);
                 await _host.WaitForCleanupAsync();
             }
 

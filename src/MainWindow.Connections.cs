@@ -14,9 +14,6 @@ using System.Windows.Threading;
 using System.Threading.Channels;
 using RemoteSupport.App.Models;
 using RemoteSupport.App.Services;
-using RemoteSupport.App.Services.Logging;
-using RemoteSupport.App.Services.Authentication.Mfa;
-using RemoteSupport.App.Services.Updates;
 using TB = System.Windows.Controls.TextBlock;
 using TBox = System.Windows.Controls.TextBox;
 using Vortice.Direct3D11;
@@ -27,72 +24,67 @@ namespace RemoteSupport.App;
 
 public partial class MainWindow
 {
-    private sealed record ReadyIncrementalRenderItem(ScreenFrameReceivedEventArgs Args, IncrementalScreenFrameMessage Message);
-
-    private sealed record PreparedIncrementalTileBatch(
-        bool NeedsKeyframe,
-        bool HasCursorUpdate,
-        IReadOnlyList<RgbStripeTilePayload> Tiles,
-        object WaiterToken,
-        bool IsWaitingForFullKeyframe);
-    private sealed class DecodedH264BatchResult
+    private async void ManagedDevices_DeleteRequested(object? sender, ManagedDeviceDeleteRequestedEventArgs e)
     {
-        public List<DecodedBgr24Frame> Frames { get; } = new();
-        public List<PendingScreenDisplayFrameEx> PendingFrames { get; } = new();
-    }
-
-    private async void DeleteManagedDevice_Click(object sender, RoutedEventArgs e)
-    {
-        await DeleteManagedDeviceAsync(ResolveManagedDeviceFromSender(sender));
-    }
-
-    private async void DeleteManagedDevice_Requested(object sender, ManagedDeviceDeleteRequestedEventArgs e)
-    {
-        // Only this path has a 15-second limit; the click path passes no token.
+        // The whole delete, dialog excluded, is limited to 15 seconds.
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         await DeleteManagedDeviceAsync(e.Device, cancellation.Token);
     }
 
     private async Task DeleteManagedDeviceAsync(ManagedDevice device, CancellationToken ct = default)
     {
-        // A sender that resolves to no device does nothing.
-        if (device == null)
+        if (device == null || _closing)
         {
             return;
         }
 
-        // The local PC is refused before any dialog, by comparing both codes after normalization
-        // with an ordinal match.
-        if (string.Equals(_managedDeviceAccessService.NormalizeCode(device.OverlayDeviceIdDisplay), _managedDeviceAccessService.NormalizedLocalDeviceCode, StringComparison.Ordinal))
+        // This PC's own enrollment is refused before any dialog, with an ordinal match.
+        if (string.Equals(device.Id, _managementConfiguration?.DeviceEnrollment?.DeviceId, StringComparison.Ordinal))
         {
-            SetInfoPanel("자기 자신은 삭제할 수 없습니다.", "", false);
+            ShowToast("자기 자신은 삭제할 수 없습니다.");
             return;
         }
 
-        FocusDialogHost(AppDialogHost);
-        var confirmed = await AppDialogService.ConfirmAsync(
+        var client = _managementClient;
+        var credential = _managementConfiguration?.OperatorCredential;
+        var management = _managementOperationCancellation;
+        if (client is null || credential is null || management is null)
+        {
+            ShowToast("장치 삭제에는 관리 서버 및 운영자 API 키 설정이 필요합니다.");
+            return;
+        }
+
+        var confirmed = MessageBox.Show(
             this,
-            "같은 계정 PC 삭제",
-            $"선택한 PC를 삭제하시겠습니까?{Environment.NewLine}{device.DeviceName}  {device.OverlayDeviceIdDisplay}{Environment.NewLine}{Environment.NewLine}로그인한 기기 목록과 다른 Remote Support 관리 목록에서 제거됩니다.",
-            AppDialogHost);
-        if (!confirmed)
+            $"선택한 PC를 삭제하시겠습니까?{Environment.NewLine}{device.Name}  {device.Id}{Environment.NewLine}{Environment.NewLine}관리 목록에서 제거됩니다.",
+            "관리 장치 삭제",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Warning) == MessageBoxResult.Yes;
+        if (!confirmed || _closing)
         {
             return;
         }
 
-        SetInfoPanel("PC를 삭제하는 중입니다...", "", true);
+        ManagedDevices.SetControlServerState(ManagedDevices.ControlServerState, "PC를 삭제하는 중입니다...");
 
-        var response = await _managedDeviceDeletionService.DeleteAsync(device, ct);
-        // On failure the error goes to both the panel and a dialog, and the list is refreshed only
-        // on success.
-        if (!response.Success)
+        try
         {
-            SetInfoPanel("삭제 실패", response.ErrorMessage, false);
-            await AppDialogService.ConfirmAsync(this, "같은 계정 PC 삭제", response.ErrorMessage, AppDialogHost);
+            // A management stop also aborts the delete.
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(management.Token, ct);
+            await client.DeleteDeviceAsync(credential, device.Id, linked.Token);
+        }
+        catch (Exception exception) when (!IsFatalException(exception))
+        {
+            // On failure the error goes to both the panel and a dialog, and the list is refreshed
+            // only on success.
+            var message = $"장치를 삭제하지 못했습니다: {FriendlyError(exception)}";
+            ManagedDevices.SetControlServerState(ManagedDevices.ControlServerState, message);
+            MessageBox.Show(this, message, "관리 장치 삭제", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
-        SetInfoPanel("삭제 완료", $"{device.DeviceName} {device.OverlayDeviceIdDisplay} 항목이 제거되었습니다.", true);
+        ManagedDevices.RemoveDevice(device.Id);
+        ManagedDevices.SetControlServerState(ManagedDevices.ControlServerState, $"{device.Name} 항목이 제거되었습니다.");
         await RefreshManagedDevicesAsync(showFeedback: false);
     }
 
@@ -125,13 +117,12 @@ public partial class MainWindow
 
         try
         {
-            // A new wait starts only from Idle and outside the operator role, and relay mode is
-            // selected first so the wait goes over the internet relay. Input channels are not
-            // started here.
-            if (_hostState == HostUiState.Idle && !IsOperatorRoleActive())
+            // A new wait starts only from Ready and outside the operator role, and relay mode is
+            // selected first so the wait goes over the internet relay.
+            if (_hostState == HostUiState.Ready && !IsOperatorRoleActive())
             {
                 SelectConnectionMode(HostConnectionModeCombo, SessionTransportKind.InternetRelay);
-                await StartHostWaitingAsync(startInputChannels: false);
+                await StartHostWaitingAsync(isAutomatic: false);
             }
             else if (_hostState == HostUiState.Waiting
                      && !string.IsNullOrWhiteSpace(_hostRelayRouteId)

@@ -470,7 +470,7 @@ public partial class MainWindow
         {
             // If renewing fails, fall back to a scheduled restart when automatic mode still
             // applies.
-            if (!await StartHostWaitingAsync(startedFromUserIntent: false) &&
+            if (!await StartHostWaitingAsync(isAutomatic: false) &&
                 _windowsSessionAvailable && _automaticHostModeActive &&
                 _userStartupSettings.StartHostAfterLogin)
             {
@@ -484,7 +484,7 @@ public partial class MainWindow
         if ((_pendingDeferredUpdate || wasConnected) && !_closing)
         {
             // Check for updates now that the session has ended.
-            QueueAutoUpdateCheckAsync(userInitiated: false);
+            QueueAutoUpdateCheckAsync(manual: false);
         }
         }
         catch (Exception ex) when (!IsFatalException(ex))
@@ -592,7 +592,7 @@ public partial class MainWindow
                 ShowToast("이전 연결 정리가 완료되어 다시 연결 대기를 시작할 수 있습니다.");
             if (renewInvitation)
             {
-                if (!await StartHostWaitingAsync(startedFromUserIntent: false) &&
+                if (!await StartHostWaitingAsync(isAutomatic: false) &&
                     _windowsSessionAvailable && _automaticHostModeActive &&
                     _userStartupSettings.StartHostAfterLogin)
                     ScheduleAutomaticHostRestart();
@@ -615,7 +615,7 @@ public partial class MainWindow
         // Write at most one history row per connection; _hostHistoryRecorded is reset whenever a
         // session connects.
         if (_hostHistoryRecorded || _hostSessionStartedAt is null) return;
-        RecordHistory(CreateHostHistoryRow(status), exportPdf: true);
+        RecordHistory(CreateHostHistoryRow(status), isHost: true);
     }
 
     private HistoryRow? CreateHostHistoryRow(string status = "완료")

@@ -64,7 +64,7 @@ public partial class MainWindow
                 _lastRemotePointerX,
                 _lastRemotePointerY,
                 button,
-                isPressed: false));
+                isDown: false));
         }
         finally
         {
@@ -265,7 +265,7 @@ public partial class MainWindow
             _forwardedPhysicalTextKeys.Add(virtualKey);
         }
 
-        await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isPressed: true));
+        await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isDown: true));
     }
 
     private async void RemoteKeyboard_KeyUp(object sender, KeyEventArgs e)
@@ -296,7 +296,7 @@ public partial class MainWindow
 
         _forwardedPhysicalTextKeys.Remove(virtualKey);
         e.Handled = true;
-        await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isPressed: false));
+        await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isDown: false));
     }
 
     private async void RemoteKeyboard_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -843,7 +843,7 @@ public partial class MainWindow
 
         foreach (var virtualKey in forwardedKeys)
         {
-            await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isPressed: false));
+            await SendRemoteInputAsync(RemoteInputEvent.Key(virtualKey, isDown: false));
         }
 
         foreach (var mouseButton in forwardedMouseButtons)
@@ -852,7 +852,7 @@ public partial class MainWindow
                 _lastRemotePointerX,
                 _lastRemotePointerY,
                 mouseButton,
-                isPressed: false));
+                isDown: false));
         }
     }
 

@@ -38,7 +38,7 @@ public partial class MainWindow
         // HandleWindowsLogonIntentAsync, and only after the timers have started.
         _windowLoadedCompletion.TrySetResult();
         if (_managementConfiguration?.OperatorCredential is not null)
-            QueueManagementRefresh(showFailures: false);
+            QueueManagementRefresh(showFeedback: false);
 
         // Both tasks are fire-and-forget, so their exceptions are not observed here.
         _ = ApplyInitialStartupBehaviorAsync();
@@ -67,7 +67,7 @@ public partial class MainWindow
         if (!IsVisible && !_launchOptions.HasQuickSupportUri) return;
         if (!_launchOptions.HasQuickSupportUri && _managementConfiguration?.OperatorCredential is not null) return;
         if (_launchOptions.StartInBackground || _launchOptions.HasEnrollmentRequest) return;
-        if (_hostState != HostUiState.Idle || IsOperatorRoleActive()) return;
+        if (_hostState != HostUiState.Ready || IsOperatorRoleActive()) return;
         SelectConnectionMode(HostConnectionModeCombo, SessionTransportKind.InternetRelay);
         await StartHostWaitingAsync(isAutomatic: false);
     }
@@ -92,9 +92,9 @@ public partial class MainWindow
         Topmost = false;
         Focus();
         if (ManagedDevices.Visibility == Visibility.Visible && _managementConfiguration?.OperatorCredential is not null)
-            QueueManagementRefresh(showFailures: false);
+            QueueManagementRefresh(showFeedback: false);
         if (PageReceive.Visibility == Visibility.Visible && _managementConfiguration?.OperatorCredential is null
-            && _hostState == HostUiState.Idle && !IsOperatorRoleActive())
+            && _hostState == HostUiState.Ready && !IsOperatorRoleActive())
         {
             SelectConnectionMode(HostConnectionModeCombo, SessionTransportKind.InternetRelay);
             _ = StartHostWaitingAsync(isAutomatic: false);

@@ -19,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using RemoteSupport.App.Localization;
 using RemoteSupport.App.Models;
 using RemoteSupport.App.Services;
 using RemoteSupport.App.Views;
@@ -109,8 +108,6 @@ public partial class MainWindow : Window
     private string? _hostLocalEndCompletionMessage;
     private string? _operatorLocalEndCompletionMessage;
     private long _lastMouseMoveSentTimestamp;
-    private static readonly TimeSpan TileModeHoverMouseMoveInterval = TimeSpan.FromMilliseconds(20);
-    private static readonly TimeSpan RemoteSharpnessSettleDelay = TimeSpan.FromMilliseconds(250);
     private readonly DispatcherTimer _sessionTimer;
     private readonly DispatcherTimer _toastTimer;
     private readonly DispatcherTimer _remoteSharpnessTimer;
@@ -296,8 +293,8 @@ public partial class MainWindow : Window
             }
         };
         // Input priority lets the last held-back hover position go out with other input rather
-        // than behind rendering work. The 20 ms interval matches the hover send interval used in
-        // tile mode.
+        // than behind rendering work. It starts at the tile-mode hover send interval and is set
+        // again before each start.
         _trailingMouseMoveTimer = new DispatcherTimer(DispatcherPriority.Input)
         {
             Interval = TileModeHoverMouseMoveInterval,
@@ -324,7 +321,7 @@ public partial class MainWindow : Window
                 ManagedDevices.Visibility == Visibility.Visible &&
                 _managementConfiguration?.OperatorCredential is not null)
             {
-                QueueManagementRefresh();
+                QueueManagementRefresh(showFeedback: false);
             }
         };
         _autoUpdateTimer = new DispatcherTimer
@@ -336,7 +333,7 @@ public partial class MainWindow : Window
         {
             if (!_closing)
             {
-                QueueAutoUpdateCheckAsync();
+                QueueAutoUpdateCheckAsync(manual: false);
             }
         };
         _quickSupportQueueTimer = new DispatcherTimer
