@@ -1,9 +1,5 @@
 using Microsoft.Win32;
-using RemoteSupport.App.Configuration;
-using RemoteSupport.App.Logging;
-using RemoteSupport.App.Native;
 using RemoteSupport.App.Services;
-using RemoteSupport.Shared.Connectivity;
 using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
@@ -14,9 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using RemoteSupport.Connector;
-using RemoteInput = RemoteSupport.App.Services.RemoteInputMessage;
-using RemoteSupport.App.Warnings;
 
 namespace RemoteSupport.App.Views;
 

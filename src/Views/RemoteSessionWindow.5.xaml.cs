@@ -22,7 +22,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using RemoteSupport.App.Diagnostics;
 using RemoteSupport.App.Services;
 
 namespace RemoteSupport.App.Views;
@@ -483,7 +482,7 @@ public partial class RemoteSessionWindow : Window
             return;
         }
 
-        if (route == RemoteKeyDownRoute.LetFrameworkHandleActiveComposition)
+        if (route == RemoteKeyDownRoute.LocalTextInput)
         {
             if (TrackableLocalKey(key))
             {

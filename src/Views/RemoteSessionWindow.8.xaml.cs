@@ -1,5 +1,4 @@
 using RemoteSupport.App.Services;
-using RemoteSupport.Shared;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;

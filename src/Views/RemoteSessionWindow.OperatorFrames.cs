@@ -34,10 +34,36 @@ public partial class RemoteSessionWindow
         var pendingRemoteH264SessionId = Guid.Empty;
         var pendingRemoteH264MaxSequence = 0L;
 
-        // Null means no flush has been started; it then counts as already complete.
-        Task WaitForIncrementalUiFlushAsync() => pendingIncrementalUiFlush ?? Task.CompletedTask;
+        // Null means no flush has been started; it then counts as already complete. A finished
+        // flush is cleared, so the loop can end and the next batch starts a new one. A flush drains
+        // only what was queued when it ran, so a batch queued after that gets a flush of its own.
+        Task StartIncrementalUiFlush() => Dispatcher.InvokeAsync(
+            () => FlushReadyIncrementalRenderItems(readyIncrementalQueue),
+            MainWindow.RemoteFramePresentationPriority).Task;
 
-        Task WaitForH264UiFlushAsync() => pendingH264UiFlush ?? Task.CompletedTask;
+        async Task WaitForIncrementalUiFlushAsync()
+        {
+            while (pendingIncrementalUiFlush is not null)
+            {
+                await pendingIncrementalUiFlush;
+                bool moreReady;
+                lock (_remoteFrameGate)
+                {
+                    moreReady = readyIncrementalQueue.Count > 0;
+                }
+
+                pendingIncrementalUiFlush = moreReady ? StartIncrementalUiFlush() : null;
+            }
+        }
+
+        async Task WaitForH264UiFlushAsync()
+        {
+            if (pendingH264UiFlush is not null)
+            {
+                await pendingH264UiFlush;
+                pendingH264UiFlush = null;
+            }
+        }
 
         try
         {
@@ -174,7 +200,7 @@ public partial class RemoteSessionWindow
                     var minPresentSequence = receivedFrame!.SessionId == pendingRemoteH264SessionId
                         ? Math.Max(_operator.LastPresentedFrameSequence, pendingRemoteH264MaxSequence)
                         : _operator.LastPresentedFrameSequence;
-                    var decodeResult = await Task.Run(() => DecodeH264BatchOffUi(h264Batch, minPresentSequence));
+                    var decodeResult = await Task.Run(() => DecodeRemoteH264Batch(h264Batch, minPresentSequence));
                     currentRemoteBatch = null;
                     currentRemoteFrame = null;
 
@@ -257,95 +283,23 @@ public partial class RemoteSessionWindow
 
                         var presentOperation = Dispatcher.InvokeAsync(() =>
                         {
-                            lock (_remoteH264PresentGate)
+                            try
                             {
-                                try
+                                // False means the surface was not seeded or no longer matches,
+                                // so the host is asked for a fresh frame.
+                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayIdx, dirtyRects, tileCount) && !_closing)
                                 {
-                                    var lastFrame = batchToPresent[lastDisplayIdx].Frame;
-                                    var presentBytes = _remoteH264PresentScratchBgr24;
-                                    ImageSource? presentedImage = null;
-                                    if (_remoteTileBitmap is not null)
-                                    {
-                                        // Bgr24 is 3 bytes per pixel, so 1920x1080 needs 6,220,800
-                                        // bytes. checked turns an overflowing size into an
-                                        // exception instead of a wrapped value.
-                                        var expectedBytesPerPixel = 3;
-                                        var requiredBytes =
-                                            checked((long)lastFrame.Width * lastFrame.Height * expectedBytesPerPixel);
-                                        var canPresent = presentBytes.Length >= requiredBytes
-                                            && _remoteTileBitmap.PixelWidth == lastFrame.Width
-                                            && _remoteTileBitmap.PixelHeight == lastFrame.Height
-                                            && _remoteTileBitmap.Format == System.Windows.Media.PixelFormats.Bgr24;
-
-                                        // The full frame rectangle is written with a stride of
-                                        // width*3, so the scratch buffer must hold a complete
-                                        // frame, not just the dirty rects.
-                                        if (canPresent && dirtyRects.Length > 0)
-                                        {
-                                            _remoteTileBitmap.WritePixels(
-                                                new System.Windows.Int32Rect(
-                                                    0,
-                                                    0,
-                                                    lastFrame.Width,
-                                                    lastFrame.Height),
-                                                presentBytes,
-                                                checked(lastFrame.Width * expectedBytesPerPixel),
-                                                0);
-                                        }
-
-                                        if (canPresent)
-                                        {
-                                            presentedImage = _remoteTileBitmap;
-                                        }
-                                    }
-
-                                    // When there is no bitmap, or its size or format no longer
-                                    // matches, a new WriteableBitmap replaces it.
-                                    if (presentedImage is null)
-                                    {
-                                        using var memoryStream = new MemoryStream(presentBytes, false);
-                                        var bitmap = CreateBitmapImage(memoryStream);
-                                        _remoteTileBitmap = new WriteableBitmap(bitmap);
-                                        presentedImage = _remoteTileBitmap;
-                                    }
-
-                                    ApplyFrameMetadata(lastFrame, presentedImage);
-                                    UpdateCursorOverlay(lastFrame);
-
-                                    _presenter.Clear();
-                                    // The presenter is cleared first. If the directives end
-                                    // presentation, the frame is not shown or counted.
-                                    if (ProcessFramePresentationDirectives(lastFrame.PresentationDirectives))
-                                    {
-                                        return;
-                                    }
-
-                                    ShowRemoteDesktopSurface();
-                                    _remoteCanvas.Width = lastFrame.Width;
-                                    _remoteCanvas.Height = lastFrame.Height;
-                                    _metricsCollector.RecordFramePresented(
-                                        lastFrame.Sequence,
-                                        pixelWidth: lastFrame.Width,
-                                        pixelHeight: lastFrame.Height,
-                                        modifiedTileCount: tileCount);
-                                    _presenter.PresentSnapshot(new FramePresentationSnapshot(
-                                        Sequence: lastFrame.Sequence,
-                                        CapturedUtc: lastFrame.CapturedUtc,
-                                        PixelWidth: lastFrame.Width,
-                                        PixelHeight: lastFrame.Height,
-                                        ModifiedTileCount: tileCount,
-                                        KeyframeRequested: false));
+                                    _ = RequestRemoteScreenResyncAsync();
                                 }
-                                catch (Exception ex) when (!IsFatalException(ex))
+                            }
+                            catch (Exception ex) when (!IsFatalException(ex))
+                            {
+                                // A present failure forces a resync. The toast is skipped while
+                                // closing.
+                                _ = RequestRemoteScreenResyncAsync();
+                                if (!_closing)
                                 {
-                                    // A present failure is counted as rejected and forces a
-                                    // resync. The toast is skipped while closing.
-                                    _metricsCollector.RecordFrameRejected();
-                                    ForceRemoteScreenResync();
-                                    if (!_closing)
-                                    {
-                                        ShowToast("수신한 화면 프레임을 표시하지 못했습니다.");
-                                    }
+                                    ShowRemoteFrameDisplayFailedToast();
                                 }
                             }
                         }, MainWindow.RemoteFramePresentationPriority);
@@ -461,9 +415,7 @@ public partial class RemoteSessionWindow
 
                     if (needsConsumerStart)
                     {
-                        pendingIncrementalUiFlush = Dispatcher.InvokeAsync(
-                            ConsumeReadyIncrementalFrames,
-                            MainWindow.RemoteFramePresentationPriority).Task;
+                        pendingIncrementalUiFlush = StartIncrementalUiFlush();
                     }
 
                     // backlog가 쌓이면 producer만 잠깐 늦춘다. 소비자/UI는 계속 진행하므로 데드락이 없다.
@@ -511,7 +463,7 @@ public partial class RemoteSessionWindow
                             return;
                         }
 
-                        patchApplied = ApplyTilePatch(receivedFrame.Frame);
+                        patchApplied = DisplayRemoteTilePatch(receivedFrame);
                     }, MainWindow.RemoteFramePresentationPriority);
                     // The payload is cleared whether the patch was applied, superseded or failed.
                     ClearTilePayload(receivedFrame.Frame);
@@ -541,7 +493,7 @@ public partial class RemoteSessionWindow
                         continue;
                     }
 
-                    var decodedKeyFrame = await Task.Run(() => _operator.DecodeJpegOnWorker(receivedFrame.Frame));
+                    var decodedKeyFrame = await Task.Run(() => DecodeRemoteKeyFrame(receivedFrame.Frame));
                     _operator.RecordFrameDecoded(receivedFrame.Frame.Sequence);
 
                     // Key-frame pixels are kept only when IncrementalTileDeltaV2 is disabled.
@@ -554,8 +506,8 @@ public partial class RemoteSessionWindow
                             return false;
                         }
 
-                        installed = InstallDecodedKeyFrame(
-                            receivedFrame.Frame,
+                        installed = DisplayRemoteTileKeyFrame(
+                            receivedFrame,
                             decodedKeyFrame,
                             retainKeyFramePixels: retainKeyFramePixels);
                         return installed;
@@ -582,7 +534,7 @@ public partial class RemoteSessionWindow
                     continue;
                 }
 
-                var image = await Task.Run(() => CreateImage(receivedFrame.Frame));
+                var image = await Task.Run(() => DecodeRemoteFrame(receivedFrame.Frame));
                 _operator.RecordFrameDecoded(receivedFrame.Frame.Sequence);
 
                 // 이미지 디코딩 중 더 새로운 프레임이 도착했으면 낡은 프레임 대신 최신 프레임을 선호한다
@@ -592,7 +544,7 @@ public partial class RemoteSessionWindow
                     continue;
                 }
 
-                await Dispatcher.InvokeAsync(() => PresentRemoteFrame(receivedFrame, image), MainWindow.RemoteFramePresentationPriority);
+                await Dispatcher.InvokeAsync(() => DisplayRemoteFrame(receivedFrame, image), MainWindow.RemoteFramePresentationPriority);
                 currentRemoteFrame = null;
             }
         }
@@ -699,7 +651,7 @@ public partial class RemoteSessionWindow
             {
                 foreach (var item in discardedReadyItems)
                 {
-                    item.ReleaseAllPayloadsAndDispose(releaseOwnershipOnly: true);
+                    item.ReleaseAllPayloadsAndDispose(markAccepted: false);
                 }
             }
 

@@ -13,10 +13,6 @@ public partial class RemoteSessionWindow : Window
 {
     private const int MaxRenderedFrameDimension = 4096;
     private const double HoverMouseMoveJitterThreshold = 0.00035d;
-    private static readonly TimeSpan TileModeHoverMouseMoveInterval = TimeSpan.FromMilliseconds(24);
-    private static readonly TimeSpan RemoteSharpnessSettleDelay = TimeSpan.FromMilliseconds(120);
-    // 세션 창 툴바도 메인 테마 토큰과 맞춘다 (탑바/팝업/입력 카드).
-    private static readonly SolidColorBrush MutedTelemetryBrush = CreateFrozenBrush(142, 154, 170);
     private readonly DispatcherTimer _healthTimer;
     private readonly DispatcherTimer _toastTimer;
     private readonly DispatcherTimer _remoteSharpnessTimer;
@@ -287,7 +283,7 @@ public partial class RemoteSessionWindow : Window
         Topmost = true;
         Topmost = false;
         Focus();
-        QueueRemoteViewportRefresh(measureLayoutNow: true);
+        QueueRemoteViewportRefresh(focusRemoteKeyboard: true);
     }
 
     internal void SetSyntheticFrameForTesting(
@@ -397,7 +393,7 @@ public partial class RemoteSessionWindow : Window
         if (!hadEngine && !calledFromWindowClosing)
         {
             StopRemoteInputSender();
-            ExitRemoteFullScreen(restoreState: false);
+            ExitRemoteFullScreen(restoreWindowState: false);
             DrainPendingFramesForShutdown();
             ResetRemoteTileSurface();
             _ = _operator.DisposeAsync();
@@ -408,7 +404,7 @@ public partial class RemoteSessionWindow : Window
 
         if (!calledFromWindowClosing)
         {
-            ExitRemoteFullScreen(restoreState: false);
+            ExitRemoteFullScreen(restoreWindowState: false);
             // Hide can throw InvalidOperationException depending on window state. The exception is
             // ignored so shutdown continues.
             if (IsVisible)
@@ -440,7 +436,7 @@ public partial class RemoteSessionWindow : Window
             if (_closed)
                 return;
 
-            ExitRemoteFullScreen(restoreState: false);
+            ExitRemoteFullScreen(restoreWindowState: false);
             if (IsVisible)
             {
                 try
@@ -565,12 +561,12 @@ public partial class RemoteSessionWindow : Window
                 grant.RouteId,
                 grant.AccessCode,
                 new Services.OperatorIdentity(_supporterName, _deviceFingerprint),
-                SessionPermissions.ViewOnly | (_managedRequestControl && grant.ControlGranted ? SessionPermissions.RemoteControl : SessionPermissions.None));
+                SessionPermissions.ViewScreen | (_managedRequestControl && grant.ControlGranted ? SessionPermissions.ControlInput : SessionPermissions.None));
             var result = await _operator.ConnectAsync(options, connectCancellation.Token);
 
             if (!result.Approved)
             {
-                ShowConnectionFailedState("연결이 승인되지 않았습니다", result.Reason ?? "대상 설비에서 연결 요청을 거절했습니다.", showConfigureAction: true);
+                ShowConnectionFailedState("연결이 승인되지 않았습니다", result.Reason ?? "대상 설비에서 연결 요청을 거절했습니다.", canRetry: true);
                 return;
             }
 
@@ -578,7 +574,7 @@ public partial class RemoteSessionWindow : Window
             // session in Connected state is activated.
             if (_operator.State != RemoteSessionState.Connected)
             {
-                ShowConnectionFailedState("연결이 즉시 종료되었습니다", "연결 직후 세션이 닫혔습니다. 다시 연결을 눌러 재시도해 주세요.", showConfigureAction: true);
+                ShowConnectionFailedState("연결이 즉시 종료되었습니다", "연결 직후 세션이 닫혔습니다. 다시 연결을 눌러 재시도해 주세요.", canRetry: true);
                 return;
             }
 
@@ -594,7 +590,7 @@ public partial class RemoteSessionWindow : Window
         catch (Exception ex) when (!IsFatalException(ex))
         {
             if (!_closing)
-                ShowConnectionFailedState("설비에 연결하지 못했습니다", MainWindow.FormatManagedConnectError(ex), showConfigureAction: true);
+                ShowConnectionFailedState("설비에 연결하지 못했습니다", MainWindow.FormatManagedConnectError(ex), canRetry: true);
         }
         finally
         {
@@ -624,13 +620,13 @@ public partial class RemoteSessionWindow : Window
 
             if (!result.Approved)
             {
-                ShowConnectionFailedState("연결 요청이 거절되었습니다", result.Reason ?? "상대방이 원격 지원 연결을 거절했습니다.", showConfigureAction: false);
+                ShowConnectionFailedState("연결 요청이 거절되었습니다", result.Reason ?? "상대방이 원격 지원 연결을 거절했습니다.", canRetry: false);
                 return;
             }
 
             if (_operator.State != RemoteSessionState.Connected)
             {
-                ShowConnectionFailedState("연결이 종료되었습니다", "승인 직후 세션이 종료됐습니다. 새 일회용 코드로 다시 시도하세요.", showConfigureAction: false);
+                ShowConnectionFailedState("연결이 종료되었습니다", "승인 직후 세션이 종료됐습니다. 새 일회용 코드로 다시 시도하세요.", canRetry: false);
                 return;
             }
 
@@ -657,7 +653,7 @@ public partial class RemoteSessionWindow : Window
                     _ => $"연결하지 못했습니다: {ex.Message}"
                 };
 
-                ShowConnectionFailedState("연결하지 못했습니다", message, showConfigureAction: false);
+                ShowConnectionFailedState("연결하지 못했습니다", message, canRetry: false);
             }
         }
         finally
