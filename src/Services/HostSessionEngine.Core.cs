@@ -131,6 +131,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(options);
         var protocol = new LengthPrefixedMessageProtocol(options.MaxFrameBytes);
+        RemoteSessionState previous;
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -138,9 +139,12 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             {
                 throw new InvalidOperationException("The host session is already running.");
             }
+
+            previous = _state;
+            _state = RemoteSessionState.Starting;
         }
 
-        Transition(RemoteSessionState.Starting);
+        StateChanged?.Invoke(this, new RemoteSessionStateChangedEventArgs(previous, RemoteSessionState.Starting));
         EphemeralServerIdentity? identity = null;
         IHostTransportListener? listener = null;
         try
@@ -170,12 +174,14 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 _lifetimeCancellation = lifetimeCancellation;
                 _requestedEndReason = null;
                 CurrentInvitation = invitation;
+                // Waiting before the loop runs, so a supporter arriving at once moves on from here.
+                _state = RemoteSessionState.WaitingForOperator;
                 EphemeralServerIdentity startedIdentity = identity;
                 IHostTransportListener startedListener = listener;
                 _listenerTask = Task.Run(() => ListenLoopAsync(startedIdentity, startedListener, lifetimeCancellation.Token));
             }
 
-            Transition(RemoteSessionState.WaitingForOperator);
+            StateChanged?.Invoke(this, new RemoteSessionStateChangedEventArgs(RemoteSessionState.Starting, RemoteSessionState.WaitingForOperator));
             return invitation;
         }
         catch
@@ -334,14 +340,23 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         TryCancel(sessionCancellation);
         TryCancel(lifetimeCancellation);
         listener?.Abort();
+        // The engine reaches Ended when the listener has finished, even if this caller stops
+        // waiting first.
+        await CompleteEndingAsync(listenerTask, reason).WaitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task CompleteEndingAsync(Task listenerTask, string reason)
+    {
         try
         {
-            await listenerTask.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await listenerTask.ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (Exception exception)
         {
+            AgentDiagnosticsLog.WriteException("host-session-end", exception);
         }
 
+        RemoteSessionState previous;
         lock (_gate)
         {
             previous = _state;
@@ -616,6 +631,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 _activeSessionCancellation = sessionCancellation;
             }
 
+            // Connected before the supporter learns it was accepted, so nothing it sends next
+            // finds the host still awaiting approval.
+            if (!TryTransitionUnlessEnding(RemoteSessionState.Connected))
+            {
+                return true;
+            }
+
             await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
@@ -648,11 +670,6 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             finally
             {
                 _sendGate.Release();
-            }
-
-            if (!TryTransitionUnlessEnding(RemoteSessionState.Connected))
-            {
-                return true;
             }
 
             sessionStarted = true;
@@ -1691,8 +1708,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
     /// <summary>
     /// The cursor shape to send with the next frame, or null when it has not changed since the
-    /// last one sent (or the feature is off). The shape travels as Base64 of UTF-8 JSON
-    /// {"shape":"IBeam"}, named like WPF's Cursors.
+    /// last one sent (or the feature is off). The shape travels as its name, as the viewer
+    /// reads it (RemoteCursorShapeDetector): WPF's Cursors names such as "Arrow" or "IBeam", or
+    /// "None" while the cursor is hidden.
     /// </summary>
     private static string? SampleCursorShapeDelta(bool enabled, string? lastSentShape, out string? nextShape)
     {
@@ -1708,14 +1726,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             return null;
         }
 
-        string encoded = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { shape = shapeName }));
-        if (string.Equals(encoded, lastSentShape, StringComparison.Ordinal))
+        if (string.Equals(shapeName, lastSentShape, StringComparison.Ordinal))
         {
             return null;
         }
 
-        nextShape = encoded;
-        return encoded;
+        nextShape = shapeName;
+        return shapeName;
     }
 
     /// <summary>Names the host's current system cursor by comparing it with the standard cursors.</summary>
