@@ -235,7 +235,7 @@ namespace RemoteSupport.App
                 IPAddress[] targetAddresses = IPAddress.TryParse(host, out var parsed)
                     ? [parsed]
                     : await Dns.GetHostAddressesAsync(host, cancellationToken);
-                var localAddresses = new LanAddressService().GetLanIPv4Addresses().ToHashSet();
+                var localAddresses = HostSessionEngine.GetLanAddresses().ToHashSet();
                 // The result is true if any resolved address is loopback or one of this machine's
                 // LAN addresses.
                 return targetAddresses.Any(address => IPAddress.IsLoopback(address) || localAddresses.Contains(address));

@@ -23,13 +23,44 @@ public partial class MainWindow : Window
                 // release exactly those and mark them accepted.
                 ScreenFrameReceivedEventArgs? renderingPayloadOwner = null;
                 List<ScreenFrameReceivedEventArgs>? batchRenderingPayloadOwners = null;
-                readyIncrementalQueue = new Queue<ReadyIncrementalRenderItem>();
-                pendingIncrementalUiFlush = null;
-                pendingH264UiFlush = null;
+                var readyIncrementalQueue = new Queue<ReadyIncrementalRenderItem>();
+                Task? pendingIncrementalUiFlush = null;
+                Task? pendingH264UiFlush = null;
                 // A floor kept only for this run, combined with the operator's value when choosing
                 // the minimum displayable sequence.
                 var lastPresentedH264SessionId = Guid.Empty;
                 var lastPresentedH264FrameSequence = 0L;
+
+                // A flush drains only what was queued when it ran, so a batch queued after that
+                // gets a flush of its own. A finished flush is cleared, so the loop can end.
+                Task StartIncrementalUiFlush() => Dispatcher.InvokeAsync(
+                        () => FlushReadyIncrementalRenderItems(readyIncrementalQueue),
+                        RemoteFramePresentationPriority).Task;
+
+                async Task EnsureCurrentIncrementalFlushAsync()
+                {
+                        while (pendingIncrementalUiFlush != null)
+                        {
+                                await pendingIncrementalUiFlush;
+                                bool moreReady;
+                                lock (_remoteFrameGate)
+                                {
+                                        moreReady = readyIncrementalQueue.Count > 0;
+                                }
+
+                                pendingIncrementalUiFlush = moreReady ? StartIncrementalUiFlush() : null;
+                        }
+                }
+
+                async Task EnsureCurrentH264FlushAsync()
+                {
+                        if (pendingH264UiFlush != null)
+                        {
+                                await pendingH264UiFlush;
+                                pendingH264UiFlush = null;
+                        }
+                }
+
                 try
                 {
                         while (true)
@@ -198,7 +229,7 @@ public partial class MainWindow : Window
                                                         lastPresentedH264FrameSequence)
                                                 : _operator.LastPresentedFrameSequence;
                                         var decodeResult = await Task.Run(() =>
-                                                DecodeH264FrameBatch(h264Batch, useKeyStateGate: false, effectiveMinSeq));
+                                                DecodeRemoteH264Batch(h264Batch, effectiveMinSeq));
 
                                         // From here every path releases the batch payloads itself,
                                         // so the catch block must no longer own them.
@@ -304,71 +335,18 @@ public partial class MainWindow : Window
                                                         // present is in flight.
                                                         var presentTask = Dispatcher.InvokeAsync(() =>
                                                         {
-                                                                for (var pi = 0; pi < batchToPresent.Count; pi++)
+                                                                // False means the surface was not seeded or no
+                                                                // longer matches, so a fresh frame is requested.
+                                                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayIdx, dirtyRects, tileCount)
+                                                                        && !_closing)
                                                                 {
-                                                                        _remoteFrameAccepted
-                                                                                .Add(batchToPresent[pi].Frame.Sequence);
+                                                                        RequestRemoteScreenResyncAsync();
                                                                 }
 
-                                                                PendingTileMotionHalfScalePattern?
-                                                                        .Reset();
-
-                                                                // The last non-null tile patch in the batch decides
-                                                                // whether the bitmap must be recreated at the key
-                                                                // frame's output size.
-                                                                var batchTilePatch = batchToPresent
-                                                                        .Select(f => f.Frame.TilePatch)
-                                                                        .LastOrDefault(p => p != null);
-
-                                                                if (batchTilePatch?.Method
-                                                                                == ScreenTileMethod.KeyFrame
-                                                                        && EnsureRemoteTileBitmap(
-                                                                                new CapturedScreenFrame
-                                                                                {
-                                                                                        PixelWidth =
-                                                                                                batchTilePatch
-                                                                                                        .OutputWidth,
-                                                                                        PixelHeight =
-                                                                                                batchTilePatch
-                                                                                                        .OutputHeight
-                                                                                }))
+                                                                foreach (var patch in batchToPresent)
                                                                 {
-                                                                        RemoteScreenView.Source = _remoteTileBitmap;
+                                                                        patch.MarkAccepted();
                                                                 }
-
-                                                                var presentedFrame = batchToPresent[lastDisplayIdx].Frame;
-                                                                // Only a single dirty rectangle covering at most
-                                                                // five full rows' worth of tiles is copied as a
-                                                                // region. Anything larger, or several rectangles,
-                                                                // redraws the whole frame.
-                                                                if (dirtyRects.Length == 1
-                                                                        && tileCount <= CaptureTileDeltaEncoder.TileGridColumns * 5)
-                                                                {
-                                                                        RemoteScreenImage.RenderBgr24Sources(
-                                                                                [RemoteScreenImage.CreateBgr24Source(
-                                                                                        RemoteScreenImage.GetBgr24FrameBytes(_remoteH264PresentScratchBgr24),
-                                                                                        0,
-                                                                                        presentedFrame.PixelWidth * 3,
-                                                                                        presentedFrame.PixelWidth,
-                                                                                        presentedFrame.PixelHeight)],
-                                                                                _remoteTileBitmap,
-                                                                                dirtyRects);
-                                                                }
-                                                                else
-                                                                {
-                                                                        RemoteScreenImage.RenderBgr24KeyFrameToWritableBitmap(
-                                                                                _remoteH264PresentScratchBgr24!,
-                                                                                _remoteTileBitmap);
-
-                                                                        foreach (var patch in batchToPresent)
-                                                                        {
-                                                                                patch.MarkAccepted();
-                                                                        }
-                                                                }
-
-                                                                RemoteScreenView.RenderTransform =
-                                                                        Transform.Identity;
-                                                                RemoteScreenView.Visibility = Visibility.Visible;
                                                         }, RemoteFramePresentationPriority);
 
                                                         pendingH264UiFlush = presentTask.Task;
@@ -507,9 +485,7 @@ public partial class MainWindow : Window
 
                                         if (shouldStartFlush)
                                         {
-                                                pendingIncrementalUiFlush = Dispatcher
-                                                        .InvokeAsync(RenderReadyIncrementalQueue, RemoteFramePresentationPriority)
-                                                        .Task;
+                                                pendingIncrementalUiFlush = StartIncrementalUiFlush();
                                         }
 
                                         // With two or more prepared batches waiting, the loop
@@ -548,23 +524,15 @@ public partial class MainWindow : Window
                                         }
 
                                         var patchApplied = false;
-                                        var patchSuperseded = false;
-                                        // The out values are written on the UI thread and read
-                                        // only after this await has returned.
-                                        await Dispatcher.InvokeAsync(() => RenderScreenPatch(
-                                                receivedFrame.Frame.TilePatch!,
-                                                receivedFrame.Frame.PixelWidth,
-                                                receivedFrame.Frame.PixelHeight,
-                                                out patchApplied,
-                                                out patchSuperseded), RemoteFramePresentationPriority);
+                                        // The result is written on the UI thread and read only
+                                        // after this await has returned.
+                                        await Dispatcher.InvokeAsync(() => patchApplied = DisplayRemoteTilePatch(receivedFrame), RemoteFramePresentationPriority);
 
                                         ClearTilePayload(receivedFrame.Frame);
 
-                                        // A patch that was neither applied nor superseded leaves
-                                        // the screen out of step with the sender, so a full
-                                        // refresh is requested.
-                                        if (!patchApplied && !patchSuperseded
-                                                && !_closing)
+                                        // A patch that was not applied leaves the screen out of
+                                        // step with the sender, so a full refresh is requested.
+                                        if (!patchApplied && !_closing)
                                         {
                                                 RequestRemoteScreenResyncAsync();
                                         }
@@ -591,17 +559,13 @@ public partial class MainWindow : Window
                                                 continue;
                                         }
 
-                                        var decodedKeyFrame = await Task.Run(() =>
-                                                video.DecodeBgr24Frame(
-                                                        receivedFrame.Frame.ImageBytes,
-                                                        receivedFrame.Frame.PixelWidth,
-                                                        receivedFrame.Frame.PixelHeight));
+                                        var decodedKeyFrame = await Task.Run(() => DecodeRemoteKeyFrame(receivedFrame.Frame));
                                         _operator.RecordFrameDecoded(receivedFrame.Frame.Sequence);
                                         // Key frame pixels are kept only when incremental tile
                                         // delta v2 is off.
                                         var retainKeyFramePixels = !_operator.IncrementalTileDeltaV2Enabled;
                                         var installed = false;
-                                        await Dispatcher.InvokeAsync(() => installed = RenderKeyFrame(decodedKeyFrame, retainKeyFramePixels), RemoteFramePresentationPriority);
+                                        await Dispatcher.InvokeAsync(() => installed = DisplayRemoteTileKeyFrame(receivedFrame, decodedKeyFrame, retainKeyFramePixels), RemoteFramePresentationPriority);
                                         // The frame is marked accepted whether or not it was
                                         // installed. A failed install is handled by the resync
                                         // below.
@@ -625,12 +589,7 @@ public partial class MainWindow : Window
                                         continue;
                                 }
 
-                                var decodedImage = await Task.Run(() => video.DecodeBitmap(
-                                        receivedFrame.Frame.ImageBytes,
-                                        receivedFrame.Frame.PixelWidth,
-                                        receivedFrame.Frame.PixelHeight,
-                                        frozen: true,
-                                        useFastGpu: !_operator.FastImageDecodeFallback));
+                                var decodedImage = await Task.Run(() => DecodeRemoteFrame(receivedFrame.Frame));
                                 _operator.RecordFrameDecoded(receivedFrame.Frame.Sequence);
                                 // The decode has already happened; presenting is still skipped
                                 // when a newer frame is waiting.
@@ -640,7 +599,7 @@ public partial class MainWindow : Window
                                         continue;
                                 }
 
-                                await Dispatcher.InvokeAsync(() => RenderScreen(decodedImage), RemoteFramePresentationPriority);
+                                await Dispatcher.InvokeAsync(() => DisplayRemoteFrame(receivedFrame, decodedImage), RemoteFramePresentationPriority);
                                 renderingPayloadOwner = null;
                         }
                 }
@@ -751,7 +710,7 @@ public partial class MainWindow : Window
                         {
                                 foreach (var stale in drainedReady)
                                 {
-                                        stale.ReleaseAllPayloadsAndDispose(disposeBitmapSource: true);
+                                        stale.ReleaseAllPayloadsAndDispose(markAccepted: false);
                                 }
                         }
 

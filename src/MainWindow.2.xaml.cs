@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             ManagedDevices.ReplaceDevices([]);
             ManagedDevices.CanLaunchManagedSession = false;
             ManagedDevices.SetControlServerState(
-                ManagedControlServerState.NotConfigured,
+                ManagedControlServerState.Unconfigured,
                 loaded.RecoveredFromInvalidFile
                     ? "저장된 관리 설정을 읽지 못했습니다. 서버 설정을 다시 저장해 주세요."
                     : "관리 서버 주소와 계정 설정이 필요합니다.");

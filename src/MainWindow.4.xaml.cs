@@ -25,6 +25,7 @@ using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using RemoteSupport.App.Services;
 using RemoteSupport.App.Views;
+using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App;
 

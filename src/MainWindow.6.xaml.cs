@@ -462,7 +462,7 @@ public partial class MainWindow
 
         // Commit the merged dirty rectangles once for the whole batch.
         ScreenFrameReceivedEventArgs authenticatedFrame = batch[lastDisplayableIndex];
-        string sessionId = authenticatedFrame.SessionId;
+        Guid sessionId = authenticatedFrame.SessionId;
         CapturedScreenFrame targetFrame = authenticatedFrame.Frame;
         int screenStride;
         int requiredBytes;

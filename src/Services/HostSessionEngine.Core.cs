@@ -218,7 +218,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     }
 
     /// <summary>Up, non-loopback unicast addresses, IPv4 first, for the LAN invitation.</summary>
-    private static IReadOnlyList<IPAddress> GetLanAddresses()
+    internal static IReadOnlyList<IPAddress> GetLanAddresses()
     {
         try
         {
