@@ -301,21 +301,35 @@ public partial class MainWindow : Window
         return panel;
     }
 
+    /// <summary>
+    /// The connection-mode choices. Each tag is a SessionTransportKind name, which
+    /// GetSelectedTransportKind parses and SelectConnectionMode matches; internet relay is first.
+    /// </summary>
+    private static ComboBox CreateConnectionModeCombo()
+    {
+        var comboBox = new ComboBox();
+        comboBox.Items.Add(new ComboBoxItem { Tag = SessionTransportKind.InternetRelay.ToString(), Content = "인터넷 (중계 서버)" });
+        comboBox.Items.Add(new ComboBoxItem { Tag = SessionTransportKind.Lan.ToString(), Content = "같은 네트워크 (LAN)" });
+        comboBox.SelectedIndex = 0;
+        return comboBox;
+    }
+
     private Border BuildNavigationPanel()
     {
         SidebarVersionBadgeText = new TextBlock();
 
-        NavReceive = new Button();
+        // Navigation_Click shows the page named by the button's Tag.
+        NavReceive = new Button { Tag = "Receive", Content = "지원받기" };
         NavReceive.Click += Navigation_Click;
-        NavManaged = new Button();
+        NavManaged = new Button { Tag = "Managed", Content = "관리 장치" };
         NavManaged.Click += Navigation_Click;
-        NavAssist = new Button();
+        NavAssist = new Button { Tag = "Assist", Content = "지원하기" };
         NavAssist.Click += Navigation_Click;
-        NavHistory = new Button();
+        NavHistory = new Button { Tag = "History", Content = "기록" };
         NavHistory.Click += Navigation_Click;
-        NavSettings = new Button();
+        NavSettings = new Button { Tag = "Settings", Content = "설정" };
         NavSettings.Click += Navigation_Click;
-        NavHelp = new Button();
+        NavHelp = new Button { Tag = "Help", Content = "도움말" };
         NavHelp.Click += Navigation_Click;
 
         SidebarFooterVersionText = new TextBlock();
@@ -358,7 +372,18 @@ public partial class MainWindow : Window
         PageHistory.Visibility = Visibility.Collapsed;
         PageSettings = BuildSettingsPage();
         PageSettings.Visibility = Visibility.Collapsed;
-        PageHelp = new ScrollViewer { Visibility = Visibility.Collapsed };
+        PageHelp = new ScrollViewer
+        {
+            Visibility = Visibility.Collapsed,
+            Content = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Text = "지원받기: 연결 대기를 시작한 뒤 표시된 ID와 일회용 코드, 또는 6자리 번호를 지원자에게 알려 주세요. 연결 요청은 승인해야 시작됩니다.\n\n" +
+                    "지원하기: 받은 초대 정보를 붙여넣거나 상대방의 6자리 번호를 입력해 연결합니다.\n\n" +
+                    "관리 장치: 관리 서버에 등록된 PC를 확인하고 연결하거나 이 PC를 등록합니다.\n\n" +
+                    "설정: Windows 로그인 시 자동 실행과 업데이트를 확인합니다."
+            }
+        };
 
         // All pages share one Grid cell, and their Visibility decides which one shows. Every page
         // except PageReceive starts collapsed.
@@ -392,11 +417,11 @@ public partial class MainWindow : Window
 
         QuickSupportStatusBadgeText = new TextBlock();
         QuickSupportPinText = new TextBlock();
-        CopyQuickSupportPinButton = new Button();
+        CopyQuickSupportPinButton = new Button { Content = "번호 복사" };
         CopyQuickSupportPinButton.Click += CopyQuickSupportPin_Click;
         QuickSupportRequesterNameBox = new WpfTextBox();
         QuickSupportRequesterNameBox.KeyDown += QuickSupportRequesterNameBox_KeyDown;
-        UpdateQuickSupportNameButton = new Button();
+        UpdateQuickSupportNameButton = new Button { Content = "이름 변경" };
         UpdateQuickSupportNameButton.Click += UpdateQuickSupportName_Click;
         QuickSupportPinCard = new Border
         {
@@ -406,24 +431,25 @@ public partial class MainWindow : Window
                 CreateRow(QuickSupportRequesterNameBox, UpdateQuickSupportNameButton))
         };
 
-        HostConnectionModeCombo = new ComboBox();
+        HostConnectionModeCombo = CreateConnectionModeCombo();
         HostConnectionModeCombo.SelectionChanged += HostConnectionModeCombo_SelectionChanged;
 
         HostCodeExpiryText = new TextBlock();
-        RenewInvitationButton = new Button();
+        RenewInvitationButton = new Button { Content = "새 코드 만들기" };
         RenewInvitationButton.Click += RenewInvitation_Click;
-        CopyInvitationButton = new Button();
+        CopyInvitationButton = new Button { Content = "주소·코드 한 번에 복사" };
         CopyInvitationButton.Click += CopyInvitation_Click;
         HostPcNameText = new TextBlock();
         HostLocatorLabel = new TextBlock();
         HostLanText = new TextBlock();
-        CopyLocatorButton = new Button();
+        CopyLocatorButton = new Button { Content = "주소 복사" };
         CopyLocatorButton.Click += CopyLocator_Click;
         SessionCodeText = new TextBlock();
-        CopyCodeButton = new Button();
+        CopyCodeButton = new Button { Content = "코드 복사" };
         CopyCodeButton.Click += CopyCode_Click;
         HostInvitationDetailsExpander = new Expander
         {
+            Header = "연결 정보",
             Content = CreateStack(
                 HostPcNameText,
                 HostLocatorLabel,
@@ -438,9 +464,9 @@ public partial class MainWindow : Window
                 HostInvitationDetailsExpander)
         };
 
-        StartWaitingButton = new Button();
+        StartWaitingButton = new Button { Content = "▶  연결 대기 시작" };
         StartWaitingButton.Click += StartWaiting_Click;
-        var openStartupSettingsButton = new Button();
+        var openStartupSettingsButton = new Button { Content = "자동 실행 설정" };
         openStartupSettingsButton.Click += OpenStartupSettings_Click;
         WaitingProgress = new ProgressBar();
         RecentHistorySummaryText = new TextBlock();
@@ -461,9 +487,9 @@ public partial class MainWindow : Window
         HostConnectedPeerText = new TextBlock();
         HostConnectedPermissionText = new TextBlock();
         HostEndingProgress = new ProgressBar();
-        ReclaimControlButton = new Button();
+        ReclaimControlButton = new Button { Content = "제어권 회수" };
         ReclaimControlButton.Click += ReclaimControl_Click;
-        HostEndSessionButton = new Button();
+        HostEndSessionButton = new Button { Content = "■  즉시 종료" };
         HostEndSessionButton.Click += EndHostSession_Click;
         HostConnectedStatusCard = new Border
         {
@@ -499,15 +525,18 @@ public partial class MainWindow : Window
             Child = CreateStack(OperatorConnectionProgressText, OperatorConnectionProgressBar)
         };
 
-        RefreshQuickSupportQueueButton = new Button();
+        RefreshQuickSupportQueueButton = new Button { Content = "요청 새로 고침" };
         RefreshQuickSupportQueueButton.Click += RefreshQuickSupportQueue_Click;
-        QuickSupportEmptyText = new TextBlock();
+        QuickSupportEmptyText = new TextBlock { Text = "대기 중인 빠른 지원 요청이 없습니다." };
         QuickSupportEmptyBorder = new Border { Child = QuickSupportEmptyText };
 
         // One factory creates a button for every queued request, and all of these buttons share
         // the same Click handler. The handler's sender is the generated button of the clicked
         // item.
         var selectRequestButton = new FrameworkElementFactory(typeof(Button));
+        // SelectQuickSupportRequest_Click reads the request from the button's Tag.
+        selectRequestButton.SetBinding(FrameworkElement.TagProperty, new System.Windows.Data.Binding());
+        selectRequestButton.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding(nameof(QuickSupportQueueItem.DisplayTitle)));
         selectRequestButton.AddHandler(
             System.Windows.Controls.Primitives.ButtonBase.ClickEvent,
             new RoutedEventHandler(SelectQuickSupportRequest_Click));
@@ -520,7 +549,7 @@ public partial class MainWindow : Window
         SelectedQuickSupportHintText = new TextBlock();
         QuickSupportOperatorPinBox = new WpfTextBox();
         QuickSupportOperatorPinBox.KeyDown += QuickSupportOperatorPinBox_KeyDown;
-        ConnectQuickSupportPinButton = new Button();
+        ConnectQuickSupportPinButton = new Button { Content = "▶  6자리 번호로 연결" };
         ConnectQuickSupportPinButton.Click += ConnectByQuickSupportPin_Click;
         QuickSupportPinEntryBorder = new Border
         {
@@ -541,14 +570,14 @@ public partial class MainWindow : Window
 
         OperatorInvitationBox = new WpfTextBox();
         OperatorInvitationBox.TextChanged += OperatorInvitationBox_TextChanged;
-        PasteInvitationButton = new Button();
+        PasteInvitationButton = new Button { Content = "붙여넣기" };
         PasteInvitationButton.Click += PasteInvitation_Click;
         OperatorInvitationSummaryText = new TextBlock();
         OperatorInvitationSummaryBorder = new Border { Child = OperatorInvitationSummaryText };
         OperatorNameBox = new WpfTextBox();
         OperatorNameBox.KeyDown += OperatorSetup_KeyDown;
 
-        OperatorConnectionModeCombo = new ComboBox();
+        OperatorConnectionModeCombo = CreateConnectionModeCombo();
         OperatorConnectionModeCombo.SelectionChanged += OperatorConnectionModeCombo_SelectionChanged;
         OperatorTargetLabel = new TextBlock();
         OperatorAddressBox = new WpfTextBox();
@@ -561,14 +590,15 @@ public partial class MainWindow : Window
         OperatorCodeBox.KeyDown += OperatorSetup_KeyDown;
         OperatorAdvancedInputExpander = new Expander
         {
+            Header = "직접 입력",
             Content = CreateStack(OperatorConnectionModeCombo, OperatorTargetLabel, OperatorAddressBox, OperatorCodeBox)
         };
 
         OperatorValidationText = new TextBlock();
-        ConnectOperatorButton = new Button();
+        ConnectOperatorButton = new Button { Content = "연결 승인 요청" };
         ConnectOperatorButton.Click += ConnectOperator_Click;
-        OperatorViewCheck = new WpfCheckBox();
-        OperatorControlCheck = new WpfCheckBox();
+        OperatorViewCheck = new WpfCheckBox { Content = "화면 보기", IsChecked = true };
+        OperatorControlCheck = new WpfCheckBox { Content = "원격 제어 요청", IsChecked = true };
 
         OperatorSetupView = new ScrollViewer
         {
@@ -600,23 +630,34 @@ public partial class MainWindow : Window
         OperatorTransferModeBadge = new Border { Child = OperatorTransferModeText };
         RemoteMonitorCombo = new ComboBox();
         RemoteMonitorCombo.SelectionChanged += RemoteMonitorCombo_SelectionChanged;
+        // Index order Fit, Actual, 150 %, 200 %; the tags are read by the selection handler.
         RemoteScaleModeCombo = new ComboBox();
+        foreach (var (tag, label) in new[] { ("Fit", "화면 맞춤"), ("Actual", "실제 크기"), ("Zoom150", "150%"), ("Zoom200", "200%") })
+        {
+            RemoteScaleModeCombo.Items.Add(new ComboBoxItem { Tag = tag, Content = label });
+        }
         RemoteScaleModeCombo.SelectionChanged += RemoteScaleModeCombo_SelectionChanged;
-        RemoteFullScreenButton = new Button();
+        RemoteFullScreenButton = new Button { Content = "⛶  전체 화면" };
         RemoteFullScreenButton.Click += RemoteFullScreen_Click;
-        RemotePasteClipboardButton = new Button();
+        RemotePasteClipboardButton = new Button { Content = "내 클립보드 붙여넣기" };
         RemotePasteClipboardButton.Click += RemotePasteClipboard_Click;
-        RemoteSendFileButton = new Button();
+        RemoteSendFileButton = new Button { Content = "📁 파일 전송" };
         RemoteSendFileButton.Click += RemoteSendFile_Click;
-        RemoteSpecialKeysButton = new Button();
+        RemoteSpecialKeysButton = new Button { Content = "특수 키" };
         RemoteSpecialKeysButton.Click += RemoteSpecialKeys_Click;
 
         RemoteSpecialKeysMenu = new ContextMenu();
-        // The number of special-key entries is fixed at five. Each entry shares one click handler,
-        // and none gets a header or tag here.
-        for (var itemIndex = 0; itemIndex < 5; itemIndex++)
+        // Five special-key entries share one click handler, which reads the action from the tag.
+        foreach (var (tag, header) in new[]
+                 {
+                     ("RefreshScreen", "화면 새로고침"),
+                     ("AltTab", "창 전환 (Alt + Tab)"),
+                     ("TaskManager", "작업 관리자 (Ctrl + Shift + Esc)"),
+                     ("WindowsKey", "시작 메뉴 (Win)"),
+                     ("RemoteCopy", "원격 복사 (Ctrl + C)")
+                 })
         {
-            var specialKeyItem = new WpfMenuItem();
+            var specialKeyItem = new WpfMenuItem { Tag = tag, Header = header };
             specialKeyItem.Click += RemoteSpecialKeyMenuItem_Click;
             RemoteSpecialKeysMenu.Items.Add(specialKeyItem);
         }
@@ -625,7 +666,7 @@ public partial class MainWindow : Window
         OperatorControlStatusText = new TextBlock();
         OperatorInputStatusText = new TextBlock();
         OperatorConnectionStatusText = new TextBlock();
-        OperatorEndSessionButton = new Button();
+        OperatorEndSessionButton = new Button { Content = "■  연결 종료" };
         OperatorEndSessionButton.Click += EndOperatorSession_Click;
 
         var toolbar = CreateRow(
@@ -704,7 +745,7 @@ public partial class MainWindow : Window
     private ScrollViewer BuildHistoryPage()
     {
         HistoryGrid = new DataGrid();
-        HistoryEmptyText = new TextBlock();
+        HistoryEmptyText = new TextBlock { Text = "아직 연결 기록이 없습니다. 기록은 프로그램이 실행되는 동안만 보관됩니다." };
         return new ScrollViewer { Content = CreateStack(HistoryGrid, HistoryEmptyText) };
     }
 
@@ -712,18 +753,18 @@ public partial class MainWindow : Window
     {
         SettingsVersionText = new TextBlock();
         SettingsUpdateStatusText = new TextBlock();
-        CheckUpdateButton = new Button();
+        CheckUpdateButton = new Button { Content = "업데이트 확인" };
         CheckUpdateButton.Click += CheckUpdate_Click;
         SettingsHostNameText = new TextBlock();
         SettingsExecutablePathText = new TextBlock();
-        StartWithWindowsCheck = new WpfCheckBox();
+        StartWithWindowsCheck = new WpfCheckBox { Content = "Windows 로그인 시 자동 실행" };
         StartWithWindowsCheck.Click += StartWithWindowsCheck_Click;
-        StartHostAfterLoginCheck = new WpfCheckBox();
-        StartupHostConnectionModeCombo = new ComboBox();
-        StartMinimizedCheck = new WpfCheckBox();
+        StartHostAfterLoginCheck = new WpfCheckBox { Content = "로그인 후 연결 대기 자동 시작" };
+        StartupHostConnectionModeCombo = CreateConnectionModeCombo();
+        StartMinimizedCheck = new WpfCheckBox { Content = "트레이로 최소화하여 시작" };
         StartupSettingsStatusText = new TextBlock();
         StartupSettingsPathText = new TextBlock();
-        SaveStartupSettingsButton = new Button();
+        SaveStartupSettingsButton = new Button { Content = "설정 저장" };
         SaveStartupSettingsButton.Click += SaveStartupSettings_Click;
 
         return new ScrollViewer
@@ -748,7 +789,7 @@ public partial class MainWindow : Window
     {
         // The close button and the reject button both call the reject handler, so dismissing the
         // dialog is treated as rejecting the request.
-        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
+        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right, Content = "✕" };
         closeButton.Click += RejectRequest_Click;
 
         // A Run keeps the requester name inline inside its TextBlock, so the text can be updated
@@ -758,12 +799,12 @@ public partial class MainWindow : Window
         requesterLine.Inlines.Add(ApprovalRequesterText);
         ApprovalDeviceText = new TextBlock();
         ApprovalFingerprintText = new TextBlock();
-        ApprovalViewCheck = new WpfCheckBox();
-        ApprovalControlCheck = new WpfCheckBox();
+        ApprovalViewCheck = new WpfCheckBox { Content = "화면 보기 허용" };
+        ApprovalControlCheck = new WpfCheckBox { Content = "원격 제어 허용" };
 
-        var approveButton = new Button();
+        var approveButton = new Button { Content = "승인" };
         approveButton.Click += ApproveRequest_Click;
-        var rejectButton = new Button();
+        var rejectButton = new Button { Content = "거절" };
         rejectButton.Click += RejectRequest_Click;
 
         var dialog = new Border
