@@ -241,6 +241,11 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
             if (!reply.Accepted)
             {
+                lock (_gate)
+                {
+                    _connectCancellation = null;
+                }
+
                 await stream.DisposeAsync().ConfigureAwait(false);
                 TransitionTo(RemoteSessionState.Idle);
                 return new OperatorConnectionResult(false, Guid.Empty, SessionPermissions.None, reply.Reason ?? "The host declined the connection.");
@@ -260,7 +265,16 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             // Connected is published before the first frame can be read, so a frame handler that
             // checks State and SessionId accepts it.
             TransitionTo(RemoteSessionState.Connected);
-            _receiveTask = Task.Run(() => ReceiveLoopAsync(stream, reply.SessionId, sessionCancellation.Token), CancellationToken.None);
+            var receiveTask = Task.Run(() => ReceiveLoopAsync(stream, reply.SessionId, sessionCancellation.Token), CancellationToken.None);
+            lock (_gate)
+            {
+                // A session that already finished has cleared its stream; its task is not kept.
+                if (ReferenceEquals(_stream, stream))
+                {
+                    _receiveTask = receiveTask;
+                }
+            }
+
             return new OperatorConnectionResult(true, reply.SessionId, reply.Permissions, reply.Reason ?? string.Empty);
         }
         catch (Exception exception)
@@ -349,10 +363,9 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
                 await HandleSessionMessageAsync(stream, sessionId, message, cancellationToken).ConfigureAwait(false);
             }
         }
-        catch (Exception exception) when (cancellationToken.IsCancellationRequested)
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
         {
             // The session was ended here; reading from the closed stream is expected to fail.
-            _ = exception;
         }
         catch (Exception exception)
         {
@@ -690,13 +703,21 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
         }
     }
 
-    public Task SelectMonitorAsync(int monitorIndex, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Shows one monitor, or all of them with -1. The host lists monitors only when they change,
+    /// so the selection is kept here once it was sent.
+    /// </summary>
+    public async Task SelectMonitorAsync(int monitorIndex, CancellationToken cancellationToken = default)
     {
         var sessionId = SessionId;
-        return SendAsync(sessionId, (stream, token) => _protocol.WriteJsonAsync(
+        await SendAsync(sessionId, (stream, token) => _protocol.WriteJsonAsync(
             stream,
             new ControlMessage { Type = ControlMessageType.SelectMonitor, SessionId = sessionId, SelectedMonitorIndex = monitorIndex },
-            token), cancellationToken);
+            token), cancellationToken).ConfigureAwait(false);
+        lock (_gate)
+        {
+            _selectedMonitorIndex = monitorIndex;
+        }
     }
 
     /// <summary>
@@ -786,7 +807,15 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
         if (!connected)
         {
-            connectCancellation?.Cancel();
+            try
+            {
+                connectCancellation?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The connection attempt finished in the meantime.
+            }
+
             return;
         }
 
@@ -830,12 +859,10 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     private async Task FinishSessionAsync(string? remoteReason, Exception? error)
     {
         Stream? stream;
-        CancellationTokenSource? sessionCancellation;
         string reason;
         lock (_gate)
         {
             stream = _stream;
-            sessionCancellation = _sessionCancellation;
             _stream = null;
             _sessionCancellation = null;
             _receiveTask = null;
@@ -852,7 +879,6 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             await stream.DisposeAsync().ConfigureAwait(false);
         }
 
-        sessionCancellation?.Dispose();
         foreach (var transferId in _pendingTransfers.Keys)
         {
             if (_pendingTransfers.TryRemove(transferId, out var pending))
