@@ -744,7 +744,7 @@ public partial class MainWindow : Window
 
     private ScrollViewer BuildHistoryPage()
     {
-        HistoryGrid = new DataGrid();
+        HistoryGrid = new DataGrid { IsReadOnly = true };
         HistoryEmptyText = new TextBlock { Text = "아직 연결 기록이 없습니다. 기록은 프로그램이 실행되는 동안만 보관됩니다." };
         return new ScrollViewer { Content = CreateStack(HistoryGrid, HistoryEmptyText) };
     }
