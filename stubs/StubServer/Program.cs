@@ -14,6 +14,7 @@ if (string.IsNullOrWhiteSpace(operatorKey))
 }
 
 app.MapManagement(operatorKey);
+app.MapUpdates();
 app.MapRelay();
 app.MapQuickSupport();
 app.Run();
