@@ -50,7 +50,14 @@ internal sealed class RelayHostTransportListener : IHostTransportListener
 
     public void Abort()
     {
-        _abort.Cancel();
+        // EndAsync may abort a listener that the listen loop has already disposed.
+        try
+        {
+            _abort.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
     }
 
     public ValueTask DisposeAsync()

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace RemoteSupport.App.Tests;
 
@@ -34,40 +32,41 @@ public sealed class StubServerProcess : IDisposable
         }
 
         var dll = Path.Combine(root, "stubs", "StubServer", "bin", "Debug", "net10.0", "StubServer.dll");
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
+        // Port 0: the server binds a free port itself and logs it, so no other process can take
+        // the port between choosing and binding it.
+        var info = new ProcessStartInfo("dotnet")
         {
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var info = new ProcessStartInfo("dotnet")
+            ArgumentList = { dll, "--urls", "http://127.0.0.1:0", "--operator-key", OperatorKey },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        arguments.ToList().ForEach(info.ArgumentList.Add);
+        var listening = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var process = new Process { StartInfo = info };
+        process.OutputDataReceived += (_, e) =>
+        {
+            const string Marker = "Now listening on: http://127.0.0.1:";
+            if (e.Data is null)
             {
-                ArgumentList = { dll, "--urls", $"http://127.0.0.1:{port}", "--operator-key", OperatorKey },
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            arguments.ToList().ForEach(info.ArgumentList.Add);
-            var process = Process.Start(info) ?? throw new InvalidOperationException("The stub server did not start.");
-            process.OutputDataReceived += static (_, _) => { };
-            process.ErrorDataReceived += static (_, _) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            var server = new StubServerProcess(process, port);
-            for (var attempt = 0; attempt < 100; attempt++)
-            {
-                try
-                {
-                    using var client = new TcpClient();
-                    await client.ConnectAsync(IPAddress.Loopback, port);
-                    return server;
-                }
-                catch (SocketException) when (!process.HasExited)
-                {
-                    await Task.Delay(100);
-                }
+                listening.TrySetException(new InvalidOperationException("The stub server exited before it listened."));
             }
-
-            server.Dispose();
-            throw new InvalidOperationException("The stub server did not listen in time.");
+            else if (e.Data.Contains(Marker, StringComparison.Ordinal))
+            {
+                listening.TrySetResult(int.Parse(e.Data[(e.Data.IndexOf(Marker, StringComparison.Ordinal) + Marker.Length)..].Trim()));
+            }
+        };
+        process.ErrorDataReceived += static (_, _) => { };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            return new StubServerProcess(process, await listening.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        catch
+        {
+            new StubServerProcess(process, 0).Dispose();
+            throw;
         }
     }
 
