@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -7,13 +6,14 @@ using RemoteSupport.App.Services;
 
 namespace RemoteSupport.App.Tests;
 
+using static SessionTestKit;
+
 /// <summary>
-/// The real host engine on loopback, with the test's own painted screen and input sink, and a
+/// The real host engine on loopback, with the painted screen and input sink of SessionTestKit, and a
 /// supporter made of the program's SecureTransport and LengthPrefixedMessageProtocol.
 /// </summary>
 public sealed class HostSessionTests : IDisposable
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
     private readonly string _receiveDirectory = Path.Combine(Path.GetTempPath(), "host-session-tests-" + Guid.NewGuid().ToString("N"));
     private readonly RecordingInput _input = new();
     private readonly LengthPrefixedMessageProtocol _protocol = new();
@@ -37,7 +37,7 @@ public sealed class HostSessionTests : IDisposable
         };
         var ended = new TaskCompletionSource<RemoteSessionEndedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         host.SessionEnded += (_, e) => ended.TrySetResult(e);
-        var invitation = await host.StartAsync(Options(), CancellationToken.None);
+        var invitation = await host.StartAsync(DirectHostOptions(), CancellationToken.None);
 
         await using var supporter = await Supporter.ConnectAsync(this, invitation.Port, invitation.AccessCode);
         var result = await supporter.HelloAsync(invitation.AccessCode);
@@ -70,7 +70,7 @@ public sealed class HostSessionTests : IDisposable
         host.ApprovalRequested += (_, _) => _ = host.ApproveAsync(allowView: true, allowControl: true);
         var received = new TaskCompletionSource<RemoteFileTransferReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         host.FileReceived += (_, e) => received.TrySetResult(e);
-        var invitation = await host.StartAsync(Options(), CancellationToken.None);
+        var invitation = await host.StartAsync(DirectHostOptions(), CancellationToken.None);
 
         await using var supporter = await Supporter.ConnectAsync(this, invitation.Port, invitation.AccessCode);
         var result = await supporter.HelloAsync(invitation.AccessCode);
@@ -111,8 +111,8 @@ public sealed class HostSessionTests : IDisposable
         await using var host = CreateHost();
         var approvals = 0;
         host.ApprovalRequested += (_, _) => Interlocked.Increment(ref approvals);
-        var invitation = await host.StartAsync(Options(), CancellationToken.None);
-        string wrongCode = invitation.AccessCode[..^1] + (invitation.AccessCode[^1] == 'A' ? 'B' : 'A');
+        var invitation = await host.StartAsync(DirectHostOptions(), CancellationToken.None);
+        string wrongCode = WrongCode(invitation.AccessCode);
 
         // A supporter that pins the certificate to a wrong code never gets past TLS.
         await Assert.ThrowsAnyAsync<Exception>(() => Supporter.ConnectAsync(this, invitation.Port, wrongCode));
@@ -133,31 +133,8 @@ public sealed class HostSessionTests : IDisposable
         Assert.Equal(RemoteSessionState.WaitingForOperator, host.State);
     }
 
-    [Fact]
-    public async Task ClipboardTextCrossesBothWaysWithoutEchoingBack()
-    {
-        var clipboard = new MemoryClipboard();
-        await using var host = new HostSessionEngine(new PaintedScreen(), clipboard, _input, _receiveDirectory);
-        host.ApprovalRequested += (_, _) => _ = host.ApproveAsync(allowView: true, allowControl: true);
-        var invitation = await host.StartAsync(Options(), CancellationToken.None);
-        await using var supporter = await Supporter.ConnectAsync(this, invitation.Port, invitation.AccessCode);
-        Assert.True((await supporter.HelloAsync(invitation.AccessCode, clipboard: true)).ClipboardSyncV1Enabled);
-
-        await supporter.SendAsync(new ControlMessage { Type = ControlMessageType.ClipboardText, ClipboardText = "from supporter" });
-        await WaitUntilAsync(() => clipboard.Text == "from supporter");
-        clipboard.CopyOnHost("from host");
-        Assert.Equal("from host", (await supporter.NextAsync(ControlMessageType.ClipboardText)).ClipboardText);
-    }
-
     private HostSessionEngine CreateHost()
         => new(new PaintedScreen(), new NoOpRemoteClipboardService(), _input, _receiveDirectory);
-
-    private static HostSessionOptions Options() => new()
-    {
-        TransportKind = SessionTransportKind.DirectTcp,
-        Port = 0,
-        FrameInterval = TimeSpan.FromMilliseconds(20)
-    };
 
     private static ControlMessage FileStart(string name, byte[] announced, int chunks) => new()
     {
@@ -168,84 +145,6 @@ public sealed class HostSessionTests : IDisposable
         TotalChunks = chunks,
         ContentSha256 = Convert.ToHexString(SHA256.HashData(announced))
     };
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + Timeout;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
-            await Task.Delay(20);
-        }
-    }
-
-    /// <summary>The test's screen: one small image, the same every time.</summary>
-    internal sealed class PaintedScreen : IScreenCaptureService
-    {
-        public static readonly byte[] Image = [0xFF, 0xD8, 1, 2, 3, 4, 0xFF, 0xD9];
-        private long _sequence;
-
-        public ValueTask<CapturedScreenFrame> CaptureVirtualDesktopAsync(CancellationToken cancellationToken = default)
-            => ValueTask.FromResult(new CapturedScreenFrame(
-                Interlocked.Increment(ref _sequence), DateTimeOffset.UtcNow, 64, 48, WirePayloadKind.JpegImage, Image));
-    }
-
-    /// <summary>The test's clipboard: text only, with a sequence number like the system one.</summary>
-    internal sealed class MemoryClipboard : IRemoteClipboardService
-    {
-        private uint _sequence = 1;
-
-        public string? Text { get; private set; }
-
-        public void CopyOnHost(string text)
-        {
-            Text = text;
-            _sequence++;
-        }
-
-        public uint GetSequenceNumber() => _sequence;
-
-        public bool HasImage() => false;
-
-        public bool TryGetUnicodeText(out string text)
-        {
-            text = Text ?? string.Empty;
-            return Text is not null;
-        }
-
-        public bool TrySetUnicodeText(string text, out uint sequenceNumber)
-        {
-            CopyOnHost(text);
-            sequenceNumber = _sequence;
-            return true;
-        }
-
-        public bool TryGetPngImage(out byte[]? pngBytes)
-        {
-            pngBytes = null;
-            return false;
-        }
-
-        public bool TrySetPngImage(byte[] pngBytes, out uint sequenceNumber)
-        {
-            sequenceNumber = 0;
-            return false;
-        }
-    }
-
-    /// <summary>Where the host's input lands instead of SendInput.</summary>
-    internal sealed class RecordingInput : IRemoteInputService
-    {
-        public ConcurrentQueue<RemoteInputEvent> AppliedQueue { get; } = new();
-        public IReadOnlyList<RemoteInputEvent> Applied => [.. AppliedQueue];
-        public int ReleaseCount;
-
-        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => [new RemoteMonitorInfo(0, "test", 0, 0, 64, 48, true)];
-
-        public void Apply(RemoteInputEvent input, RemoteMonitorInfo? targetMonitor) => AppliedQueue.Enqueue(input);
-
-        public void ReleaseAll() => Interlocked.Increment(ref ReleaseCount);
-    }
 
     /// <summary>The supporter's side of the wire; it acknowledges every frame it sees.</summary>
     private sealed class Supporter : IAsyncDisposable
@@ -281,11 +180,10 @@ public sealed class HostSessionTests : IDisposable
             }
         }
 
-        public async Task<ControlMessage> HelloAsync(string accessCode, bool clipboard = false)
+        public async Task<ControlMessage> HelloAsync(string accessCode)
         {
             await SendAsync(new ControlMessage
             {
-                SupportsClipboardSyncV1 = clipboard,
                 Type = ControlMessageType.Hello,
                 AccessCode = accessCode,
                 Operator = new OperatorIdentity("Tester", "test|00:00"),

@@ -7,22 +7,23 @@ using RemoteSupport.Server.Engine.Security;
 
 namespace RemoteSupport.App.Tests;
 
+using static SessionTestKit;
+
 /// <summary>
-/// The supporter's engine against the real host engine on loopback, with the host tests' painted
+/// The supporter's engine against the real host engine on loopback, with SessionTestKit's painted
 /// screen, input sink and clipboard.
 /// </summary>
 public sealed class OperatorSessionTests : IAsyncLifetime
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
     private readonly string _receiveDirectory = Path.Combine(Path.GetTempPath(), "operator-session-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly HostSessionTests.RecordingInput _input = new();
-    private readonly HostSessionTests.MemoryClipboard _clipboard = new();
+    private readonly RecordingInput _input = new();
+    private readonly MemoryClipboard _clipboard = new();
     private readonly OperatorSessionEngine _operator = new();
     private HostSessionEngine _host = null!;
 
     public Task InitializeAsync()
     {
-        _host = new HostSessionEngine(new HostSessionTests.PaintedScreen(), _clipboard, _input, _receiveDirectory);
+        _host = new HostSessionEngine(new PaintedScreen(), _clipboard, _input, _receiveDirectory);
         _host.ApprovalRequested += (_, _) => _ = _host.ApproveAsync(allowView: true, allowControl: true);
         return Task.CompletedTask;
     }
@@ -60,7 +61,7 @@ public sealed class OperatorSessionTests : IAsyncLifetime
         var frame = await firstFrame.Task.WaitAsync(Timeout);
         Assert.Equal(result.SessionId, frame.SessionId);
         Assert.Equal(WirePayloadKind.JpegImage, frame.Frame.ImageFormat);
-        Assert.Equal(HostSessionTests.PaintedScreen.Image, frame.Frame.ImageBytes);
+        Assert.Equal(PaintedScreen.Image, frame.Frame.ImageBytes);
         Assert.Equal((64, 48), (frame.Frame.PixelWidth, frame.Frame.PixelHeight));
         Assert.True(_operator.TryPresentCurrentFrame(frame.SessionId, frame.Frame.Sequence, () => { }));
         Assert.False(_operator.TryPresentCurrentFrame(frame.SessionId, frame.Frame.Sequence - 1, () => { }));
@@ -132,16 +133,16 @@ public sealed class OperatorSessionTests : IAsyncLifetime
     [Fact]
     public async Task WrongCodeFailsTheCertificatePinAndARefusalIsAnUnapprovedResult()
     {
-        var invitation = await _host.StartAsync(Options(), CancellationToken.None);
-        string wrongCode = invitation.AccessCode[..^1] + (invitation.AccessCode[^1] == 'A' ? 'B' : 'A');
+        var invitation = await _host.StartAsync(DirectHostOptions(), CancellationToken.None);
+        string wrongCode = WrongCode(invitation.AccessCode);
 
         await Assert.ThrowsAsync<AuthenticationException>(() => _operator.ConnectAsync(Connection(invitation.Port, wrongCode), CancellationToken.None));
         Assert.Equal(RemoteSessionState.Faulted, _operator.State);
 
         // The same engine tries again with the right code; this time the host's user says no.
-        await using var refusingHost = new HostSessionEngine(new HostSessionTests.PaintedScreen(), _clipboard, _input, _receiveDirectory);
+        await using var refusingHost = new HostSessionEngine(new PaintedScreen(), _clipboard, _input, _receiveDirectory);
         refusingHost.ApprovalRequested += (_, _) => _ = refusingHost.RejectAsync("not now");
-        var refusing = await refusingHost.StartAsync(Options(), CancellationToken.None);
+        var refusing = await refusingHost.StartAsync(DirectHostOptions(), CancellationToken.None);
         var result = await _operator.ConnectAsync(Connection(refusing.Port, refusing.AccessCode), CancellationToken.None);
         Assert.False(result.Approved);
         Assert.Equal("not now", result.Reason);
@@ -218,17 +219,10 @@ public sealed class OperatorSessionTests : IAsyncLifetime
 
     private async Task<OperatorConnectionResult> ConnectAsync()
     {
-        var invitation = await _host.StartAsync(Options(), CancellationToken.None);
+        var invitation = await _host.StartAsync(DirectHostOptions(), CancellationToken.None);
         using var timeout = new CancellationTokenSource(Timeout);
         return await _operator.ConnectAsync(Connection(invitation.Port, invitation.AccessCode), timeout.Token);
     }
-
-    private static HostSessionOptions Options() => new()
-    {
-        TransportKind = SessionTransportKind.DirectTcp,
-        Port = 0,
-        FrameInterval = TimeSpan.FromMilliseconds(20)
-    };
 
     private static OperatorConnectionOptions Connection(int port, string accessCode) => new()
     {
@@ -239,16 +233,6 @@ public sealed class OperatorSessionTests : IAsyncLifetime
         // The host reads its cursor through user32, which these machines do not have.
         EnableRemoteCursorV1 = false
     };
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + Timeout;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
-            await Task.Delay(20);
-        }
-    }
 
     private sealed class SynchronousProgress(Action<RemoteFileTransferProgress> report) : IProgress<RemoteFileTransferProgress>
     {

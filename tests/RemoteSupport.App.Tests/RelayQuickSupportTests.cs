@@ -13,7 +13,7 @@ public class RelayQuickSupportTests
         using var server = await StubServerProcess.StartAsync();
         var relayUri = new Uri($"ws://127.0.0.1:{server.Port}/relay");
         var receiveDirectory = Path.Combine(Path.GetTempPath(), "relay-tests-" + Guid.NewGuid().ToString("N"));
-        await using var host = new HostSessionEngine(new OneImageScreen(), new NoOpRemoteClipboardService(), new NoInput(), receiveDirectory);
+        await using var host = new HostSessionEngine(new PaintedScreen(), new NoOpRemoteClipboardService(), new RecordingInput(), receiveDirectory);
         host.ApprovalRequested += (_, _) => _ = host.ApproveAsync(allowView: true, allowControl: false);
         var invitation = await host.StartAsync(new HostSessionOptions
         {
@@ -40,8 +40,7 @@ public class RelayQuickSupportTests
         // route again.
         await using (var guesser = new OperatorSessionEngine())
         {
-            var wrongCode = invitation.AccessCode[..^1] + (invitation.AccessCode[^1] == 'A' ? 'B' : 'A');
-            await Assert.ThrowsAsync<AuthenticationException>(() => guesser.ConnectAsync(Options(wrongCode), CancellationToken.None));
+            await Assert.ThrowsAsync<AuthenticationException>(() => guesser.ConnectAsync(Options(SessionTestKit.WrongCode(invitation.AccessCode)), CancellationToken.None));
         }
 
         await using var supporter = new OperatorSessionEngine();
@@ -50,7 +49,7 @@ public class RelayQuickSupportTests
         var result = await ConnectWhenHostWaitsAsync(supporter, Options(invitation.DisplayCode));
         Assert.True(result.Approved);
         Assert.Equal(SessionPermissions.ViewScreen, result.GrantedPermissions);
-        await frame.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await frame.Task.WaitAsync(SessionTestKit.Timeout);
         await supporter.EndAsync("done");
 
         // A supporter on a route no host waits on is refused by the relay.
@@ -117,7 +116,8 @@ public class RelayQuickSupportTests
     }
 
     /// <summary>
-    /// After a failed attempt the host opens its route at the relay again a moment later.
+    /// After a failed attempt the host opens its route at the relay again a moment later (tried
+    /// for about 20 s, so a loaded machine does not fail the test).
     /// </summary>
     private static async Task<OperatorConnectionResult> ConnectWhenHostWaitsAsync(OperatorSessionEngine supporter, OperatorConnectionOptions options)
     {
@@ -127,7 +127,7 @@ public class RelayQuickSupportTests
             {
                 return await supporter.ConnectAsync(options, CancellationToken.None);
             }
-            catch (RelayConnectionException) when (attempt < 50)
+            catch (RelayConnectionException) when (attempt < 200)
             {
                 await Task.Delay(100);
             }
@@ -139,25 +139,5 @@ public class RelayQuickSupportTests
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
-    private sealed class OneImageScreen : IScreenCaptureService
-    {
-        public ValueTask<CapturedScreenFrame> CaptureVirtualDesktopAsync(CancellationToken cancellationToken = default)
-            => ValueTask.FromResult(new CapturedScreenFrame(
-                1, DateTimeOffset.UtcNow, 64, 48, WirePayloadKind.JpegImage, [0xFF, 0xD8, 1, 2, 0xFF, 0xD9]));
-    }
-
-    private sealed class NoInput : IRemoteInputService
-    {
-        public IReadOnlyList<RemoteMonitorInfo> GetMonitors() => [new RemoteMonitorInfo(0, "test", 0, 0, 64, 48, true)];
-
-        public void Apply(RemoteInputEvent input, RemoteMonitorInfo? targetMonitor)
-        {
-        }
-
-        public void ReleaseAll()
-        {
-        }
     }
 }

@@ -15,8 +15,7 @@ public class SecureTransportTests
         Assert.NotNull(OneTimeCodeService.Normalize(identity.AccessCode.DisplayCode));
 
         Assert.True(await HandshakeAsync(identity, identity.AccessCode.DisplayCode));
-        var other = identity.AccessCode.Code[..^1] + (identity.AccessCode.Code[^1] == 'A' ? 'B' : 'A');
-        Assert.False(await HandshakeAsync(identity, other));
+        Assert.False(await HandshakeAsync(identity, SessionTestKit.WrongCode(identity.AccessCode.Code)));
     }
 
     [Fact]
