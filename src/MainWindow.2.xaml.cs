@@ -673,6 +673,7 @@ public partial class MainWindow : Window
             {
                 // Inserted at index 0 so the newest history row appears first.
                 _history.Insert(0, row);
+                UpdateHistoryEmptyState();
             }
         };
         window.PreferredViewChanged += (_, preference) =>
