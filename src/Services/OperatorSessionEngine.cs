@@ -592,6 +592,13 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             {
                 if (action.Input is not null)
                 {
+                    // The host numbers only reliable input; a mouse move carries 0.
+                    if (action.Input.Kind == RemoteInputKind.MouseMove)
+                    {
+                        batch.Add(new ControlMessage { Type = ControlMessageType.Input, SessionId = sessionId, Input = action.Input, InputSequence = 0 });
+                        continue;
+                    }
+
                     var sequence = Interlocked.Increment(ref _nextInputSequence);
                     batch.Add(new ControlMessage { Type = ControlMessageType.Input, SessionId = sessionId, Input = action.Input, InputSequence = sequence });
                     sentInputs.Add(sequence);
