@@ -528,11 +528,13 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             throw new RemoteProtocolException("The screen frame header is invalid.");
         }
 
-        string? cursorShape = message.CursorShape;
+        // The host names the cursor only when it changes, and the window reads it from the frames
+        // it presents (the last of a batch), so every frame carries the latest shape.
+        string? cursorShape;
         lock (_gate)
         {
-            cursorShape ??= _pendingCursorShape;
-            _pendingCursorShape = null;
+            cursorShape = message.CursorShape ?? _pendingCursorShape;
+            _pendingCursorShape = cursorShape;
         }
 
         _latency.RecordOperatorFrameReceived(message.FrameSequence);
