@@ -135,7 +135,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            if (_listenerTask is not null || _state is > RemoteSessionState.Idle and < RemoteSessionState.Ended)
+            // A listener that has already ended its session may still be finishing (ListenLoopAsync
+            // raises SessionEnded before it lets go of _listenerTask); a new start is allowed then.
+            if (_state is > RemoteSessionState.Idle and < RemoteSessionState.Ended)
             {
                 throw new InvalidOperationException("The host session is already running.");
             }
