@@ -190,8 +190,8 @@ internal sealed record ControlMessage
 
     /// <summary>
     /// 远端鼠标形状（v1.1.0 远端鼠标补全，Additive Minor）。
-    /// 仅在 <see cref="ControlMessageType.CursorShapeUpdated"/> 时有意义：
-    /// 编码形状载荷为 UTF-8 JSON（Base64 文本），仅含形状字段、不含任何账户信息；
+    /// 随帧信息（或 <see cref="ControlMessageType.CursorShapeUpdated"/>）发送，内容为形状名（如 Arrow、IBeam、Hand），
+    /// 仅含形状、不含任何账户信息；
     /// 传 NULL/缺省即“移除形状、镜像端切回本机直显”。旧端忽略。
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
