@@ -78,14 +78,19 @@ public sealed class OperatorSessionTests : IAsyncLifetime
     {
         await ConnectAsync();
 
+        // The view sends pointer moves unnumbered among the numbered clicks and keys; a move must
+        // not end the session.
         await _operator.SendActionBatchAsync(
         [
+            OutboundOperatorAction.FromInput(RemoteInputEvent.MouseMove(0.5, 0.25)),
             OutboundOperatorAction.FromInput(RemoteInputEvent.MouseButtonEvent(0.5, 0.25, RemoteMouseButton.Left, true)),
+            OutboundOperatorAction.FromInput(RemoteInputEvent.MouseMove(0.6, 0.25)),
             OutboundOperatorAction.FromInput(RemoteInputEvent.Key(0x41, true))
         ], CancellationToken.None);
 
-        await WaitUntilAsync(() => _input.Applied.Count == 2);
-        Assert.Equal([RemoteInputKind.MouseButton, RemoteInputKind.Key], _input.Applied.Select(e => e.Kind));
+        IEnumerable<RemoteInputKind> ClicksAndKeys() => _input.Applied.Select(e => e.Kind).Where(kind => kind != RemoteInputKind.MouseMove);
+        await WaitUntilAsync(() => ClicksAndKeys().Count() == 2);
+        Assert.Equal([RemoteInputKind.MouseButton, RemoteInputKind.Key], ClicksAndKeys());
     }
 
     [Fact]
