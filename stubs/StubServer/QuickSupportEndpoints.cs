@@ -1,3 +1,6 @@
+// Stand-in for the quick-support server: waiting rooms with a 6-digit PIN, the queue of waiting
+// requests and resolve by PIN. It is not the real service: it keeps everything in memory and listens
+// on loopback only.
 using System.Security.Cryptography;
 
 namespace StubServer;

@@ -1,3 +1,5 @@
+// Stand-in for the internet relay: it pairs a host and a supporter on one route ID and passes bytes
+// both ways. It is not the real service: it keeps everything in memory and listens on loopback only.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;

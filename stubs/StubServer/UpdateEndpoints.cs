@@ -1,3 +1,5 @@
+// Stand-in for the update server: it serves one update manifest and its file, as published on its
+// command line. It is not the real service and listens on loopback only.
 using System.Security.Cryptography;
 
 namespace StubServer;
