@@ -844,16 +844,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     }
                     break;
                 case ControlMessageType.ClipboardImage:
-                    WireFrame? imageFrame = await _protocol.ReadFrameAsync(stream, cancellationToken).ConfigureAwait(false);
-                    if (imageFrame is null || imageFrame.Kind != WirePayloadKind.PngImage)
-                    {
-                        throw new RemoteProtocolException("The clipboard image frame is missing.");
-                    }
-                    if (clipboardImageV1Enabled && controlAllowed)
-                    {
-                        RemoteClipboardImageValidator.ValidatePngOrThrow(imageFrame.Payload);
-                        inputCoalescer.EnqueueClipboardImage(imageFrame.Payload);
-                    }
+                    await ReceiveClipboardImageAsync(stream, clipboardImageV1Enabled && controlAllowed, inputCoalescer, cancellationToken)
+                        .ConfigureAwait(false);
                     break;
                 case ControlMessageType.SelectMonitor:
                     if (multiMonitorV1Enabled && message.SelectedMonitorIndex is int selected &&
@@ -892,6 +884,28 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 default:
                     throw new RemoteProtocolException($"The supporter sent an unexpected {message.Type} message.");
             }
+        }
+    }
+
+    /// <summary>
+    /// Reads the PNG frame that follows a ClipboardImage message; it is checked and queued only
+    /// when accepted, else dropped.
+    /// </summary>
+    private async Task ReceiveClipboardImageAsync(
+        SslStream stream,
+        bool accepted,
+        HostInputCoalescer inputCoalescer,
+        CancellationToken cancellationToken)
+    {
+        WireFrame? imageFrame = await _protocol.ReadFrameAsync(stream, cancellationToken).ConfigureAwait(false);
+        if (imageFrame is null || imageFrame.Kind != WirePayloadKind.PngImage)
+        {
+            throw new RemoteProtocolException("The clipboard image frame is missing.");
+        }
+        if (accepted)
+        {
+            RemoteClipboardImageValidator.ValidatePngOrThrow(imageFrame.Payload);
+            inputCoalescer.EnqueueClipboardImage(imageFrame.Payload);
         }
     }
 
@@ -1294,16 +1308,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             }
                             break;
                         case ControlMessageType.ClipboardImage:
-                            WireFrame? imageFrame = await _protocol.ReadFrameAsync(inputStream, cancellationToken).ConfigureAwait(false);
-                            if (imageFrame is null || imageFrame.Kind != WirePayloadKind.PngImage)
-                            {
-                                throw new RemoteProtocolException("The clipboard image frame is missing.");
-                            }
-                            if (clipboardImageV1Enabled && controlAllowed)
-                            {
-                                RemoteClipboardImageValidator.ValidatePngOrThrow(imageFrame.Payload);
-                                inputCoalescer.EnqueueClipboardImage(imageFrame.Payload);
-                            }
+                            await ReceiveClipboardImageAsync(inputStream, clipboardImageV1Enabled && controlAllowed, inputCoalescer, cancellationToken)
+                                .ConfigureAwait(false);
                             break;
                         default:
                             throw new RemoteProtocolException($"The input channel sent an unexpected {message.Type} message.");
