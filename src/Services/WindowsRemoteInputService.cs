@@ -44,10 +44,6 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
     private const uint KEYEVENTF_KEYUP = 0x0002;
     private const uint KEYEVENTF_UNICODE = 0x0004;
     private const ushort VK_BACK = 0x08;
-    private const int SM_XVIRTUALSCREEN = 76;
-    private const int SM_YVIRTUALSCREEN = 77;
-    private const int SM_CXVIRTUALSCREEN = 78;
-    private const int SM_CYVIRTUALSCREEN = 79;
 
     private readonly object _gate = new();
     private readonly HashSet<ushort> _pressedKeys = new();
@@ -195,10 +191,11 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
     /// </summary>
     private static INPUT MouseInput(RemoteInputEvent input, RemoteMonitorInfo? target, uint extraFlags, uint mouseData)
     {
-        int virtualLeft = GetSystemMetrics(SM_XVIRTUALSCREEN);
-        int virtualTop = GetSystemMetrics(SM_YVIRTUALSCREEN);
-        int virtualWidth = Math.Max(1, GetSystemMetrics(SM_CXVIRTUALSCREEN));
-        int virtualHeight = Math.Max(1, GetSystemMetrics(SM_CYVIRTUALSCREEN));
+        DesktopCaptureGeometry desktop = WindowsScreenCaptureService.GetVirtualDesktopBounds();
+        int virtualLeft = desktop.Left;
+        int virtualTop = desktop.Top;
+        int virtualWidth = Math.Max(1, desktop.PixelWidth);
+        int virtualHeight = Math.Max(1, desktop.PixelHeight);
         double left = target?.Left ?? virtualLeft;
         double top = target?.Top ?? virtualTop;
         double width = target?.PixelWidth ?? virtualWidth;
@@ -285,7 +282,4 @@ internal sealed class WindowsRemoteInputService : IRemoteInputService
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, [In] INPUT[] inputs, int size);
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int index);
 }
