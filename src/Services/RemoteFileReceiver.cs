@@ -60,12 +60,6 @@ internal sealed class RemoteFileReceiver : IDisposable
             var stream = new FileStream(partPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             var transfer = new Transfer(transferId, safeName, totalBytes.Value, totalChunks.Value, expectedHash, partPath, stream);
             _transfers.Add(transferId, transfer);
-            if (totalChunks.Value == 0)
-            {
-                // An empty file is complete as soon as it is announced; the caller asks for it with
-                // the first chunk index, which is never sent.
-                transfer.ReadyToComplete = true;
-            }
         }
     }
 
@@ -112,13 +106,13 @@ internal sealed class RemoteFileReceiver : IDisposable
         }
     }
 
-    /// <summary>Finishes an announced empty file.</summary>
+    /// <summary>Finishes an announced empty file: with no chunks due, it is complete at once.</summary>
     public RemoteFileReceiveResult? TryCompleteEmpty(string transferId)
     {
         Transfer? transfer;
         lock (_gate)
         {
-            if (!_transfers.TryGetValue(transferId, out transfer) || !transfer.ReadyToComplete)
+            if (!_transfers.TryGetValue(transferId, out transfer) || transfer.TotalChunks != 0)
                 return null;
         }
 
@@ -223,7 +217,6 @@ internal sealed class RemoteFileReceiver : IDisposable
         public IncrementalHash Hash { get; } = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         public long ReceivedBytes { get; set; }
         public int NextChunk { get; set; }
-        public bool ReadyToComplete { get; set; }
 
         public void Discard()
         {
