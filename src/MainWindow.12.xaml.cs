@@ -70,7 +70,8 @@ public partial class MainWindow : Window
     private static readonly TimeSpan LegacyMouseMoveInterval = TimeSpan.FromMilliseconds(33);
     private static readonly LatestFramePresentationPolicy RemoteFramePresentationPolicy = new();
     private static readonly TimeSpan RemoteSharpnessSettleDelay = TimeSpan.FromMilliseconds(200);
-    private static readonly Uri DefaultRelayUri = new("wss://relay.example/relay");
+    private static readonly Uri DefaultRelayUri = new(
+        Environment.GetEnvironmentVariable("REMOTESUPPORT_RELAY_URI") is { Length: > 0 } relay ? relay : "wss://relay.example/relay");
     /// <summary>
     /// Back-off schedule for automatic restarts, growing from 0.3 s to 30 s. The six steps add up
     /// to 48.3 seconds.

@@ -27,8 +27,7 @@ public partial class MainWindow
     private async void ManagedDevices_DeleteRequested(object? sender, ManagedDeviceDeleteRequestedEventArgs e)
     {
         // The whole delete, dialog excluded, is limited to 15 seconds.
-        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-        await DeleteManagedDeviceAsync(e.Device, cancellation.Token);
+        await DeleteManagedDeviceAsync(e.Device);
     }
 
     private async Task DeleteManagedDeviceAsync(ManagedDevice device, CancellationToken ct = default)
@@ -71,6 +70,7 @@ public partial class MainWindow
         {
             // A management stop also aborts the delete.
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(management.Token, ct);
+            linked.CancelAfter(TimeSpan.FromSeconds(15));
             await client.DeleteDeviceAsync(credential, device.Id, linked.Token);
         }
         catch (Exception exception) when (!IsFatalException(exception))

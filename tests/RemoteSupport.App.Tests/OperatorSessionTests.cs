@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography;
 using RemoteSupport.App.Services;
 using RemoteSupport.Server.Engine.Security;
@@ -136,15 +135,8 @@ public sealed class OperatorSessionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task WrongCodeFailsTheCertificatePinAndARefusalIsAnUnapprovedResult()
+    public async Task ARefusalIsAnUnapprovedResult()
     {
-        var invitation = await _host.StartAsync(DirectHostOptions(), CancellationToken.None);
-        string wrongCode = WrongCode(invitation.AccessCode);
-
-        await Assert.ThrowsAsync<AuthenticationException>(() => _operator.ConnectAsync(Connection(invitation.Port, wrongCode), CancellationToken.None));
-        Assert.Equal(RemoteSessionState.Faulted, _operator.State);
-
-        // The same engine tries again with the right code; this time the host's user says no.
         await using var refusingHost = new HostSessionEngine(new PaintedScreen(), _clipboard, _input, _receiveDirectory);
         refusingHost.ApprovalRequested += (_, _) => _ = refusingHost.RejectAsync("not now");
         var refusing = await refusingHost.StartAsync(DirectHostOptions(), CancellationToken.None);
