@@ -608,8 +608,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             bool tileMode = hello.ScreenCapabilities.HasFlag(ScreenTransferCapabilities.TileDeltaBgr24V1) &&
                             _screenCaptureService is IBgr24ScreenCaptureService;
             ScreenTransferMode screenTransferMode = tileMode ? ScreenTransferMode.TileDeltaBgr24V1 : ScreenTransferMode.FullFrameJpeg;
-            // Features the host can serve without an outside server; the UDP media relay, WebRTC
-            // and the second (dedicated input) route are not offered.
+            // Each feature is on when the supporter's hello asks for it. UDP media runs on direct
+            // sessions only: over the relay the host's address is unknown and there is no UDP
+            // relay. WebRTC stays unoffered: the project has no WebRTC stack.
             bool incrementalTileDeltaV2 = tileMode && hello.SupportsIncrementalTileDeltaV2;
             bool jpegTileDeltaV3 = incrementalTileDeltaV2 && hello.SupportsJpegTileDeltaV3;
             bool motionPreviewJpegV1 = tileMode && hello.SupportsMotionPreviewJpegV1;
@@ -621,10 +622,10 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             bool clipboardImageV1 = clipboardSyncV1 && hello.SupportsClipboardImageV1;
             bool multiMonitorV1 = hello.SupportsMultiMonitorV1;
             bool fileTransferV1 = hello.SupportsFileTransferV1;
-            const bool dedicatedInputChannelV1 = false;
-            const bool udpMediaTransportV1 = false;
-            const bool udpLargeFrameV2 = false;
-            const bool udpWheelInputV1 = false;
+            bool dedicatedInputChannelV1 = hello.SupportsDedicatedInputChannelV1;
+            bool udpMediaTransportV1 = hello.SupportsUdpMediaTransportV1 && _options.TransportKind != SessionTransportKind.InternetRelay;
+            bool udpLargeFrameV2 = udpMediaTransportV1 && hello.SupportsUdpLargeFrameV2;
+            bool udpWheelInputV1 = udpMediaTransportV1 && hello.SupportsUdpWheelInputV1;
             const bool webRtcTransportV1 = false;
 
             sessionCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -1219,7 +1220,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     /// <summary>
     /// Offers a second authenticated connection that carries only input (and clipboard), so input
     /// never waits behind screen frames. The host listens on a fresh port (its number is the
-    /// InputRouteId); the supporter connects, runs TLS against the same certificate and sends
+    /// InputRouteId), or on a relayed session waits on a fresh route of the same relay (its ID is
+    /// the InputRouteId); the supporter connects, runs TLS against the same certificate and sends
     /// InputChannelHello with the session id and InputChannelToken.
     /// </summary>
     private async Task RunDedicatedInputChannelAsync(
@@ -1234,13 +1236,14 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
     {
         // The UDP offer, when there is one, goes out and is taken up first.
         await udpReady.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
-        await using TcpHostTransportListener listener = TcpHostTransportListener.Start(0);
+        var created = await CreateTransportListenerAsync(_options with { Port = 0 }, cancellationToken).ConfigureAwait(false);
+        await using IHostTransportListener listener = created.Listener;
         string token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         await SendSessionMessageAsync(stream, new ControlMessage
         {
             Type = ControlMessageType.InputChannelOffer,
             SessionId = sessionId,
-            InputRouteId = listener.Port.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            InputRouteId = created.RelayRouteId ?? created.Port.ToString(System.Globalization.CultureInfo.InvariantCulture),
             InputChannelToken = token
         }, null, cancellationToken).ConfigureAwait(false);
 
@@ -1321,7 +1324,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
     /// <summary>
     /// Opens the UDP media channel on a fresh port and offers it (UdpChannelOffer: port, channel
-    /// id, bind token and HMAC secret; a null UdpRelayHost means the host's own address). Once the
+    /// id, bind token and session secret; a null UdpRelayHost means the host's own address). Once the
     /// supporter binds, H.264 frames may go over it, and its wheel and pointer datagrams are queued
     /// behind the reliable input they follow.
     /// </summary>
@@ -1374,7 +1377,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     {
                         long inputSequence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(body);
                         long reliableFence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(body.AsSpan(8));
-                        RemoteInputEvent? wheel = JsonSerializer.Deserialize<RemoteInputEvent>(body.AsSpan(16), UdpJsonOptions);
+                        RemoteInputEvent? wheel = JsonSerializer.Deserialize<RemoteInputEvent>(body.AsSpan(16), UdpSessionChannel.JsonOptions);
                         if (wheel is not null)
                         {
                             inputCoalescer.EnqueueUdpWheelInput(wheel, inputSequence, reliableFence);
@@ -1383,7 +1386,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     else if (type == UdpSessionChannel.MouseMoveType && body.Length > 8)
                     {
                         long reliableFence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(body);
-                        RemoteInputEvent? move = JsonSerializer.Deserialize<RemoteInputEvent>(body.AsSpan(8), UdpJsonOptions);
+                        RemoteInputEvent? move = JsonSerializer.Deserialize<RemoteInputEvent>(body.AsSpan(8), UdpSessionChannel.JsonOptions);
                         if (move is not null)
                         {
                             inputCoalescer.EnqueueUdpMouseMove(move, reliableFence);
@@ -1402,12 +1405,6 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             udpMediaState.Channel = null!;
         }
     }
-
-    /// <summary>Input JSON in datagrams uses the session's conventions: camelCase and string enums.</summary>
-    private static readonly JsonSerializerOptions UdpJsonOptions = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
-    };
 
     /// <summary>Waits until the settle policy lets a capture start, and returns what it reflects.</summary>
     private async ValueTask<ProcessedInputCaptureSnapshot> PrepareInputCaptureAsync(

@@ -134,8 +134,9 @@ internal sealed class TcpHostTransportListener : IHostTransportListener
 
 /// <summary>
 /// The UDP media channel of one session. Every datagram is
-/// [channel id: 8, big-endian][HMAC-SHA256(session secret, rest): first 16 bytes][type: 1][body].
-/// The supporter binds with the bind token (type 1); the host then sends wire frames (the same
+/// [channel id: 8, big-endian][nonce: 12][tag: 16][type: 1][body], type and body sealed with
+/// AES-GCM under the session secret and the channel id authenticated with them (end to end: only
+/// the two peers hold the secret). The supporter binds with the bind token (type 1); the host then sends wire frames (the same
 /// bytes as on the session stream) in fragments (type 2: [sequence 8][index 2][count 2][bytes]).
 /// The supporter acknowledges key frames (type 3: [sequence 8]) and may send wheel input
 /// (type 4: [sequence 8][reliable fence 8][RemoteInputEvent JSON]) and pointer moves
@@ -149,7 +150,7 @@ internal sealed class UdpSessionChannel : IDisposable
     public const byte WheelInputType = 4;
     public const byte MouseMoveType = 5;
     public const int MaxFragmentBytes = 1200;
-    private const int HeaderLength = 8 + 16 + 1;
+    private const int HeaderLength = 8 + 12 + 16;
     private const int MaxLargeFrameFragments = 1024;
     private static readonly TimeSpan KeyFrameAcknowledgementTimeout = TimeSpan.FromMilliseconds(750);
 
@@ -160,9 +161,11 @@ internal sealed class UdpSessionChannel : IDisposable
     private readonly bool _largeFrames;
     private readonly TimeProvider _timeProvider;
     private readonly object _gate = new();
+    private readonly Dictionary<long, byte[]?[]> _fragments = new();
     private IPEndPoint? _peer;
     private long _unacknowledgedKeyFrame;
     private long _unacknowledgedKeyFrameSentAt;
+    private long _lastReceivedFrame;
 
     public UdpSessionChannel(Socket socket, ulong channelId, byte[] secret, byte[] bindToken, bool largeFrames, TimeProvider timeProvider)
     {
@@ -173,6 +176,19 @@ internal sealed class UdpSessionChannel : IDisposable
         _largeFrames = largeFrames;
         _timeProvider = timeProvider;
     }
+
+    /// <summary>The supporter's side: its peer is the host's address from the offer.</summary>
+    public UdpSessionChannel(Socket socket, ulong channelId, byte[] secret, IPEndPoint host)
+        : this(socket, channelId, secret, [], largeFrames: true, TimeProvider.System)
+    {
+        _peer = host;
+    }
+
+    /// <summary>Input JSON in datagrams uses the session's conventions: camelCase and string enums.</summary>
+    public static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web)
+    {
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
+    };
 
     /// <summary>True once the supporter has bound its address.</summary>
     public bool IsActive => Volatile.Read(ref _peer) is not null;
@@ -236,19 +252,13 @@ internal sealed class UdpSessionChannel : IDisposable
         var buffer = new byte[64 * 1024];
         while (true)
         {
-            SocketReceiveFromResult received = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.IPv6Any, 0), cancellationToken)
-                .ConfigureAwait(false);
-            if (!TryOpen(buffer.AsSpan(0, received.ReceivedBytes), out byte type, out byte[] body))
-            {
-                continue;
-            }
-
+            (byte type, byte[] body, EndPoint from) = await ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
             switch (type)
             {
                 case BindType:
                     if (System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(body, _bindToken))
                     {
-                        Volatile.Write(ref _peer, (IPEndPoint)received.RemoteEndPoint);
+                        Volatile.Write(ref _peer, (IPEndPoint)from);
                     }
                     break;
                 case KeyFrameAcknowledgementType when body.Length == 8:
@@ -267,14 +277,79 @@ internal sealed class UdpSessionChannel : IDisposable
         }
     }
 
+    /// <summary>
+    /// The supporter's side: returns the next whole wire frame once all its fragments are in. A
+    /// frame older than one already returned, or left incomplete by a newer one, is dropped.
+    /// </summary>
+    public async ValueTask<byte[]> ReceiveFrameAsync(CancellationToken cancellationToken)
+    {
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            (byte type, byte[] body, _) = await ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            if (type != FrameFragmentType || body.Length <= 12)
+            {
+                continue;
+            }
+
+            long sequence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(body);
+            int index = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(8));
+            int count = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(10));
+            if (sequence <= _lastReceivedFrame || index >= count || count > MaxLargeFrameFragments)
+            {
+                continue;
+            }
+
+            if (!_fragments.TryGetValue(sequence, out byte[]?[]? parts))
+            {
+                _fragments[sequence] = parts = new byte[count][];
+            }
+            if (parts.Length != count)
+            {
+                continue;
+            }
+
+            parts[index] = body[12..];
+            if (Array.IndexOf(parts, null) < 0)
+            {
+                _lastReceivedFrame = sequence;
+                foreach (long older in _fragments.Keys.Where(key => key <= sequence).ToList())
+                {
+                    _fragments.Remove(older);
+                }
+                return parts.SelectMany(part => part!).ToArray();
+            }
+        }
+    }
+
+    /// <summary>Sends one sealed datagram to the peer (the supporter's side: bind, acknowledgements and input).</summary>
+    public async ValueTask SendAsync(byte type, byte[] body, CancellationToken cancellationToken)
+    {
+        await _socket.SendToAsync(Seal(type, body), SocketFlags.None, Volatile.Read(ref _peer)!, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>The next datagram that opens under the session secret; anything else is dropped.</summary>
+    private async ValueTask<(byte Type, byte[] Body, EndPoint From)> ReceiveAsync(byte[] buffer, CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            SocketReceiveFromResult received = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.IPv6Any, 0), cancellationToken)
+                .ConfigureAwait(false);
+            if (TryOpen(buffer.AsSpan(0, received.ReceivedBytes), out byte type, out byte[] body))
+            {
+                return (type, body, received.RemoteEndPoint);
+            }
+        }
+    }
+
     private byte[] Seal(byte type, byte[] body)
     {
-        var datagram = new byte[HeaderLength + body.Length];
+        var datagram = new byte[HeaderLength + 1 + body.Length];
         System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(datagram, _channelId);
-        datagram[24] = type;
-        body.CopyTo(datagram, HeaderLength);
-        byte[] mac = System.Security.Cryptography.HMACSHA256.HashData(_secret, datagram.AsSpan(24));
-        mac.AsSpan(0, 16).CopyTo(datagram.AsSpan(8));
+        System.Security.Cryptography.RandomNumberGenerator.Fill(datagram.AsSpan(8, 12));
+        byte[] plaintext = [type, .. body];
+        using var aes = new System.Security.Cryptography.AesGcm(_secret, 16);
+        aes.Encrypt(datagram.AsSpan(8, 12), plaintext, datagram.AsSpan(HeaderLength), datagram.AsSpan(20, 16), datagram.AsSpan(0, 8));
         return datagram;
     }
 
@@ -282,19 +357,24 @@ internal sealed class UdpSessionChannel : IDisposable
     {
         type = 0;
         body = [];
-        if (datagram.Length < HeaderLength || System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(datagram) != _channelId)
+        if (datagram.Length <= HeaderLength || System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(datagram) != _channelId)
         {
             return false;
         }
 
-        byte[] mac = System.Security.Cryptography.HMACSHA256.HashData(_secret, datagram[24..]);
-        if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(mac.AsSpan(0, 16), datagram.Slice(8, 16)))
+        var plaintext = new byte[datagram.Length - HeaderLength];
+        using var aes = new System.Security.Cryptography.AesGcm(_secret, 16);
+        try
+        {
+            aes.Decrypt(datagram.Slice(8, 12), datagram[HeaderLength..], datagram.Slice(20, 16), plaintext, datagram[..8]);
+        }
+        catch (System.Security.Cryptography.AuthenticationTagMismatchException)
         {
             return false;
         }
 
-        type = datagram[24];
-        body = datagram[HeaderLength..].ToArray();
+        type = plaintext[0];
+        body = plaintext[1..];
         return true;
     }
 

@@ -1,7 +1,11 @@
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace RemoteSupport.App.Services;
 
@@ -26,6 +30,7 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     private readonly LengthPrefixedMessageProtocol _protocol;
     private readonly TimeProvider _timeProvider;
     private readonly SemaphoreSlim _sendGate = new(1, 1);
+    private readonly SemaphoreSlim _inputSendGate = new(1, 1);
     private readonly object _gate = new();
     private readonly object _presentGate = new();
     private readonly SessionLatencyTelemetry _latency = new();
@@ -33,6 +38,10 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
     private RemoteSessionState _state = RemoteSessionState.Idle;
     private Stream? _stream;
+    private Stream? _inputStream;
+    private UdpSessionChannel? _udpChannel;
+    private OperatorConnectionOptions? _options;
+    private IPEndPoint? _hostEndPoint;
     private CancellationTokenSource? _sessionCancellation;
     private CancellationTokenSource? _connectCancellation;
     private Task? _receiveTask;
@@ -162,12 +171,33 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     public bool FileTransferV1Enabled => Negotiated?.FileTransferV1Enabled == true;
 
     /// <summary>
-    /// Media and input travel on the one session stream; this engine opens no UDP or second input
-    /// channel, so it never asks the host for them.
+    /// True once this engine has bound the UDP channel the host offered.
     /// </summary>
-    public bool IsUdpMediaTransportActive => false;
+    public bool IsUdpMediaTransportActive
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _udpChannel is not null;
+            }
+        }
+    }
 
-    public bool IsDedicatedInputChannelActive => false;
+    /// <summary>
+    /// True once the second connection the host offered is authenticated; input and clipboard
+    /// then go over it.
+    /// </summary>
+    public bool IsDedicatedInputChannelActive
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _inputStream is not null;
+            }
+        }
+    }
 
     private ControlMessage? Negotiated
     {
@@ -197,6 +227,7 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             _sessionId = Guid.Empty;
             _grantedPermissions = SessionPermissions.None;
             _transportKind = options.TransportKind;
+            _options = options;
             _monitors = [];
             _selectedMonitorIndex = -1;
             _pendingCursorShape = null;
@@ -213,6 +244,8 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
         {
             var token = connectCancellation.Token;
             stream = await OpenTransportAsync(options, token).ConfigureAwait(false);
+            // A direct host's address is where its UDP channel is offered.
+            var hostEndPoint = (stream as NetworkStream)?.Socket.RemoteEndPoint as IPEndPoint;
             TransitionTo(RemoteSessionState.Authenticating);
             // The host's certificate is pinned to the one-time code, so a wrong code fails here,
             // before the code itself is ever sent.
@@ -258,6 +291,7 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
                 _sessionId = reply.SessionId;
                 _grantedPermissions = reply.Permissions;
                 _stream = stream;
+                _hostEndPoint = hostEndPoint;
                 _sessionCancellation = sessionCancellation;
                 _connectCancellation = null;
             }
@@ -336,7 +370,11 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
         SupportsClipboardSyncV1 = options.EnableClipboardSyncV1,
         SupportsClipboardImageV1 = options.EnableClipboardImageV1,
         SupportsMultiMonitorV1 = options.EnableMultiMonitorV1,
-        SupportsFileTransferV1 = options.EnableFileTransferV1
+        SupportsFileTransferV1 = options.EnableFileTransferV1,
+        SupportsDedicatedInputChannelV1 = options.EnableDedicatedInputChannelV1,
+        SupportsUdpMediaTransportV1 = options.EnableUdpMediaTransportV1,
+        SupportsUdpLargeFrameV2 = options.EnableUdpMediaTransportV1,
+        SupportsUdpWheelInputV1 = options.EnableUdpMediaTransportV1
     };
 
     private async Task ReceiveLoopAsync(Stream stream, Guid sessionId, CancellationToken cancellationToken)
@@ -515,10 +553,183 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
                         message.TransferSucceeded == true ? null : message.Reason));
                 }
                 break;
+            case ControlMessageType.InputChannelOffer when message.InputRouteId is not null:
+                _ = OpenInputChannelAsync(message, sessionId, cancellationToken);
+                break;
+            case ControlMessageType.UdpChannelOffer when message.UdpSessionSecretBase64 is not null && message.UdpBindTokenBase64 is not null:
+                await OpenUdpChannelAsync(message, sessionId, cancellationToken).ConfigureAwait(false);
+                break;
             default:
                 // Offers for channels this engine never asked for are left unanswered.
                 break;
         }
+    }
+
+    /// <summary>
+    /// Opens the dedicated input channel: to the host's offered port on a direct session, or to
+    /// the offered route on the same relay, with TLS pinned to the same code, and hands it the
+    /// token. Until it is up, input stays on the session stream.
+    /// </summary>
+    private async Task OpenInputChannelAsync(ControlMessage offer, Guid sessionId, CancellationToken cancellationToken)
+    {
+        Stream? stream = null;
+        try
+        {
+            OperatorConnectionOptions options;
+            lock (_gate)
+            {
+                options = _options!;
+            }
+
+            stream = await OpenTransportAsync(
+                options.TransportKind == SessionTransportKind.InternetRelay
+                    ? options with { RelayRouteId = offer.InputRouteId }
+                    : options with { Port = int.Parse(offer.InputRouteId!, CultureInfo.InvariantCulture) },
+                cancellationToken).ConfigureAwait(false);
+            stream = await SecureTransport.AuthenticatePinnedClientAsync(stream, options.Host, options.AccessCode, _timeProvider, cancellationToken)
+                .ConfigureAwait(false);
+            await _protocol.WriteJsonAsync(
+                stream,
+                new ControlMessage { Type = ControlMessageType.InputChannelHello, SessionId = sessionId, InputChannelToken = offer.InputChannelToken },
+                cancellationToken).ConfigureAwait(false);
+
+            // Taken under the session stream's gate, so input written there before has left first.
+            await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                lock (_gate)
+                {
+                    if (_stream is not null && _sessionId == sessionId)
+                    {
+                        _inputStream = stream;
+                        stream = null;
+                    }
+                }
+            }
+            finally
+            {
+                _sendGate.Release();
+            }
+        }
+        catch (Exception exception)
+        {
+            // Input stays on the session stream; a session that ended meanwhile has nothing to log.
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                AgentDiagnosticsLog.WriteException("operator-input-channel", exception);
+            }
+        }
+        finally
+        {
+            if (stream is not null)
+            {
+                await stream.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Binds the UDP channel the host offered on its own address and reads the frames it sends
+    /// there, which take the same path as frames from the session stream.
+    /// </summary>
+    private async Task OpenUdpChannelAsync(ControlMessage offer, Guid sessionId, CancellationToken cancellationToken)
+    {
+        IPEndPoint? hostEndPoint;
+        lock (_gate)
+        {
+            hostEndPoint = _hostEndPoint;
+        }
+
+        if (hostEndPoint is null)
+        {
+            return;
+        }
+
+        var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+        socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        var channel = new UdpSessionChannel(
+            socket,
+            offer.UdpChannelId,
+            Convert.FromBase64String(offer.UdpSessionSecretBase64!),
+            new IPEndPoint(hostEndPoint.Address.MapToIPv6(), offer.UdpRelayPort));
+        var taken = false;
+        try
+        {
+            await channel.SendAsync(UdpSessionChannel.BindType, Convert.FromBase64String(offer.UdpBindTokenBase64!), cancellationToken)
+                .ConfigureAwait(false);
+            lock (_gate)
+            {
+                taken = _stream is not null && _sessionId == sessionId;
+                if (taken)
+                {
+                    _udpChannel = channel;
+                }
+            }
+        }
+        catch (SocketException exception)
+        {
+            // Frames and input stay on the session stream.
+            AgentDiagnosticsLog.WriteException("operator-udp-channel", exception);
+        }
+
+        if (!taken)
+        {
+            channel.Dispose();
+            return;
+        }
+
+        _ = Task.Run(() => ReceiveUdpFramesAsync(channel, sessionId, cancellationToken), CancellationToken.None);
+    }
+
+    private async Task ReceiveUdpFramesAsync(UdpSessionChannel channel, Guid sessionId, CancellationToken cancellationToken)
+    {
+        try
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                using var frame = new MemoryStream(await channel.ReceiveFrameAsync(cancellationToken).ConfigureAwait(false), writable: false);
+                try
+                {
+                    var message = await ReadControlMessageAsync(frame, cancellationToken).ConfigureAwait(false);
+                    if (message is null || message.SessionId != sessionId)
+                    {
+                        continue;
+                    }
+
+                    // A key frame is acknowledged on the channel, so the host does not send it again.
+                    if (message.IsH264KeyFrame)
+                    {
+                        var sequence = new byte[8];
+                        BinaryPrimitives.WriteInt64BigEndian(sequence, message.FrameSequence);
+                        await channel.SendAsync(UdpSessionChannel.KeyFrameAcknowledgementType, sequence, cancellationToken).ConfigureAwait(false);
+                    }
+
+                    await HandleSessionMessageAsync(frame, sessionId, message, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is RemoteProtocolException or JsonException or EndOfStreamException)
+                {
+                    // A frame that does not read is dropped like a lost one.
+                }
+            }
+        }
+        catch (Exception exception) when (cancellationToken.IsCancellationRequested || exception is SocketException or ObjectDisposedException)
+        {
+            // The session ended and closed the channel.
+        }
+    }
+
+    /// <summary>An input datagram's body: its big-endian header numbers, then the event's JSON.</summary>
+    private static byte[] UdpInputBody(RemoteInputEvent input, params long[] header)
+    {
+        byte[] json = JsonSerializer.SerializeToUtf8Bytes(input, UdpSessionChannel.JsonOptions);
+        var body = new byte[header.Length * 8 + json.Length];
+        for (var i = 0; i < header.Length; i++)
+        {
+            BinaryPrimitives.WriteInt64BigEndian(body.AsSpan(i * 8), header[i]);
+        }
+
+        json.CopyTo(body, header.Length * 8);
+        return body;
     }
 
     private CapturedScreenFrame CreateFrame(ControlMessage message, WirePayloadKind kind, byte[] payload)
@@ -586,6 +797,8 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(actions);
         var sessionId = SessionId;
+        var udp = UdpChannelOf(sessionId);
+        var udpWheel = udp is not null && Negotiated?.UdpWheelInputV1Enabled == true;
         await SendAsync(sessionId, async (stream, token) =>
         {
             var batch = new List<ControlMessage>(actions.Count);
@@ -594,14 +807,30 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             {
                 if (action.Input is not null)
                 {
-                    // The host numbers only reliable input; a mouse move carries 0.
+                    // The host numbers only reliable input; a mouse move carries 0. Over UDP a
+                    // move carries the last reliable sequence instead, so it never overtakes it.
                     if (action.Input.Kind == RemoteInputKind.MouseMove)
                     {
+                        if (udp is not null)
+                        {
+                            await udp.SendAsync(UdpSessionChannel.MouseMoveType, UdpInputBody(action.Input, Interlocked.Read(ref _nextInputSequence)), token)
+                                .ConfigureAwait(false);
+                            continue;
+                        }
+
                         batch.Add(new ControlMessage { Type = ControlMessageType.Input, SessionId = sessionId, Input = action.Input, InputSequence = 0 });
                         continue;
                     }
 
                     var sequence = Interlocked.Increment(ref _nextInputSequence);
+                    // A wheel also goes ahead as a datagram; the host applies whichever copy comes
+                    // first, and only right behind the reliable input before it.
+                    if (udpWheel && action.Input.Kind == RemoteInputKind.MouseWheel)
+                    {
+                        await udp!.SendAsync(UdpSessionChannel.WheelInputType, UdpInputBody(action.Input, sequence, sequence - 1), token)
+                            .ConfigureAwait(false);
+                    }
+
                     batch.Add(new ControlMessage { Type = ControlMessageType.Input, SessionId = sessionId, Input = action.Input, InputSequence = sequence });
                     sentInputs.Add(sequence);
                 }
@@ -629,7 +858,7 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             {
                 _latency.RecordOperatorInputSent(sequence);
             }
-        }, cancellationToken).ConfigureAwait(false);
+        }, cancellationToken, input: true).ConfigureAwait(false);
     }
 
     public async Task<RemoteFileTransferAckEventArgs> SendFileAsync(
@@ -868,11 +1097,20 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     private async Task FinishSessionAsync(string? remoteReason, Exception? error)
     {
         Stream? stream;
+        Stream? inputStream;
+        UdpSessionChannel? udpChannel;
+        CancellationTokenSource? sessionCancellation;
         string reason;
         lock (_gate)
         {
             stream = _stream;
             _stream = null;
+            inputStream = _inputStream;
+            _inputStream = null;
+            udpChannel = _udpChannel;
+            _udpChannel = null;
+            _hostEndPoint = null;
+            sessionCancellation = _sessionCancellation;
             _sessionCancellation = null;
             _receiveTask = null;
             _negotiated = null;
@@ -883,11 +1121,20 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             }
         }
 
+        // The input and UDP channels close after the session stream, so the host reads the end
+        // of the session there first.
+        sessionCancellation?.Cancel();
         if (stream is not null)
         {
             await stream.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (inputStream is not null)
+        {
+            await inputStream.DisposeAsync().ConfigureAwait(false);
+        }
+
+        udpChannel?.Dispose();
         foreach (var transferId in _pendingTransfers.Keys)
         {
             if (_pendingTransfers.TryRemove(transferId, out var pending))
@@ -902,29 +1149,38 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
 
     /// <summary>
     /// Writes on the session stream under the send gate, so frames from different callers never
-    /// interleave.
+    /// interleave. Input and clipboard (<paramref name="input"/>) go over the dedicated input
+    /// channel under its own gate once it is up, so they never wait behind acknowledgements or files.
     /// </summary>
-    private async Task SendAsync(Guid sessionId, Func<Stream, CancellationToken, ValueTask> write, CancellationToken cancellationToken)
+    private async Task SendAsync(Guid sessionId, Func<Stream, CancellationToken, ValueTask> write, CancellationToken cancellationToken, bool input = false)
     {
-        await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var gate = input && IsDedicatedInputChannelActive ? _inputSendGate : _sendGate;
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            Stream stream;
+            Stream? stream;
             lock (_gate)
             {
-                if (_state != RemoteSessionState.Connected || _stream is null || sessionId != _sessionId)
+                stream = gate == _inputSendGate ? _inputStream : _stream;
+                if (_state != RemoteSessionState.Connected || _stream is null || stream is null || sessionId != _sessionId)
                 {
                     throw new InvalidOperationException("No support session is connected.");
                 }
-
-                stream = _stream;
             }
 
             await write(stream, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            _sendGate.Release();
+            gate.Release();
+        }
+    }
+
+    private UdpSessionChannel? UdpChannelOf(Guid sessionId)
+    {
+        lock (_gate)
+        {
+            return _sessionId == sessionId ? _udpChannel : null;
         }
     }
 

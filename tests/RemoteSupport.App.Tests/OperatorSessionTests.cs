@@ -93,6 +93,25 @@ public sealed class OperatorSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task KeyPressGoesOverTheDedicatedInputChannelAndAMoveAsADatagram()
+    {
+        await ConnectAsync();
+        // Both are asked for by default; the input channel is offered once a frame is acknowledged.
+        await WaitUntilAsync(() => _operator.IsDedicatedInputChannelActive && _operator.IsUdpMediaTransportActive);
+
+        await _operator.SendActionBatchAsync(
+        [
+            OutboundOperatorAction.FromInput(RemoteInputEvent.Key(0x41, true)),
+            OutboundOperatorAction.FromInput(RemoteInputEvent.MouseMove(0.25, 0.75))
+        ], CancellationToken.None);
+
+        // The move is fenced behind the key, whichever arrives first.
+        await WaitUntilAsync(() => _input.Applied.Count == 2);
+        Assert.Equal([RemoteInputKind.Key, RemoteInputKind.MouseMove], _input.Applied.Select(e => e.Kind));
+        Assert.Equal((0.25, 0.75), (_input.Applied[1].NormalizedX, _input.Applied[1].NormalizedY));
+    }
+
+    [Fact]
     public async Task ClipboardTextCrossesBothWays()
     {
         var received = new TaskCompletionSource<RemoteClipboardReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -42,6 +42,9 @@ public class RelayQuickSupportTests
         Assert.True(result.Approved);
         Assert.Equal(SessionPermissions.ViewScreen, result.GrantedPermissions);
         await frame.Task.WaitAsync(SessionTestKit.Timeout);
+        // The input channel comes over a second route of the relay; UDP is not offered there.
+        await SessionTestKit.WaitUntilAsync(() => supporter.IsDedicatedInputChannelActive);
+        Assert.False(supporter.IsUdpMediaTransportActive);
         await supporter.EndAsync("done");
 
         // A supporter on a route no host waits on is refused by the relay.

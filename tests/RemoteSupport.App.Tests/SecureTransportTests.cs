@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using RemoteSupport.App.Services;
 using RemoteSupport.Server.Engine.Security;
 
@@ -27,6 +28,33 @@ public class SecureTransportTests
         Assert.Equal(AccessCodeValidationResult.Incorrect, service.TryConsume("AAAAAAAAAAAA"));
         Assert.Equal(AccessCodeValidationResult.Accepted, service.TryConsume(code.DisplayCode.ToLowerInvariant()));
         Assert.Equal(AccessCodeValidationResult.Consumed, service.TryConsume(code.Code));
+    }
+
+    [Fact]
+    public async Task UdpDatagramSealedWithAnotherSecretIsDropped()
+    {
+        byte[] secret = RandomNumberGenerator.GetBytes(32);
+        byte[] bindToken = RandomNumberGenerator.GetBytes(16);
+        var hostSocket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+        hostSocket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        using var host = new UdpSessionChannel(hostSocket, 7, secret, bindToken, largeFrames: false, TimeProvider.System);
+        UdpSessionChannel Supporter(byte[] key)
+        {
+            var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+            socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+            return new UdpSessionChannel(socket, 7, key, new IPEndPoint(IPAddress.Loopback.MapToIPv6(), ((IPEndPoint)hostSocket.LocalEndPoint!).Port));
+        }
+
+        // The forger knows the channel and the bind token but not the secret; it sends first.
+        using var forged = Supporter(RandomNumberGenerator.GetBytes(32));
+        using var genuine = Supporter(secret);
+        await forged.SendAsync(UdpSessionChannel.BindType, bindToken, CancellationToken.None);
+        await forged.SendAsync(UdpSessionChannel.MouseMoveType, [0, 0, 0, 0, 0, 0, 0, 0, 1], CancellationToken.None);
+        await genuine.SendAsync(UdpSessionChannel.BindType, bindToken, CancellationToken.None);
+        await genuine.SendAsync(UdpSessionChannel.MouseMoveType, [0, 0, 0, 0, 0, 0, 0, 0, 2], CancellationToken.None);
+
+        var (type, body) = await host.ReceiveInputAsync(CancellationToken.None).AsTask().WaitAsync(SessionTestKit.Timeout);
+        Assert.Equal((UdpSessionChannel.MouseMoveType, (byte)2), (type, body[^1]));
     }
 
     private static async Task<bool> HandshakeAsync(EphemeralServerIdentity identity, string code)
