@@ -1339,8 +1339,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         bool webRtcTransportV1Enabled,
         CancellationToken cancellationToken)
     {
-        var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
-        socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        Socket socket = UdpSessionChannel.BindSocket();
         byte[] secret = RandomNumberGenerator.GetBytes(32);
         byte[] bindToken = RandomNumberGenerator.GetBytes(16);
         ulong channelId = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8));

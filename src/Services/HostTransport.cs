@@ -156,12 +156,14 @@ internal sealed class UdpSessionChannel : IDisposable
 
     private readonly Socket _socket;
     private readonly ulong _channelId;
-    private readonly byte[] _secret;
     private readonly byte[] _bindToken;
     private readonly bool _largeFrames;
     private readonly TimeProvider _timeProvider;
     private readonly object _gate = new();
     private readonly Dictionary<long, byte[]?[]> _fragments = new();
+    private readonly System.Security.Cryptography.AesGcm _aes;
+    /// <summary>One receive loop runs per channel, on either side, so it reuses one buffer.</summary>
+    private readonly byte[] _receiveBuffer = new byte[64 * 1024];
     private IPEndPoint? _peer;
     private long _unacknowledgedKeyFrame;
     private long _unacknowledgedKeyFrameSentAt;
@@ -171,10 +173,18 @@ internal sealed class UdpSessionChannel : IDisposable
     {
         _socket = socket;
         _channelId = channelId;
-        _secret = secret;
         _bindToken = bindToken;
         _largeFrames = largeFrames;
         _timeProvider = timeProvider;
+        _aes = new System.Security.Cryptography.AesGcm(secret, 16);
+    }
+
+    /// <summary>A dual-mode socket on a free port, which reaches IPv4 and IPv6 peers alike.</summary>
+    public static Socket BindSocket()
+    {
+        var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+        socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        return socket;
     }
 
     /// <summary>The supporter's side: its peer is the host's address from the offer.</summary>
@@ -249,10 +259,9 @@ internal sealed class UdpSessionChannel : IDisposable
     /// </summary>
     public async ValueTask<(byte Type, byte[] Body)> ReceiveInputAsync(CancellationToken cancellationToken)
     {
-        var buffer = new byte[64 * 1024];
         while (true)
         {
-            (byte type, byte[] body, EndPoint from) = await ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            (byte type, byte[] body, EndPoint from) = await ReceiveAsync(cancellationToken).ConfigureAwait(false);
             switch (type)
             {
                 case BindType:
@@ -283,10 +292,9 @@ internal sealed class UdpSessionChannel : IDisposable
     /// </summary>
     public async ValueTask<byte[]> ReceiveFrameAsync(CancellationToken cancellationToken)
     {
-        var buffer = new byte[64 * 1024];
         while (true)
         {
-            (byte type, byte[] body, _) = await ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            (byte type, byte[] body, _) = await ReceiveAsync(cancellationToken).ConfigureAwait(false);
             if (type != FrameFragmentType || body.Length <= 12)
             {
                 continue;
@@ -329,13 +337,13 @@ internal sealed class UdpSessionChannel : IDisposable
     }
 
     /// <summary>The next datagram that opens under the session secret; anything else is dropped.</summary>
-    private async ValueTask<(byte Type, byte[] Body, EndPoint From)> ReceiveAsync(byte[] buffer, CancellationToken cancellationToken)
+    private async ValueTask<(byte Type, byte[] Body, EndPoint From)> ReceiveAsync(CancellationToken cancellationToken)
     {
         while (true)
         {
-            SocketReceiveFromResult received = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.IPv6Any, 0), cancellationToken)
+            SocketReceiveFromResult received = await _socket.ReceiveFromAsync(_receiveBuffer, SocketFlags.None, new IPEndPoint(IPAddress.IPv6Any, 0), cancellationToken)
                 .ConfigureAwait(false);
-            if (TryOpen(buffer.AsSpan(0, received.ReceivedBytes), out byte type, out byte[] body))
+            if (TryOpen(_receiveBuffer.AsSpan(0, received.ReceivedBytes), out byte type, out byte[] body))
             {
                 return (type, body, received.RemoteEndPoint);
             }
@@ -348,8 +356,11 @@ internal sealed class UdpSessionChannel : IDisposable
         System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(datagram, _channelId);
         System.Security.Cryptography.RandomNumberGenerator.Fill(datagram.AsSpan(8, 12));
         byte[] plaintext = [type, .. body];
-        using var aes = new System.Security.Cryptography.AesGcm(_secret, 16);
-        aes.Encrypt(datagram.AsSpan(8, 12), plaintext, datagram.AsSpan(HeaderLength), datagram.AsSpan(20, 16), datagram.AsSpan(0, 8));
+        // The capture, input and receive paths seal and open at once; the key is set up once.
+        lock (_aes)
+        {
+            _aes.Encrypt(datagram.AsSpan(8, 12), plaintext, datagram.AsSpan(HeaderLength), datagram.AsSpan(20, 16), datagram.AsSpan(0, 8));
+        }
         return datagram;
     }
 
@@ -363,10 +374,12 @@ internal sealed class UdpSessionChannel : IDisposable
         }
 
         var plaintext = new byte[datagram.Length - HeaderLength];
-        using var aes = new System.Security.Cryptography.AesGcm(_secret, 16);
         try
         {
-            aes.Decrypt(datagram.Slice(8, 12), datagram[HeaderLength..], datagram.Slice(20, 16), plaintext, datagram[..8]);
+            lock (_aes)
+            {
+                _aes.Decrypt(datagram.Slice(8, 12), datagram[HeaderLength..], datagram.Slice(20, 16), plaintext, datagram[..8]);
+            }
         }
         catch (System.Security.Cryptography.AuthenticationTagMismatchException)
         {
@@ -381,5 +394,6 @@ internal sealed class UdpSessionChannel : IDisposable
     public void Dispose()
     {
         _socket.Dispose();
+        _aes.Dispose();
     }
 }

@@ -48,7 +48,6 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
     private ControlMessage? _negotiated;
     private Guid _sessionId;
     private SessionPermissions _grantedPermissions;
-    private SessionTransportKind _transportKind;
     private IReadOnlyList<RemoteMonitorInfo> _monitors = [];
     private int _selectedMonitorIndex = -1;
     private long _lastPresentedFrameSequence;
@@ -116,7 +115,7 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
         {
             lock (_gate)
             {
-                return _transportKind;
+                return _options?.TransportKind ?? default;
             }
         }
     }
@@ -226,7 +225,6 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             _negotiated = null;
             _sessionId = Guid.Empty;
             _grantedPermissions = SessionPermissions.None;
-            _transportKind = options.TransportKind;
             _options = options;
             _monitors = [];
             _selectedMonitorIndex = -1;
@@ -645,10 +643,8 @@ public sealed class OperatorSessionEngine : IAsyncDisposable
             return;
         }
 
-        var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
-        socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
         var channel = new UdpSessionChannel(
-            socket,
+            UdpSessionChannel.BindSocket(),
             offer.UdpChannelId,
             Convert.FromBase64String(offer.UdpSessionSecretBase64!),
             new IPEndPoint(hostEndPoint.Address.MapToIPv6(), offer.UdpRelayPort));

@@ -35,15 +35,10 @@ public class SecureTransportTests
     {
         byte[] secret = RandomNumberGenerator.GetBytes(32);
         byte[] bindToken = RandomNumberGenerator.GetBytes(16);
-        var hostSocket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
-        hostSocket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        var hostSocket = UdpSessionChannel.BindSocket();
         using var host = new UdpSessionChannel(hostSocket, 7, secret, bindToken, largeFrames: false, TimeProvider.System);
-        UdpSessionChannel Supporter(byte[] key)
-        {
-            var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
-            socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
-            return new UdpSessionChannel(socket, 7, key, new IPEndPoint(IPAddress.Loopback.MapToIPv6(), ((IPEndPoint)hostSocket.LocalEndPoint!).Port));
-        }
+        UdpSessionChannel Supporter(byte[] key) => new(
+            UdpSessionChannel.BindSocket(), 7, key, new IPEndPoint(IPAddress.Loopback.MapToIPv6(), ((IPEndPoint)hostSocket.LocalEndPoint!).Port));
 
         // The forger knows the channel and the bind token but not the secret; it sends first.
         using var forged = Supporter(RandomNumberGenerator.GetBytes(32));
