@@ -104,7 +104,7 @@ public partial class MainWindow
     private void HideToTray()
     {
         EnsureTrayIcon();
-        ExitRemoteFullScreen(restoreWindowState: false);
+        ExitRemoteFullScreen(restoreWindowState: true);
         _toastTimer.Stop();
         ToastBorder.Visibility = Visibility.Collapsed;
         ShowInTaskbar = false;
@@ -440,7 +440,7 @@ public partial class MainWindow
                 : _windowStateBeforeRemoteFullScreen;
         }
         RemoteFullScreenOverlay.Visibility = Visibility.Collapsed;
-        // The keyboard is refocused only when the window state is restored. Hiding to tray passes
+        // The keyboard is refocused only when the window state is restored. Shutdown passes
         // false.
         QueueRemoteViewportRefresh(restoreWindowState);
     }
