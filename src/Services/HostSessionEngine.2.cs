@@ -674,12 +674,12 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
             return generation > Volatile.Read(ref _completedH264Generation);
         }
 
-        public void Complete(long generation)
+        public void Complete(long generation, long h264Generation)
         {
             CompleteGeneration(ref _completedGeneration, generation);
-            // A finished full resync also completes every H.264 key-frame request counted up to
-            // this call.
-            CompleteH264(H264Snapshot);
+            // A finished full resync also completes every H.264 key-frame request counted when its
+            // snapshot was read.
+            CompleteH264(h264Generation);
         }
 
         public void CompleteH264(long generation)

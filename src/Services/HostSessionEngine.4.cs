@@ -615,7 +615,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         capturedDesktopEpoch = changes.CaptureEpoch;
                         capturedGeometry = changes.Geometry;
                         capturedBackend = changes.Backend;
-                        resyncSignal.Complete(resyncSnapshot);
+                        resyncSignal.Complete(resyncSnapshot, h264ResyncSnapshot);
                         processedInputs.MarkVisualResponseSent(observedInput);
                         // Failing to encode the seed frame is ignored. Only a failed write of a
                         // seed that was encoded ends streaming.

@@ -438,7 +438,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         // therefore leaves a mismatch, which forces another keyframe on the next
                         // pass.
                         installedMonitorIndex = currentMonitorIndex;
-                        resyncSignal.Complete(resyncGeneration);
+                        resyncSignal.Complete(resyncGeneration, h264ResyncGeneration);
                         processedInputs.MarkVisualResponseSent(processedInputAtCaptureStart);
                         // Seed the H.264 decoder reference with the new keyframe.
                         if (h264Encoder is { IsAvailable: true })
