@@ -1357,6 +1357,12 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         _nv12Shadow = new byte[bufferSize];
         _accumulatedDirtySinceEncode.Clear();
         _fullRefreshRequired = true;
+        // A new stream starts a new epoch once frames were emitted in the current one.
+        if (_frameIndex > 0)
+        {
+            _streamEpoch++;
+        }
+
         _frameIndex = 0;
         _sampleTimestamp100Ns = 0;
         return true;
