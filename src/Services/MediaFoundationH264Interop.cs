@@ -38,8 +38,8 @@ internal static class MediaFoundationH264Interop
 
     public const uint eAVEncH264VProfile_Base = 66;
     public const uint eAVEncCommonRateControlMode_CBR = 0;
-    public const uint eAVEncCommonRateControlMode_UnconstrainedVBR = 1;
-    public const uint eAVEncCommonRateControlMode_PeakConstrainedVBR = 2;
+    public const uint eAVEncCommonRateControlMode_UnconstrainedVBR = 2;
+    public const uint eAVEncCommonRateControlMode_PeakConstrainedVBR = 1;
     public const uint eAVEncCommonRateControlMode_Quality = 3;
     public const uint eAVEncCommonRateControlMode_LowDelayVBR = 4;
     public const uint MFT_MESSAGE_COMMAND_FLUSH = 0;
