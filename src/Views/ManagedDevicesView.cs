@@ -432,7 +432,7 @@ namespace RemoteSupport.App.Views
             // A blank group means all groups. Names compare case-insensitively, the same way the
             // options were deduplicated.
             if (!string.IsNullOrWhiteSpace(_selectedGroup)
-                && !string.Equals(device.GroupName, _selectedGroup, StringComparison.CurrentCultureIgnoreCase))
+                && !string.Equals(device.GroupName.Trim(), _selectedGroup, StringComparison.CurrentCultureIgnoreCase))
             {
                 return false;
             }
