@@ -117,8 +117,7 @@ internal sealed class AdaptiveDesktopChangeCaptureSession : IDesktopChangeCaptur
             // Any change of backend, inner epoch or geometry starts a new outer epoch. For
             // example, a DXGI-to-GDI switch raises _captureEpoch from 3 to 4 and forces a key
             // frame.
-            var identityChanged = _identity is not { } previousIdentity
-                || _identity.Value != incomingIdentity;
+            var identityChanged = _identity != incomingIdentity;
             if (identityChanged)
             {
                 _captureEpoch = checked(_captureEpoch + 1);

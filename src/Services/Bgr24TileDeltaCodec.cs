@@ -16,9 +16,9 @@ internal static class Bgr24TileDeltaCodec
     private const uint PayloadMagic = 0x4254_4431; // "BTD1", stored big-endian.
 
     /// <summary>
-    /// The 8 is the header length, so the cap is 24 MiB + 64 KiB + 8 bytes.
+    /// The cap is 24 MiB + 64 KiB + the 8-byte header.
     /// </summary>
-    public const int MaxCompressedBytes = 8 + MaxUncompressedBytes + MaxDeflateOverheadBytes;
+    public const int MaxCompressedBytes = PayloadHeaderLength + MaxUncompressedBytes + MaxDeflateOverheadBytes;
     private const double MaxAcceptedDirtyTileRatio = 0.35d;
     public const double MaxAcceptedIncrementalDirtyTileRatio = 0.60d;
 

@@ -41,7 +41,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
     /// Upper bound on raw BGR24 bytes in one patch or refinement pass. For scale, a full 1920x1080
     /// frame is 1920 * 1080 * 3 = 6,220,800 bytes.
     /// </summary>
-    private const int MaxKeyFrameUncompressedBytes = 25_165_824;
+    private const int MaxKeyFrameUncompressedBytes = Bgr24TileDeltaCodec.MaxUncompressedBytes;
 
     public static readonly TimeSpan CrispRefinementDelay = TimeSpan.FromMilliseconds(150);
 
@@ -957,14 +957,14 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                     for (var b = a + 1; b < rowRuns.Count; b++)
                     {
                         var right = rowRuns[b];
-                        var right0 = Math.Min(left.X, right.X);
-                        var top0 = Math.Min(left.Y, right.Y);
-                        var right1 = Math.Max(left.X + left.Width, right.X + right.Width);
-                        var bottom1 = Math.Max(left.Y + left.Height, right.Y + right.Height);
+                        var unionLeft = Math.Min(left.X, right.X);
+                        var unionTop = Math.Min(left.Y, right.Y);
+                        var unionRight = Math.Max(left.X + left.Width, right.X + right.Width);
+                        var unionBottom = Math.Max(left.Y + left.Height, right.Y + right.Height);
                         // The cost is the area the union adds beyond both rectangles. For example,
                         // 64x64 tiles at (0,0) and (128,0) join into 192x64, costing 12,288 -
                         // 8,192 = 4,096.
-                        var cost = (long)(right1 - right0) * (bottom1 - top0) - leftArea -
+                        var cost = (long)(unionRight - unionLeft) * (unionBottom - unionTop) - leftArea -
                                    (long)right.Width * right.Height;
                         if (cost < bestCost)
                         {
@@ -1039,9 +1039,9 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         patch = null;
         var reference = _lastSentPixels!;
         var pendingGenerations = _pendingCandidateGenerations!;
-        var dirtyTileIndices = new List<int>();
-        var commitTileIndices = new List<long>();
-        var commitGenerations = new List<int>();
+        var commitTileIndices = new List<int>();
+        var commitGenerations = new List<long>();
+        var tileIndices = new List<int>();
         DesktopCopyRect[] copyRects = [];
         var estimatedUncompressedBytes = 0;
 
@@ -1129,11 +1129,10 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                         copyRects = [.. _pendingCopyRects];
                         // With the copy kept, every pending candidate is committed with its
                         // generation, changed or not, while only tiles that still differ after the
-                        // copy are encoded. Here commitTileIndices receives the generations and
-                        // commitGenerations the tile indices to encode.
-                        dirtyTileIndices = encodeAfterCopyIndices;
-                        commitTileIndices = encodeAfterCopyGenerations;
-                        commitGenerations = encodeAfterCopyChangedIndices;
+                        // copy are encoded.
+                        commitTileIndices = encodeAfterCopyIndices;
+                        commitGenerations = encodeAfterCopyGenerations;
+                        tileIndices = encodeAfterCopyChangedIndices;
                         estimatedUncompressedBytes = encodeAfterCopyBytes;
                     }
                     else
@@ -1144,9 +1143,9 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                             pendingGenerations[tileIndex] = 0;
                         }
 
-                        dirtyTileIndices = actualChangedIndices;
-                        commitTileIndices = actualChangedGenerations;
-                        commitGenerations = actualChangedOnly;
+                        commitTileIndices = actualChangedIndices;
+                        commitGenerations = actualChangedGenerations;
+                        tileIndices = actualChangedOnly;
                         estimatedUncompressedBytes = actualChangedBytes;
                     }
                 }
@@ -1177,9 +1176,9 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                         continue;
                     }
 
-                    dirtyTileIndices.Add(tileIndex);
-                    commitTileIndices.Add(generation);
-                    commitGenerations.Add(tileIndex);
+                    commitTileIndices.Add(tileIndex);
+                    commitGenerations.Add(generation);
+                    tileIndices.Add(tileIndex);
                     var dimensions = GetTileDimensions(_width, _height, _tileSize, tileIndex, _tileColumns);
                     estimatedUncompressedBytes = checked(
                         estimatedUncompressedBytes + dimensions.Width * dimensions.Height * 3);
@@ -1188,7 +1187,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
 
             // Nothing needs sending. Pending copies are dropped, and the invalidation flag is
             // reset so that later moves can queue again.
-            if (dirtyTileIndices.Count == 0)
+            if (commitTileIndices.Count == 0)
             {
                 _pendingCopyRects.Clear();
                 _copyRectsInvalidatedBeforeCommit = false;
@@ -1223,7 +1222,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
             // floor(40.5) = 40, so 41 encoded tiles force a keyframe. Math.Max still allows one
             // tile on tiny grids.
             if (!_jpegTileDeltaV3Mode &&
-                commitGenerations.Count > Math.Max(1, (int)Math.Floor(_tileCount * _keyFrameDirtyRatio)))
+                tileIndices.Count > Math.Max(1, (int)Math.Floor(_tileCount * _keyFrameDirtyRatio)))
             {
                 ClearLastPreparedCommit();
                 return TileDeltaPreparationKind.KeyFrameRequired;
@@ -1261,11 +1260,11 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                     continue;
                 }
 
-                dirtyTileIndices.Add(tileIndex);
-                commitTileIndices.Add(generation);
+                commitTileIndices.Add(tileIndex);
+                commitGenerations.Add(generation);
             }
 
-            if (dirtyTileIndices.Count == 0)
+            if (commitTileIndices.Count == 0)
             {
                 ClearLastPreparedCommit();
                 return TileDeltaPreparationKind.Unchanged;
@@ -1280,7 +1279,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                     continue;
                 }
 
-                commitGenerations.Add(tileIndex);
+                tileIndices.Add(tileIndex);
                 var dimensions = GetTileDimensions(_width, _height, _tileSize, tileIndex, _tileColumns);
                 estimatedUncompressedBytes = checked(
                     estimatedUncompressedBytes + dimensions.Width * dimensions.Height * 3);
@@ -1304,16 +1303,14 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
 
         if (_jpegTileDeltaV3Mode)
         {
-            // Arguments map, in order, to the encoded tiles (commitGenerations), the tiles to
-            // retire (dirtyTileIndices) and their generations (commitTileIndices).
             return EncodeV3TilePatch(
                 current,
                 sourceSequence,
                 captureEpoch,
                 backend,
-                commitGenerations.ToArray(),
-                dirtyTileIndices.ToArray(),
+                tileIndices.ToArray(),
                 commitTileIndices.ToArray(),
+                commitGenerations.ToArray(),
                 [],
                 copyRects,
                 estimatedUncompressedBytes,
@@ -1324,14 +1321,14 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         }
 
         var preparationToken = NextPreparationToken();
-        var encodedTileIndices = commitGenerations.ToArray();
+        var encodedTileIndices = tileIndices.ToArray();
         var state = new PreparedCommitState(
             preparationToken,
             sourceSequence,
             captureEpoch,
             backend,
-            dirtyTileIndices.ToArray(),
             commitTileIndices.ToArray(),
+            commitGenerations.ToArray(),
             encodedTileIndices,
             [],
             copyRects,
@@ -1930,7 +1927,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         {
             foreach (var move in movedRegions)
             {
-                if (_pendingCopyRects.Count >= 32)
+                if (_pendingCopyRects.Count >= DesktopCopyRect.MaxPerPatch)
                 {
                     break;
                 }
@@ -2194,8 +2191,8 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
             List<int>? copyDestinationForRefine = null;
             if (_jpegTileDeltaV3Mode && _needsCrispRefinementCount > 0)
             {
-                var refine = _needsCrispRefinement;
-                if (refine is not null)
+                var needsCrispRefinement = _needsCrispRefinement;
+                if (needsCrispRefinement is not null)
                 {
                     copyDestinationForRefine = [];
                     foreach (var copyRect in commitState.CopyRects)
@@ -2210,7 +2207,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
                             var rowBase = checked(row * _tileColumns);
                             for (var column = srcMinColumn; column <= srcMaxColumn; column++)
                             {
-                                if (!refine[rowBase + column])
+                                if (!needsCrispRefinement[rowBase + column])
                                 {
                                     continue;
                                 }
@@ -2338,12 +2335,12 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
     }
 
     /// <summary>
-    /// Compares one tile row by row and stops at the first differing row. keyFrame can be any
+    /// Compares one tile row by row and stops at the first differing row. reference can be any
     /// full-frame reference of the same size.
     /// </summary>
     private bool TileDiffers(
         ReadOnlySpan<byte> current,
-        ReadOnlySpan<byte> keyFrame,
+        ReadOnlySpan<byte> reference,
         int tileIndex,
         int tileColumns)
     {
@@ -2355,7 +2352,7 @@ internal sealed class Bgr24TileDeltaEncoder : IDisposable
         for (var row = 0; row < dimensions.Height; row++)
         {
             var offset = checked((dimensions.Y + row) * sourceStride + rowStart);
-            if (!current.Slice(offset, rowBytes).SequenceEqual(keyFrame.Slice(offset, rowBytes)))
+            if (!current.Slice(offset, rowBytes).SequenceEqual(reference.Slice(offset, rowBytes)))
             {
                 return true;
             }

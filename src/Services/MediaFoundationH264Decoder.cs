@@ -103,7 +103,7 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
     {
         // Empty input, a disposed or unavailable decoder, and a target under 64 pixels in either
         // dimension are refused before any native work.
-        if (_disposed || _unavailable || annexB.IsEmpty || targetWidth < 64 || targetHeight < 64)
+        if (_disposed || _unavailable || annexB.IsEmpty || targetWidth < MinSupportedDimension || targetHeight < MinSupportedDimension)
             return false;
 
         if (isKeyFrame)
@@ -357,7 +357,7 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
 
         var (codedWidth, codedHeight) = ComputeCodedDimensions(targetWidth, targetHeight);
 
-        if (CoCreateInstance(CLSID_CMSH264DecoderMFT, 0, 1, IID_IMFTransform, out _mft) < 0 || _mft == nint.Zero)
+        if (CoCreateInstance(CLSID_CMSH264DecoderMFT, 0, CLSCTX_INPROC_SERVER, IID_IMFTransform, out _mft) < 0 || _mft == nint.Zero)
         {
             _unavailable = true;
             return false;
@@ -387,7 +387,7 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
 
                 AttrSetGuid(inType, MF_MT_MAJOR_TYPE, MFMediaType_Video);
                 AttrSetGuid(inType, MF_MT_SUBTYPE, MFVideoFormat_H264);
-                AttrSetUInt32(inType, MF_MT_INTERLACE_MODE, 0x2);
+                AttrSetUInt32(inType, MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                 AttrSetUInt64(inType, MF_MT_FRAME_SIZE, PackHighLow(codedWidth, codedHeight));
                 AttrSetUInt64(inType, MF_MT_FRAME_RATE, PackHighLow(60, 1));
                 AttrSetUInt64(inType, MF_MT_PIXEL_ASPECT_RATIO, PackHighLow(1, 1));

@@ -98,7 +98,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
 
         // Max is 140% of target, within 2.4–16 Mbps. For 5,000,000 the max is 7,000,000, and the
         // buffer is max(393,216, 291,666) = 393,216.
-        var nextMaxBitrate = (uint)Math.Clamp((uint)clampedTarget * 140u / 100u, 2_400_000u, 16_000_000u);
+        var nextMaxBitrate = Math.Clamp(clampedTarget * 140u / 100u, 2_400_000u, 16_000_000u);
         var nextBufferSizeBytes = Math.Max(393216u, nextMaxBitrate / 24u);
 
         MediaFoundationH264Interop.CodecApiSetValue(
@@ -114,8 +114,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             MediaFoundationH264Interop.CODECAPI_AVEncCommonBufferSize,
             MediaFoundationH264Interop.PropVariantData.UInt32(nextBufferSizeBytes));
 
-        // The max bitrate and the rate-control mode stay as configured; only the target and max
-        // fields are updated.
+        // The rate-control mode stays as configured; only the target and max fields are updated.
         _configuredTargetBitrate = clampedTarget;
         _configuredMaxBitrate = nextMaxBitrate;
         return true;
@@ -288,7 +287,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         out EncodedH264AccessUnit accessUnit)
     {
         accessUnit = default;
-        if (_disposed || _unavailable || width < 64 || height < 64)
+        if (_disposed || _unavailable || width < MediaFoundationH264Interop.MinSupportedDimension || height < MediaFoundationH264Interop.MinSupportedDimension)
         {
             return false;
         }
@@ -420,7 +419,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             {
                 fixed (byte* source = converted)
                 {
-                    Buffer.MemoryCopy(source, (void*)data, maxLen, converted.Length);
+                    Buffer.MemoryCopy(source, data, maxLen, converted.Length);
                 }
             }
         }
@@ -767,7 +766,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         var hr = MediaFoundationH264Interop.CoCreateInstance(
             MediaFoundationH264Interop.CLSID_CMSH264EncoderMFT,
             0,
-            1,
+            MediaFoundationH264Interop.CLSCTX_INPROC_SERVER,
             MediaFoundationH264Interop.IID_IMFTransform,
             out var mft);
 
@@ -807,7 +806,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         uint activateCount = 0;
         var enumHr = MediaFoundationH264Interop.MFTEnumEx(
             MediaFoundationH264Interop.MFT_CATEGORY_VIDEO_ENCODER,
-            69u, // sync MFT | hardware | sort and filter
+            MediaFoundationH264Interop.MFT_ENUM_FLAG_SYNCMFT | MediaFoundationH264Interop.MFT_ENUM_FLAG_HARDWARE | MediaFoundationH264Interop.MFT_ENUM_FLAG_SORTANDFILTER,
             input,
             output,
             out activateList,
@@ -946,7 +945,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         {
             fixed (byte* source = _nv12Shadow)
             {
-                Buffer.MemoryCopy(source, (void*)data, maxLen, _nv12Shadow.Length);
+                Buffer.MemoryCopy(source, data, maxLen, _nv12Shadow.Length);
             }
         }
         finally
@@ -969,9 +968,8 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
             return false;
         }
 
-        // Message 0 is a flush. Streaming is then restarted so the canary output does not reach
-        // the session.
-        _ = MediaFoundationH264Interop.MftProcessMessage(_mft, 0, 0);
+        // Flush, then restart streaming so the canary output does not reach the session.
+        _ = MediaFoundationH264Interop.MftProcessMessage(_mft, MediaFoundationH264Interop.MFT_MESSAGE_COMMAND_FLUSH, 0);
         _ = MediaFoundationH264Interop.MftProcessMessage(
             _mft,
             MediaFoundationH264Interop.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING,
@@ -1025,7 +1023,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         // An override sets max to 140% of target (2.4–16 Mbps). Otherwise max is 8 bits per coded
         // pixel (4–16 Mbps), e.g. 1280x720 → 7,372,800.
         var maxBitrate = _dynamicTargetBitrateOverride > 0
-            ? (uint)Math.Clamp(targetBitrate * 140u / 100u, 2_400_000u, 16_000_000u)
+            ? Math.Clamp(targetBitrate * 140u / 100u, 2_400_000u, 16_000_000u)
             : (uint)Math.Clamp(
                 (long)codedWidth * codedHeight * 8L,
                 4_000_000L,
@@ -1073,28 +1071,28 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
                 MediaFoundationH264Interop.CODECAPI_AVEncMPVGOPSize,
                 MediaFoundationH264Interop.PropVariantData.UInt32(600));
 
-            // Unconstrained VBR (2), then peak-constrained VBR (1), then CBR (0).
+            // Unconstrained VBR, then peak-constrained VBR, then CBR.
             if (MediaFoundationH264Interop.CodecApiSetValue(
                     _codecApi,
                     MediaFoundationH264Interop.CODECAPI_AVEncCommonRateControlMode,
-                    MediaFoundationH264Interop.PropVariantData.UInt32(2u)) >= 0)
+                    MediaFoundationH264Interop.PropVariantData.UInt32(MediaFoundationH264Interop.eAVEncCommonRateControlMode_UnconstrainedVBR)) >= 0)
             {
-                selectedRateControlMode = 2u;
+                selectedRateControlMode = MediaFoundationH264Interop.eAVEncCommonRateControlMode_UnconstrainedVBR;
             }
             else if (MediaFoundationH264Interop.CodecApiSetValue(
                          _codecApi,
                          MediaFoundationH264Interop.CODECAPI_AVEncCommonRateControlMode,
-                         MediaFoundationH264Interop.PropVariantData.UInt32(1u)) >= 0)
+                         MediaFoundationH264Interop.PropVariantData.UInt32(MediaFoundationH264Interop.eAVEncCommonRateControlMode_PeakConstrainedVBR)) >= 0)
             {
-                selectedRateControlMode = 1u;
+                selectedRateControlMode = MediaFoundationH264Interop.eAVEncCommonRateControlMode_PeakConstrainedVBR;
             }
             else
             {
                 MediaFoundationH264Interop.CodecApiSetValue(
                     _codecApi,
                     MediaFoundationH264Interop.CODECAPI_AVEncCommonRateControlMode,
-                    MediaFoundationH264Interop.PropVariantData.UInt32(0u));
-                selectedRateControlMode = 0u;
+                    MediaFoundationH264Interop.PropVariantData.UInt32(MediaFoundationH264Interop.eAVEncCommonRateControlMode_CBR));
+                selectedRateControlMode = MediaFoundationH264Interop.eAVEncCommonRateControlMode_CBR;
             }
 
             MediaFoundationH264Interop.CodecApiSetValue(

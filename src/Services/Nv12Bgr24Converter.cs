@@ -70,13 +70,13 @@ internal static class Nv12Bgr24Converter
                 // covers x 5..14 and is written as [4,16).
                 int xEven = Math.Max(0, r.X & ~1);
                 int yEven = Math.Max(0, r.Y & ~1);
-                int xEndEven = Math.Min(srcWidth, r.X + r.Width);
-                int yEndAdj = Math.Min(srcHeight, r.Y + r.Height);
+                int xEnd = Math.Min(srcWidth, r.X + r.Width);
+                int yEnd = Math.Min(srcHeight, r.Y + r.Height);
                 // A rect reaching the source's right or bottom edge is extended to the coded edge.
                 // This keeps the padding, which repeats the last source column or row, in step
                 // with the edge pixels.
-                int xEndCoded = xEndEven >= srcWidth ? codedWidth : ((xEndEven + 1) & ~1);
-                int yEndCoded = yEndAdj >= srcHeight ? codedHeight : ((yEndAdj + 1) & ~1);
+                int xEndCoded = xEnd >= srcWidth ? codedWidth : ((xEnd + 1) & ~1);
+                int yEndCoded = yEnd >= srcHeight ? codedHeight : ((yEnd + 1) & ~1);
                 if (xEndCoded <= xEven || yEndCoded <= yEven)
                 {
                     continue;
