@@ -25,7 +25,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         bool desktopCopyRectV1Enabled,
         bool h264HybridStreamV1Enabled,
         bool webRtcTransportV1Enabled,
-        SessionUdpMediaState udpChannelState,
+        SessionUdpMediaState udpMediaState,
         bool remoteCursorV1Enabled,
         SessionMonitorSelectionState monitorSelection,
         CancellationToken cancellationToken)
@@ -40,13 +40,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         using var monitorProjector = new MonitorSubregionProjector();
         using var encoder = new Bgr24TileDeltaEncoder(
             jpegTileDeltaV3Enabled
-                ? 64
-                : 128,
+                ? Bgr24TileDeltaEncoder.DefaultV3TileSize
+                : Bgr24TileDeltaEncoder.DefaultTileSize,
             jpegTileDeltaV3Enabled
                 ? 1.00
                 : incrementalTileDeltaV2Enabled
-                    ? 0.55
-                    : 0.3,
+                    ? Bgr24TileDeltaEncoder.DefaultIncrementalKeyFrameDirtyRatio
+                    : Bgr24TileDeltaEncoder.DefaultKeyFrameDirtyRatio,
             incrementalTileDeltaV2Enabled,
             jpegTileDeltaV3Enabled,
             _timeProvider,
@@ -154,12 +154,11 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 // The expired-key-frame flag is consumed here, whether or not this iteration sends
                 // H.264. When set, it forces an H.264 recovery frame that skips the transport
                 // hold. A pending tile resync takes precedence over any H.264 resync.
-                var bypassTransportHold = udpChannelState.Channel?.ConsumeExpiredUnackedKeyFrame() ?? false;
+                var bypassTransportHold = udpMediaState.Channel?.ConsumeExpiredUnackedKeyFrame() ?? false;
                 var h264ResyncSnapshot = resyncSignal.H264Snapshot;
-                var h264ResyncPending = !resyncPending
-                                        && (resyncSignal.IsH264Pending(h264ResyncSnapshot)
-                                            || bypassTransportHold);
-                var needsH264RecoveryKeyFrame = h264ResyncPending;
+                var needsH264RecoveryKeyFrame = !resyncPending
+                                                && (resyncSignal.IsH264Pending(h264ResyncSnapshot)
+                                                    || bypassTransportHold);
                 // A key frame is needed whenever the encoder's base no longer describes the
                 // screen. That happens when there is no base yet, the capture demands one, or the
                 // capture epoch, geometry or backend differs from what the last key frame was
@@ -169,18 +168,18 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     || changes.CaptureEpoch != capturedDesktopEpoch
                     || changes.Geometry != capturedGeometry
                     || changes.Backend != capturedBackend;
-                var recentInput = processedInputs.HasRecentWheelInput(
+                var recentMouseWheel = processedInputs.HasRecentWheelInput(
                     ScrollH264MotionWindow);
                 // Under v2, scroll, drag and wheel input count as motion. Otherwise only dragging
                 // does.
                 var recentMotion = incrementalTileDeltaV2Enabled
                     ? (processedInputs.HasRecentScrollOrDragMotion(MotionPreviewRestoreDelay)
-                       || recentInput)
+                       || recentMouseWheel)
                     : processedInputs.HasRecentDrag(MotionPreviewRestoreDelay);
                 // Cadence is hinted whenever a low-latency transport is active or the screen is in
                 // motion.
                 var hostCadenceHint = webRtcTransportV1Enabled
-                                      || udpChannelState.Channel is { IsActive: true }
+                                      || udpMediaState.Channel is { IsActive: true }
                                       || recentMotion;
                 ScreenDirtyRect[]? h264DirtyRects = null;
                 var h264MotionEligible = false;
@@ -223,7 +222,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 {
                     AdjustH264BitrateForTransport(
                         h264Encoder,
-                        udpChannelState,
+                        udpMediaState,
                         frameAcknowledgements);
                 }
 
@@ -253,7 +252,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                 h264Frame,
                                 observedInput,
                                 frameAcknowledgements,
-                                udpChannelState,
+                                udpMediaState,
                                 remoteCursorV1Enabled,
                                 cursorSyncState,
                                 cancellationToken,
@@ -300,29 +299,29 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 // While a preview is already showing and motion continues, another preview is sent
                 // instead of tile data. Outside v3, this also skips delta preparation by treating
                 // the frame as key-frame-required.
-                var previewFirstIdlePreviewMotion = !jpegTileDeltaV3Enabled
-                                                    && motionPreviewActive
-                                                    && recentMotion
-                                                    && !resyncPending
-                                                    && !needsTileKeyFrame;
-                var previewFirstRefinementDelay = ComputeEffectiveRefinementDelay(
+                var useMotionPreview = !jpegTileDeltaV3Enabled
+                                       && motionPreviewActive
+                                       && recentMotion
+                                       && !resyncPending
+                                       && !needsTileKeyFrame;
+                var refinementDelayForCadence = ComputeEffectiveRefinementDelay(
                     encoder,
                     processedInputs,
                     highLatencyOrCongestedWan);
-                PreparedBgr24TilePatch? deferredMotionDelta = null;
-                // With a pending resync, no delta is prepared and deferredMotionDelta stays null,
+                PreparedBgr24TilePatch? preparedPatch = null;
+                // With a pending resync, no delta is prepared and preparedPatch stays null,
                 // so the key-frame branch is taken below.
-                var changed = previewFirstIdlePreviewMotion || resyncPending
+                var preparation = useMotionPreview || resyncPending
                     ? TileDeltaPreparationKind.KeyFrameRequired
                     : encoder.PrepareObserved(
                         changes,
                         jpegTileDeltaV3Enabled && recentMotion,
                         highLatencyOrCongestedWan,
-                        recentMotion || previewFirstRefinementDelay > TimeSpan.Zero,
+                        recentMotion || refinementDelayForCadence > TimeSpan.Zero,
                         highLatencyOrCongestedWan
-                            ? 64
+                            ? Bgr24TileDeltaEncoder.MaxCompactWanScrollRefinementTilesPerFrame
                             : null,
-                        out deferredMotionDelta);
+                        out preparedPatch);
                 // The finally disposes the prepared delta on every exit from this attempt: break,
                 // continue, return or exception.
                 try
@@ -334,10 +333,10 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                          && !resyncPending
                          && !needsTileKeyFrame
                          && recentMotion
-                         && (changed == TileDeltaPreparationKind.KeyFrameRequired
+                         && (preparation == TileDeltaPreparationKind.KeyFrameRequired
                              || incrementalTileDeltaV2Enabled
-                             && IsV2MotionPreviewBeneficial(encoder, deferredMotionDelta)))
-                        || previewFirstIdlePreviewMotion)
+                             && IsV2MotionPreviewBeneficial(encoder, preparedPatch)))
+                        || useMotionPreview)
                     {
                         // While a preview is already active and nothing changed, encoding is
                         // skipped but pacing still runs.
@@ -408,13 +407,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     if (motionPreviewActive)
                     {
                         motionPreviewActive = false;
-                        changed = TileDeltaPreparationKind.KeyFrameRequired;
+                        preparation = TileDeltaPreparationKind.KeyFrameRequired;
                     }
 
                     // With nothing visible to send, only a cursor shape change can produce a
                     // frame. It is sent as a cursor-only patch when a base exists, the next
                     // sequence would be past that base, and hard credit is available.
-                    if (changed == TileDeltaPreparationKind.Unchanged)
+                    if (preparation == TileDeltaPreparationKind.Unchanged)
                     {
                         if (incrementalTileDeltaV2Enabled
                             && remoteCursorV1Enabled
@@ -475,24 +474,23 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     }
 
                     var useWanMotionCadence = false;
-                    // Despite its name, this decides between a tile patch (true) and a full JPEG
-                    // key frame (false). A patch needs a prepared delta and no key-frame demand.
-                    // It must also stay within the uncompressed limit, the Bgr24Tiles compressed
-                    // limit and MaxFrameBytes. Under v2 without v3, a patch larger than
+                    // A patch needs a prepared delta and no key-frame demand. It must also stay
+                    // within the uncompressed limit, the Bgr24Tiles compressed limit and
+                    // MaxFrameBytes. Under v2 without v3, a patch larger than
                     // V2KeyFramePromotionPatchBytesThreshold is promoted to a key frame.
-                    var allowMotionPreviewPacket = changed != TileDeltaPreparationKind.KeyFrameRequired
-                                                   && deferredMotionDelta is not null
-                                                   && ((!incrementalTileDeltaV2Enabled
-                                                        || jpegTileDeltaV3Enabled
-                                                        || deferredMotionDelta.CompressedBytes.Length
-                                                        <= V2KeyFramePromotionPatchBytesThreshold)
-                                                       && deferredMotionDelta.UncompressedLength <= 25165824
-                                                       && (deferredMotionDelta.PayloadFormat != WirePayloadKind.DeflateBgr24Tiles
-                                                           || deferredMotionDelta.CompressedBytes.Length
-                                                           <= 25231368)
-                                                       && deferredMotionDelta.CompressedBytes.Length + 1
-                                                       <= _options.MaxFrameBytes);
-                    if (!allowMotionPreviewPacket)
+                    var sendTilePatch = preparation != TileDeltaPreparationKind.KeyFrameRequired
+                                        && preparedPatch is not null
+                                        && ((!incrementalTileDeltaV2Enabled
+                                             || jpegTileDeltaV3Enabled
+                                             || preparedPatch.CompressedBytes.Length
+                                             <= V2KeyFramePromotionPatchBytesThreshold)
+                                            && preparedPatch.UncompressedLength <= Bgr24TileDeltaCodec.MaxUncompressedBytes
+                                            && (preparedPatch.PayloadFormat != WirePayloadKind.DeflateBgr24Tiles
+                                                || preparedPatch.CompressedBytes.Length
+                                                <= Bgr24TileDeltaCodec.MaxCompressedBytes)
+                                            && preparedPatch.CompressedBytes.Length + 1
+                                            <= _options.MaxFrameBytes);
+                    if (!sendTilePatch)
                     {
                         // Credit is reserved before encoding, on both the key-frame and the patch
                         // paths.
@@ -538,10 +536,10 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     // actually writes, so a settle retry consumes no sequence
                                     // number.
                                     keyFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
-                                    var keyFrameCursorError = SampleCursorShapeDelta(
+                                    var frameCursorShape = SampleCursorShapeDelta(
                                         remoteCursorV1Enabled,
                                         cursorSyncState.LastSentShape,
-                                        out var keyFrameCursorPayload);
+                                        out var nextCursorShape);
                                     // The frame is registered with the tracker before the write,
                                     // so the tracker already knows it when its acknowledgement
                                     // comes back.
@@ -559,7 +557,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                         PixelWidth = changes.Geometry.PixelWidth,
                                         PixelHeight = changes.Geometry.PixelHeight,
                                         ImageLength = keyFrameJpeg.Length,
-                                        CursorShape = keyFrameCursorError
+                                        CursorShape = frameCursorShape
                                     };
                                     await _protocol.WriteJsonAndImageAsync(
                                             stream,
@@ -570,7 +568,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                         .ConfigureAwait(false);
                                     // LastSentShape is advanced only after a successful write. If
                                     // the write throws, the shape is still treated as unsent.
-                                    cursorSyncState.LastSentShape = keyFrameCursorPayload;
+                                    cursorSyncState.LastSentShape = nextCursorShape;
                                 }
                             }
                             finally
@@ -640,7 +638,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     silentSeedFrame,
                                     observedInput,
                                     frameAcknowledgements,
-                                    udpChannelState,
+                                    udpMediaState,
                                     remoteCursorV1Enabled,
                                     cursorSyncState,
                                     cancellationToken,
@@ -685,17 +683,17 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             else
                             {
                                 var patchFrameSequence = NextWireSequence(changes.Sequence, ref lastWireFrameSequence);
-                                var patchCursorError = SampleCursorShapeDelta(
+                                var wireCursorShape = SampleCursorShapeDelta(
                                     remoteCursorV1Enabled,
                                     cursorSyncState.LastSentShape,
-                                    out var cursorShapePayload);
+                                    out var wireNextCursorShape);
                                 // A key frame may be charged against this patch's credit without
                                 // v2, or when the patch carries copy rects.
                                 frameAcknowledgements.Expect(
                                     patchFrameSequence,
-                                    deferredMotionDelta!.CompressedBytes.Length,
+                                    preparedPatch!.CompressedBytes.Length,
                                     !incrementalTileDeltaV2Enabled
-                                    || deferredMotionDelta.CopyRects.Length != 0);
+                                    || preparedPatch.CopyRects.Length != 0);
                                 var patchMessage = new ControlMessage
                                 {
                                     Type = ControlMessageType.ScreenTilePatchInfo,
@@ -707,18 +705,18 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     PixelWidth = changes.Geometry.PixelWidth,
                                     PixelHeight = changes.Geometry.PixelHeight,
                                     TileSize = encoder.TileSize,
-                                    TileIndices = deferredMotionDelta.TileIndices,
-                                    CopyRects = deferredMotionDelta.CopyRects.Length == 0
+                                    TileIndices = preparedPatch.TileIndices,
+                                    CopyRects = preparedPatch.CopyRects.Length == 0
                                         ? null
-                                        : deferredMotionDelta.CopyRects,
-                                    UncompressedLength = deferredMotionDelta.UncompressedLength,
-                                    ImageLength = deferredMotionDelta.CompressedBytes.Length,
+                                        : preparedPatch.CopyRects,
+                                    UncompressedLength = preparedPatch.UncompressedLength,
+                                    ImageLength = preparedPatch.CompressedBytes.Length,
                                     IsIncrementalTilePatch = incrementalTileDeltaV2Enabled,
-                                    CursorShape = patchCursorError
+                                    CursorShape = wireCursorShape
                                 };
                                 // A patch with no compressed bytes, such as one carrying only copy
                                 // rects, is written as the info message alone.
-                                if (deferredMotionDelta.CompressedBytes.Length == 0)
+                                if (preparedPatch.CompressedBytes.Length == 0)
                                 {
                                     await _protocol.WriteJsonAsync(
                                             stream,
@@ -731,12 +729,12 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     await _protocol.WriteJsonAndImageAsync(
                                             stream,
                                             patchMessage,
-                                            deferredMotionDelta.PayloadFormat,
-                                            deferredMotionDelta.CompressedBytes,
+                                            preparedPatch.PayloadFormat,
+                                            preparedPatch.CompressedBytes,
                                             cancellationToken)
                                         .ConfigureAwait(false);
                                 }
-                                cursorSyncState.LastSentShape = cursorShapePayload;
+                                cursorSyncState.LastSentShape = wireNextCursorShape;
                             }
                         }
                         finally
@@ -756,15 +754,15 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
 
                         // The patch is committed only after it was written, so the encoder's base
                         // matches what the viewer was sent.
-                        encoder.CommitPatch(changes, deferredMotionDelta!);
+                        encoder.CommitPatch(changes, preparedPatch!);
                         // Once an H.264 stream has started, areas changed by tile patches are
                         // recorded so later H.264 frames cover them. Refinement-only patches are
                         // not recorded.
                         if (h264Encoder is { StreamEpoch: > 0 }
-                            && !deferredMotionDelta!.IsRefinementOnly)
+                            && !preparedPatch!.IsRefinementOnly)
                         {
                             h264Encoder.RecordSkippedFrameDirtyRects(
-                                encoder.BuildPatchDirtyRects(deferredMotionDelta),
+                                encoder.BuildPatchDirtyRects(preparedPatch),
                                 changes.Geometry.PixelWidth,
                                 changes.Geometry.PixelHeight);
                         }
@@ -774,8 +772,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         // moved content with copy rects. During v3 motion, such patches are
                         // throttled on acknowledgements.
                         var patchNeedsFinalRefinement =
-                            !deferredMotionDelta!.IsCrispQuality
-                            || deferredMotionDelta.CopyRects.Length != 0;
+                            !preparedPatch!.IsCrispQuality
+                            || preparedPatch.CopyRects.Length != 0;
                         useWanMotionCadence = jpegTileDeltaV3Enabled
                                               && recentMotion
                                               && frameAcknowledgements.IsHighLatencyWan;
@@ -812,7 +810,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                 }
                 finally
                 {
-                    deferredMotionDelta?.Dispose();
+                    preparedPatch?.Dispose();
                 }
             }
         }

@@ -56,7 +56,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     ? 16
                     : jpegTileDeltaV3Enabled || incrementalTileDeltaV2Enabled
                         ? 12
-                        : 4;
+                        : FrameAcknowledgementTracker.DefaultMaxOutstandingFrames;
         var acknowledgements = new FrameAcknowledgementTracker(
             _timeProvider,
             _options.FrameInterval,

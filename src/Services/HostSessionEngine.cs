@@ -21,7 +21,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         bool jpegTileMotionHalfScaleV1Enabled,
         bool h264HybridStreamV1Enabled,
         bool webRtcTransportV1Enabled,
-        SessionUdpMediaState udpChannelState,
+        SessionUdpMediaState udpMediaState,
         bool remoteCursorV1Enabled,
         SessionMonitorSelectionState monitorSelection,
         CancellationToken cancellationToken)
@@ -30,8 +30,8 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
         using var monitorProjector = new MonitorSubregionProjector();
         // v3 takes precedence over v2 for tile size (64 vs 128) and for the second argument.
         using var encoder = new Bgr24TileDeltaEncoder(
-            jpegTileDeltaV3Enabled ? 64 : 128,
-            jpegTileDeltaV3Enabled ? 1d : incrementalTileDeltaV2Enabled ? 0.55 : 0.3,
+            jpegTileDeltaV3Enabled ? Bgr24TileDeltaEncoder.DefaultV3TileSize : Bgr24TileDeltaEncoder.DefaultTileSize,
+            jpegTileDeltaV3Enabled ? 1d : incrementalTileDeltaV2Enabled ? Bgr24TileDeltaEncoder.DefaultIncrementalKeyFrameDirtyRatio : Bgr24TileDeltaEncoder.DefaultKeyFrameDirtyRatio,
             incrementalTileDeltaV2Enabled,
             jpegTileDeltaV3Enabled,
             _timeProvider,
@@ -88,16 +88,13 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     var resyncGeneration = resyncSignal.Snapshot;
                     var resyncPending = resyncSignal.IsPending(resyncGeneration);
                     // An expired, unacknowledged UDP keyframe forces an H.264 recovery frame.
-                    var lossResync = udpChannelState.Channel?.ConsumeExpiredUnackedKeyFrame() ?? false;
+                    var lossResync = udpMediaState.Channel?.ConsumeExpiredUnackedKeyFrame() ?? false;
                     var h264ResyncGeneration = resyncSignal.H264Snapshot;
-                    // Operator precedence makes this !resyncPending && (IsH264Pending |
-                    // lossResync), so neither a pending H.264 request nor a UDP loss forces an
-                    // H.264 key frame while a full JPEG resync is pending.
-                    var forceH264KeyFrame = !resyncPending && resyncSignal.IsH264Pending(h264ResyncGeneration) | lossResync;
+                    var forceH264KeyFrame = !resyncPending && (resyncSignal.IsH264Pending(h264ResyncGeneration) || lossResync);
                     // A monitor switch or a size change means the installed base no longer matches
                     // the surface. Only a keyframe can resync it, so both the H.264 lane and
                     // motion previews are bypassed.
-                    var mustKeyFrameAnyway = !encoder.HasKeyFrame
+                    var needsTileKeyFrame = !encoder.HasKeyFrame
                         || currentMonitorIndex != installedMonitorIndex
                         || surface.PixelWidth != installedPixelWidth
                         || surface.PixelHeight != installedPixelHeight;
@@ -108,7 +105,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     var preferCompactWan = jpegTileDeltaV3Enabled && frameAcknowledgements.IsHighLatencyOrCongestedWan;
 
                     // A recent drag opens the lane even without an active WebRTC or UDP transport.
-                    var h264LaneOpen = (webRtcTransportV1Enabled || udpChannelState.Channel is { IsActive: true }) | recentDrag;
+                    var h264LaneOpen = webRtcTransportV1Enabled || udpMediaState.Channel is { IsActive: true } || recentDrag;
                     ScreenDirtyRect[]? h264DirtyRects = null;
                     var useH264KeyLane = false;
                     // H.264 is used only on top of an installed, matching tile base with no
@@ -116,7 +113,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     if (h264Encoder is { IsAvailable: true }
                         && encoder.HasKeyFrame
                         && !resyncPending
-                        && !mustKeyFrameAnyway)
+                        && !needsTileKeyFrame)
                     {
                         // If the recovery dirty rect list is empty, the tile path handles this
                         // capture instead. The H.264 request is then not completed and stays
@@ -127,9 +124,9 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             h264DirtyRects = encoder.BuildH264RecoveryDirtyRects();
                             useH264KeyLane = h264DirtyRects.Length > 0;
                         }
-                        else if (encoder.TryInspectMotionForH264(surface, recentDrag, out var bandH264Dirty, out _, h264LaneOpen, webRtcTransportV1Enabled))
+                        else if (encoder.TryInspectMotionForH264(surface, recentDrag, out var inspectedDirtyRects, out _, h264LaneOpen, webRtcTransportV1Enabled))
                         {
-                            h264DirtyRects = bandH264Dirty;
+                            h264DirtyRects = inspectedDirtyRects;
                             useH264KeyLane = true;
                         }
                     }
@@ -138,7 +135,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     // out on the H.264 lane.
                     if (useH264KeyLane && webRtcTransportV1Enabled)
                     {
-                        AdjustH264BitrateForTransport(h264Encoder!, udpChannelState, frameAcknowledgements);
+                        AdjustH264BitrateForTransport(h264Encoder!, udpMediaState, frameAcknowledgements);
                     }
 
                     if (useH264KeyLane)
@@ -161,7 +158,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                 accessUnit,
                                 processedInputAtCaptureStart,
                                 frameAcknowledgements,
-                                udpChannelState,
+                                udpMediaState,
                                 remoteCursorV1Enabled,
                                 cursorSync,
                                 cancellationToken,
@@ -186,10 +183,10 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         }
                     }
 
-                    // & binds before &&. Preview mode continues only when v3 is off, preview is
-                    // already active, a drag is recent, and no keyframe is needed. Prepare is
-                    // skipped, and NoChanges is only a placeholder.
-                    var useMotionPreview = !jpegTileDeltaV3Enabled & motionPreviewActive && recentDrag && !resyncPending && !mustKeyFrameAnyway;
+                    // Preview mode continues only when v3 is off, preview is already active, a
+                    // drag is recent, and no keyframe is needed. Prepare is skipped, and Unchanged
+                    // is only a placeholder.
+                    var useMotionPreview = !jpegTileDeltaV3Enabled && motionPreviewActive && recentDrag && !resyncPending && !needsTileKeyFrame;
                     var refinementDelayForCadence = ComputeEffectiveRefinementDelay(encoder, processedInputs, preferCompactWan);
                     PreparedBgr24TilePatch? preparedPatch = null;
                     // A pending resync skips Prepare entirely and goes straight to the keyframe
@@ -200,25 +197,24 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                             ? TileDeltaPreparationKind.Unchanged
                             : encoder.Prepare(
                                 surface,
-                                jpegTileDeltaV3Enabled & recentDrag,
+                                jpegTileDeltaV3Enabled && recentDrag,
                                 preferCompactWan,
                                 recentDrag || refinementDelayForCadence > TimeSpan.Zero,
-                                preferCompactWan ? 64 : null,
+                                preferCompactWan ? Bgr24TileDeltaEncoder.MaxCompactWanScrollRefinementTilesPerFrame : null,
                                 out preparedPatch);
                     // The patch is disposed at the end of every inner iteration, including
                     // continue and break.
                     using var preparedPatchLease = preparedPatch;
-                    // && binds tighter than ||, so this is (all first-activation conditions) ||
-                    // useMotionPreview. Once preview mode is active, it continues whenever
-                    // useMotionPreview holds.
-                    if (motionPreviewJpegV1Enabled
-                        && !jpegTileDeltaV3Enabled
-                        && !motionPreviewActive
-                        && encoder.HasKeyFrame
-                        && !resyncPending
-                        && !mustKeyFrameAnyway
-                        && recentDrag
-                        && (preparation == TileDeltaPreparationKind.KeyFrameRequired || incrementalTileDeltaV2Enabled && IsV2MotionPreviewBeneficial(encoder, preparedPatch)) || useMotionPreview)
+                    // Once preview mode is active, it continues whenever useMotionPreview holds.
+                    if ((motionPreviewJpegV1Enabled
+                         && !jpegTileDeltaV3Enabled
+                         && !motionPreviewActive
+                         && encoder.HasKeyFrame
+                         && !resyncPending
+                         && !needsTileKeyFrame
+                         && recentDrag
+                         && (preparation == TileDeltaPreparationKind.KeyFrameRequired || (incrementalTileDeltaV2Enabled && IsV2MotionPreviewBeneficial(encoder, preparedPatch))))
+                        || useMotionPreview)
                     {
                         motionPreviewActive = true;
                         var previewPixelLength = surface.Pixels.Length;
@@ -342,23 +338,22 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                     }
 
                     var paceWanMotion = false;
-                    // Any of these conditions replaces the patch with a full JPEG keyframe. For
-                    // example, the uncompressed limit is 24 * 1024 * 1024 = 25,165,824 bytes.
+                    // Any of these conditions replaces the patch with a full JPEG keyframe.
                     if (preparation == TileDeltaPreparationKind.KeyFrameRequired
                         || preparedPatch is null
                         || incrementalTileDeltaV2Enabled && !jpegTileDeltaV3Enabled && preparedPatch.CompressedBytes.Length > V2KeyFramePromotionPatchBytesThreshold
-                        || preparedPatch.UncompressedLength > 24 * 1024 * 1024
-                        || preparedPatch.PayloadFormat == WirePayloadKind.DeflateBgr24Tiles && preparedPatch.CompressedBytes.Length > 25_231_368
+                        || preparedPatch.UncompressedLength > Bgr24TileDeltaCodec.MaxUncompressedBytes
+                        || preparedPatch.PayloadFormat == WirePayloadKind.DeflateBgr24Tiles && preparedPatch.CompressedBytes.Length > Bgr24TileDeltaCodec.MaxCompressedBytes
                         || preparedPatch.CompressedBytes.Length + 1 > _options.MaxFrameBytes)
                     {
                         // Credit is reserved before encoding and before taking the gate, so
                         // waiting on credit never holds the gate.
                         await ReserveKeyFrameCreditAsync(frameAcknowledgements, cancellationToken).ConfigureAwait(false);
                         long keyFrameWireSeq = 0;
-                        var previewBytes = screenCapture.EncodeJpeg(surface, captureSettings);
+                        var keyFrameJpeg = screenCapture.EncodeJpeg(surface, captureSettings);
                         try
                         {
-                            if (previewBytes.Length == 0 || previewBytes.Length + 1 > _options.MaxFrameBytes)
+                            if (keyFrameJpeg.Length == 0 || keyFrameJpeg.Length + 1 > _options.MaxFrameBytes)
                                 throw new RemoteProtocolException("Captured keyframe exceeds the configured frame limit.");
 
                             await _sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -385,7 +380,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     var frameCursorShape = SampleCursorShapeDelta(remoteCursorV1Enabled, cursorSync.LastSentShape, out var nextCursorShape);
                                     // Expect is registered before the write, so an acknowledgement
                                     // that arrives quickly still matches.
-                                    frameAcknowledgements.Expect(keyFrameWireSeq, previewBytes.Length, isBarrier: true);
+                                    frameAcknowledgements.Expect(keyFrameWireSeq, keyFrameJpeg.Length, isBarrier: true);
                                     await _protocol.WriteJsonAndImageAsync(
                                         stream,
                                         new ControlMessage
@@ -397,11 +392,11 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                             CapturedAtUnixMilliseconds = surface.CapturedAt.ToUnixTimeMilliseconds(),
                                             PixelWidth = surface.PixelWidth,
                                             PixelHeight = surface.PixelHeight,
-                                            ImageLength = previewBytes.Length,
+                                            ImageLength = keyFrameJpeg.Length,
                                             CursorShape = frameCursorShape
                                         },
                                         WirePayloadKind.JpegImage,
-                                        previewBytes,
+                                        keyFrameJpeg,
                                         cancellationToken).ConfigureAwait(false);
                                     // The shape is recorded only after the write returns. If the
                                     // write throws, the same delta is sampled again next time.
@@ -415,7 +410,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                         }
                         finally
                         {
-                            CryptographicOperations.ZeroMemory(previewBytes);
+                            CryptographicOperations.ZeroMemory(keyFrameJpeg);
                         }
 
                         if (recaptureBeforeSend)
@@ -464,7 +459,7 @@ public sealed partial class HostSessionEngine : IAsyncDisposable
                                     silentSeed,
                                     processedInputAtCaptureStart,
                                     frameAcknowledgements,
-                                    udpChannelState,
+                                    udpMediaState,
                                     remoteCursorV1Enabled,
                                     cursorSync,
                                     cancellationToken,
