@@ -39,7 +39,7 @@ public sealed record AppLaunchOptions(bool StartedAtWindowsLogon)
         // Indexed access is needed because an option may consume the following argument; a
         // non-list sequence is copied once.
         var argumentList = arguments as IReadOnlyList<string> ?? arguments.ToArray();
-        var start  = false;
+        var startedAtWindowsLogon = false;
         var background = false;
         string? enrollmentCode = null;
         string? deviceName = null;
@@ -61,7 +61,7 @@ public sealed record AppLaunchOptions(bool StartedAtWindowsLogon)
 
             // A link is only handled if it also parses as an absolute URI; otherwise it falls
             // through to the option checks below.
-            if (argument.StartsWith("fenvebex-remote://", StringComparison.OrdinalIgnoreCase)
+            if (argument.StartsWith(QuickSupportLocalLoopbackServer.UriScheme + "://", StringComparison.OrdinalIgnoreCase)
                 && Uri.TryCreate(argument, UriKind.Absolute, out var protocolUri))
             {
                 var pairs = protocolUri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries);
@@ -86,7 +86,7 @@ public sealed record AppLaunchOptions(bool StartedAtWindowsLogon)
 
             if (string.Equals(argument, WindowsLogonArgument, StringComparison.OrdinalIgnoreCase))
             {
-                start = true;
+                startedAtWindowsLogon = true;
                 continue;
             }
 
@@ -136,7 +136,7 @@ public sealed record AppLaunchOptions(bool StartedAtWindowsLogon)
             }
         }
 
-        return new AppLaunchOptions(start)
+        return new AppLaunchOptions(startedAtWindowsLogon)
         {
             StartInBackground = background,
             EnrollmentCode = enrollmentCode,

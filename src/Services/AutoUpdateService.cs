@@ -226,11 +226,11 @@ public sealed class AutoUpdateService
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(executablePath) ?? string.Empty
         };
-        startInfo.ArgumentList.Add("--wait-for-update-pid");
+        startInfo.ArgumentList.Add(AppLaunchOptions.WaitForUpdatePidArgument);
         startInfo.ArgumentList.Add(currentProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         if (startInBackground)
         {
-            startInfo.ArgumentList.Add("--background");
+            startInfo.ArgumentList.Add(AppLaunchOptions.BackgroundArgument);
         }
 
         using var process = Process.Start(startInfo)

@@ -189,7 +189,7 @@ internal sealed record ControlMessage
     public string? UdpSessionSecretBase64 { get; init; }
 
     /// <summary>
-    /// 远端鼠标形状（v1.1.0 远端鼠标补全，Additive Minor）。
+    /// 远端鼠标形状。
     /// 随帧信息（或 <see cref="ControlMessageType.CursorShapeUpdated"/>）发送，内容为形状名（如 Arrow、IBeam、Hand），
     /// 仅含形状、不含任何账户信息；
     /// 传 NULL/缺省即“移除形状、镜像端切回本机直显”。旧端忽略。

@@ -28,7 +28,7 @@ internal static class InternetInvitationText
     public static string Create(string routeId, string accessCode)
     {
         var normalizedRoute = NormalizeRouteId(routeId);
-        if (!RelayProtocol.IsBase64UrlIdentifier(normalizedRoute, 22))
+        if (!RelayProtocol.IsBase64UrlIdentifier(normalizedRoute, RelayProtocol.RouteIdLength))
         {
             throw new ArgumentException("The relay route identifier is malformed.", nameof(routeId));
         }
@@ -73,7 +73,7 @@ internal static class InternetInvitationText
                 // Whitespace is stripped first, so the space-separated groups from FormatRouteId
                 // are accepted.
                 var normalizedRoute = NormalizeRouteId(value);
-                if (!RelayProtocol.IsBase64UrlIdentifier(normalizedRoute, 22))
+                if (!RelayProtocol.IsBase64UrlIdentifier(normalizedRoute, RelayProtocol.RouteIdLength))
                 {
                     return false;
                 }

@@ -466,7 +466,7 @@ public sealed class LowLatencyInputSender : IAsyncDisposable
         int combinedDelete = checked(first.DeleteTextElements + Math.Max(0, secondDelete - firstElements.Length));
         string combinedText = string.Concat(first.Text.AsSpan(0, survivingUtf16), second.Text.AsSpan());
         // If either limit of 256 is exceeded, the two replacements stay separate events.
-        if (combinedDelete > 256 || combinedText.Length > 256) return false;
+        if (combinedDelete > WindowsRemoteInputService.MaxTextLength || combinedText.Length > WindowsRemoteInputService.MaxTextLength) return false;
 
         merged = RemoteInputEvent.ReplaceUnicodeText(combinedDelete, combinedText);
         return true;

@@ -203,8 +203,8 @@ public sealed class ManagementApiClient : IDisposable
         // server so the device can seal the access code to it, and the private half stays here
         // until this method returns.
         var keyPair = UnattendedSessionCrypto.CreateOperatorKeyPair();
-        using var operatorKeyPair = keyPair.Item1;
-        var operatorPublicKey = keyPair.Item2;
+        using var operatorKeyPair = keyPair.KeyPair;
+        var operatorPublicKey = keyPair.PublicKeyBase64Url;
         var request = new DeviceSessionConnectRequestDto(normalizedOperatorName, requestControl, operatorPublicKey);
         using var message = CreateRequest(
             HttpMethod.Post,
@@ -227,7 +227,7 @@ public sealed class ManagementApiClient : IDisposable
         // Route IDs are checked with the same call and length argument as in
         // ReportDeviceSessionReadyAsync, so a route accepted here is also accepted when the device
         // reports ready.
-        if (!RelayProtocol.IsBase64UrlIdentifier(response.RouteId, 22))
+        if (!RelayProtocol.IsBase64UrlIdentifier(response.RouteId, RelayProtocol.RouteIdLength))
         {
             throw new ManagementProtocolException("The management server returned an invalid relay route identifier.");
         }
@@ -322,7 +322,7 @@ public sealed class ManagementApiClient : IDisposable
         {
             throw new ArgumentException("The session request identifier is malformed.", nameof(requestId));
         }
-        if (!RelayProtocol.IsBase64UrlIdentifier(routeId, 22))
+        if (!RelayProtocol.IsBase64UrlIdentifier(routeId, RelayProtocol.RouteIdLength))
         {
             throw new ArgumentException("The relay route identifier is malformed.", nameof(routeId));
         }

@@ -49,7 +49,7 @@ public sealed record ManagementDeviceIdentity(
             ManagementContractValidation.NormalizeText(
                 DeviceName,
                 120,
-                required: true)!,
+                required: true),
             ManagementContractValidation.NormalizeText(
                 SiteName,
                 120,
@@ -61,11 +61,11 @@ public sealed record ManagementDeviceIdentity(
             ManagementContractValidation.NormalizeText(
                 AgentVersion,
                 64,
-                required: false)!,
+                required: false),
             ManagementContractValidation.NormalizeText(
                 OperatingSystem,
                 160,
-                required: false)!,
+                required: false),
             SupportsUnattended);
     }
 }
@@ -111,7 +111,7 @@ public sealed record ManagementDeviceMetadataUpdate(
             ManagementContractValidation.NormalizeText(
                 DeviceName,
                 120,
-                required: true)!,
+                required: true),
             ManagementContractValidation.NormalizeText(
                 SiteName,
                 120,
@@ -141,11 +141,11 @@ public sealed record ManagementHeartbeatMetadata(
             ManagementContractValidation.NormalizeText(
                 AgentVersion,
                 64,
-                required: false)!,
+                required: false),
             ManagementContractValidation.NormalizeText(
                 OperatingSystem,
                 160,
-                required: false)!,
+                required: false),
             SupportsUnattended);
     }
 }

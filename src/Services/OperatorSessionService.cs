@@ -15,7 +15,7 @@ public sealed record OperatorConnectionOptions
     public string? RelayRouteId { get; init; }
     public required string AccessCode { get; init; }
     public required OperatorIdentity Operator { get; init; }
-    public SessionPermissions RequestedPermissions { get; init; } = SessionPermissions.ViewScreen | SessionPermissions.ControlInput;
+    public SessionPermissions RequestedPermissions { get; init; } = RemoteSupportUsability.DefaultOperatorRequestedPermissions;
     public bool EnableMotionPreviewJpegV1 { get; init; } = true;
     public bool EnableIncrementalTileDeltaV2 { get; init; } = true;
     public bool EnableJpegTileDeltaV3 { get; init; } = true;

@@ -15,20 +15,7 @@ public sealed record ScreenTilePatch(
     IReadOnlyList<int> TileIndices,
     int UncompressedLength,
     bool IsIncremental = false,
-    IReadOnlyList<DesktopCopyRect>? CopyRects = null)
-{
-    public long BaseFrameSequence { get; init; } = BaseFrameSequence;
-
-    public int TileSize { get; init; } = TileSize;
-
-    public IReadOnlyList<int> TileIndices { get; init; } = TileIndices;
-
-    public int UncompressedLength { get; init; } = UncompressedLength;
-
-    public bool IsIncremental { get; init; } = IsIncremental;
-
-    public IReadOnlyList<DesktopCopyRect>? CopyRects { get; init; } = CopyRects;
-}
+    IReadOnlyList<DesktopCopyRect>? CopyRects = null);
 
 public sealed record CapturedScreenFrame(
     long Sequence,
@@ -42,32 +29,7 @@ public sealed record CapturedScreenFrame(
     bool RequiresDisplayAcknowledgement = false,
     bool IsMotionPreview = false,
     string? CursorShape = null,
-    ScreenH264FramePatch? H264Patch = null)
-{
-    public long Sequence { get; init; } = Sequence;
-
-    public DateTimeOffset CapturedAt { get; init; } = CapturedAt;
-
-    public int PixelWidth { get; init; } = PixelWidth;
-
-    public int PixelHeight { get; init; } = PixelHeight;
-
-    public WirePayloadKind ImageFormat { get; init; } = ImageFormat;
-
-    public byte[] ImageBytes { get; init; } = ImageBytes;
-
-    public long ProcessedInputSequence { get; init; } = ProcessedInputSequence;
-
-    public ScreenTilePatch? TilePatch { get; init; } = TilePatch;
-
-    public bool RequiresDisplayAcknowledgement { get; init; } = RequiresDisplayAcknowledgement;
-
-    public bool IsMotionPreview { get; init; } = IsMotionPreview;
-
-    public string? CursorShape { get; init; } = CursorShape;
-
-    public ScreenH264FramePatch? H264Patch { get; init; } = H264Patch;
-}
+    ScreenH264FramePatch? H264Patch = null);
 
 public sealed class RemoteSessionStateChangedEventArgs(
     RemoteSessionState previousState,

@@ -9,7 +9,7 @@ namespace RemoteSupport.App.Services;
 /// transient IME composition, into replacement input events.
 /// </summary>
 internal static class RemoteTextBufferDelta {
-    const int MaxReplacementCharacters = 256;
+    const int MaxReplacementCharacters = WindowsRemoteInputService.MaxTextLength;
 
     /// <summary>
     /// True when the current text already equals the preview, either as-is or once the pending

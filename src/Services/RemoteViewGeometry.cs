@@ -121,7 +121,7 @@ public static class RemoteViewGeometry {
         var viewportAspect = viewportWidth / viewportHeight;
         // This is the frame aspect divided by the viewport aspect, where 1.0 means an exact match.
         // Example: a 16:9 frame in a 16:10 viewport gives 1.778 / 1.6 ≈ 1.11, so Fill is used.
-        var frameAspectRatio = (double)pixelWidth / pixelHeight / viewportAspect;
-        return frameAspectRatio >= 0.72 && frameAspectRatio <= 1.38;
+        var relativeAspectRatio = (double)pixelWidth / pixelHeight / viewportAspect;
+        return relativeAspectRatio >= 0.72 && relativeAspectRatio <= 1.38;
     }
 }
