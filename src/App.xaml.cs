@@ -124,7 +124,7 @@ public partial class App : System.Windows.Application
                         Timeout = TimeSpan.FromMilliseconds(1200)
                     };
                     string url =
-                        $"http://127.0.0.1:47832/quick-support/start" +
+                        $"http://127.0.0.1:{Services.QuickSupportLocalLoopbackServer.DefaultPort}/quick-support/start" +
                         $"?requestId={Uri.EscapeDataString(launchOptions.QuickSupportRequestId ?? string.Empty)}" +
                         $"&secret={Uri.EscapeDataString(launchOptions.QuickSupportWebSecret ?? string.Empty)}" +
                         $"&name={Uri.EscapeDataString(launchOptions.QuickSupportRequesterName ?? launchOptions.DeviceName ?? string.Empty)}";

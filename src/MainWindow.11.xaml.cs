@@ -130,8 +130,8 @@ public partial class MainWindow : Window
             SettingsUpdateStatusText.Text = $"새 버전 {targetLabel} 적용 완료 · 재시작 중…";
 
             // Read before Close() changes the window's visibility.
-            var relaunchInterface = !IsVisible;
-            AutoUpdateService.LaunchUpdatedProcess(currentExePath, Environment.ProcessId, relaunchInterface);
+            var startInBackground = !IsVisible;
+            AutoUpdateService.LaunchUpdatedProcess(currentExePath, Environment.ProcessId, startInBackground);
 
             _exitRequested = true;
             Close();

@@ -827,7 +827,7 @@ public partial class MainWindow : Window
         return overlay;
     }
 
-private void ShowFrameRenderFailureError()
+private void ShowRemoteFrameDisplayFailedToast()
 {
     ShowToast("수신한 화면 프레임을 표시하지 못했습니다.");
 }
@@ -889,7 +889,7 @@ private sealed class PreparedIncrementalTileBatch : IDisposable
     /// to them show up here, and Dispose writes nulls back into the caller's atlas array.
     /// </summary>
     public PreparedIncrementalTileBatch(
-        IReadOnlyList<(int Index, int X, int Y)> winningTiles,
+        IReadOnlyList<(int TileIndex, int BatchIndex, int TileOrdinal)> winningTiles,
         int[][] bgr24TileOffsets,
         PooledBgr24Atlas?[] decodedJpegAtlases,
         bool hasCopyRects = false)
@@ -900,7 +900,7 @@ private sealed class PreparedIncrementalTileBatch : IDisposable
         HasCopyRects = hasCopyRects;
     }
 
-    public IReadOnlyList<(int Index, int X, int Y)> WinningTiles { get; }
+    public IReadOnlyList<(int TileIndex, int BatchIndex, int TileOrdinal)> WinningTiles { get; }
 
     public int[][] Bgr24TileOffsets { get; }
 

@@ -26,7 +26,6 @@ using Drawing = System.Drawing;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using VorticeMappedSubresource = Vortice.Direct3D11.MappedSubresource;
 using Vortice.Mathematics;
 
 namespace RemoteSupport.App;

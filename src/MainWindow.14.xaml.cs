@@ -223,13 +223,13 @@ public partial class MainWindow : Window
                                         // displayable again. For example, operator 100 and local
                                         // 104 give 104. After a session change, only the
                                         // operator's value applies.
-                                        var effectiveMinSeq = receivedFrame!.SessionId == lastPresentedH264SessionId
+                                        var minPresentSequence = receivedFrame!.SessionId == lastPresentedH264SessionId
                                                 ? Math.Max(
                                                         _operator.LastPresentedFrameSequence,
                                                         lastPresentedH264FrameSequence)
                                                 : _operator.LastPresentedFrameSequence;
                                         var decodeResult = await Task.Run(() =>
-                                                DecodeRemoteH264Batch(h264Batch, effectiveMinSeq));
+                                                DecodeRemoteH264Batch(h264Batch, minPresentSequence));
 
                                         // From here every path releases the batch payloads itself,
                                         // so the catch block must no longer own them.
@@ -258,11 +258,11 @@ public partial class MainWindow : Window
                                                 {
                                                         if (_remoteTileBitmap == null)
                                                         {
-                                                                RequestRemoteScreenResyncAsync();
+                                                                _ = RequestRemoteScreenResyncAsync();
                                                         }
                                                         else
                                                         {
-                                                                RequestRemoteH264ResyncAsync();
+                                                                _ = RequestRemoteH264ResyncAsync();
                                                         }
                                                 }
 
@@ -308,25 +308,24 @@ public partial class MainWindow : Window
                                                         // Copied into locals for the UI callback, which runs
                                                         // after this loop has moved on to the next batch.
                                                         var batchToPresent = h264Batch;
-                                                        var lastDisplayIdx = decodeResult.LastDisplayableIndex;
-                                                        var dirtyRects = mergedDirtyRects;
+                                                        var lastDisplayableIndex = decodeResult.LastDisplayableIndex;
                                                         var tileCount = decodeResult.ModifiedTileCount;
 
                                                         // The local floor restarts on a session change and
                                                         // otherwise only moves forward.
-                                                        if (lastPresentedH264SessionId != batchToPresent[lastDisplayIdx].SessionId)
+                                                        if (lastPresentedH264SessionId != batchToPresent[lastDisplayableIndex].SessionId)
                                                         {
                                                                 lastPresentedH264SessionId =
-                                                                        batchToPresent[lastDisplayIdx].SessionId;
+                                                                        batchToPresent[lastDisplayableIndex].SessionId;
                                                                 lastPresentedH264FrameSequence =
-                                                                        batchToPresent[lastDisplayIdx].Frame.Sequence;
+                                                                        batchToPresent[lastDisplayableIndex].Frame.Sequence;
                                                         }
                                                         else
                                                         {
                                                                 lastPresentedH264FrameSequence =
                                                                         Math.Max(
                                                                                 lastPresentedH264FrameSequence,
-                                                                                batchToPresent[lastDisplayIdx].Frame.Sequence);
+                                                                                batchToPresent[lastDisplayableIndex].Frame.Sequence);
                                                         }
 
                                                         // The present runs later on the UI thread. Its task
@@ -337,10 +336,10 @@ public partial class MainWindow : Window
                                                         {
                                                                 // False means the surface was not seeded or no
                                                                 // longer matches, so a fresh frame is requested.
-                                                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayIdx, dirtyRects, tileCount)
+                                                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayableIndex, mergedDirtyRects, tileCount)
                                                                         && !_closing)
                                                                 {
-                                                                        RequestRemoteScreenResyncAsync();
+                                                                        _ = RequestRemoteScreenResyncAsync();
                                                                 }
 
                                                                 foreach (var patch in batchToPresent)
@@ -422,9 +421,9 @@ public partial class MainWindow : Window
                                         var batchHasJpegPatch = false;
                                         for (var i = 0; i < incrementalBatch.Count; i++)
                                         {
-                                                var f = incrementalBatch[i].Frame;
-                                                if (f.ImageFormat == WirePayloadKind.JpegTiles
-                                                        && f.ImageBytes.Length > 0)
+                                                var frame = incrementalBatch[i].Frame;
+                                                if (frame.ImageFormat == WirePayloadKind.JpegTiles
+                                                        && frame.ImageBytes.Length > 0)
                                                 {
                                                         batchHasJpegPatch = true;
                                                         break;
@@ -534,7 +533,7 @@ public partial class MainWindow : Window
                                         // step with the sender, so a full refresh is requested.
                                         if (!patchApplied && !_closing)
                                         {
-                                                RequestRemoteScreenResyncAsync();
+                                                _ = RequestRemoteScreenResyncAsync();
                                         }
 
                                         renderingPayloadOwner = null;
@@ -573,7 +572,7 @@ public partial class MainWindow : Window
 
                                         if (!installed && !_closing)
                                         {
-                                                RequestRemoteScreenResyncAsync();
+                                                _ = RequestRemoteScreenResyncAsync();
                                         }
 
                                         renderingPayloadOwner = null;
@@ -615,7 +614,7 @@ public partial class MainWindow : Window
                                         queuedFrame.MarkAccepted();
                                 }
 
-                                RequestRemoteScreenResyncAsync();
+                                _ = RequestRemoteScreenResyncAsync();
                         }
                         else if (renderingPayloadOwner != null)
                         {
@@ -629,7 +628,7 @@ public partial class MainWindow : Window
                                         || renderingPayloadOwner.Frame.TilePatch != null
                                         || _operator.ScreenTransferMode == ScreenTransferMode.TileDeltaBgr24V1)
                                 {
-                                        RequestRemoteScreenResyncAsync();
+                                        _ = RequestRemoteScreenResyncAsync();
                                 }
                         }
 
@@ -637,7 +636,7 @@ public partial class MainWindow : Window
                         if (!_closing)
                         {
                                 Dispatcher.BeginInvoke(
-                                        new Action(() => ShowToast("수신한 화면 프레임을 표시하지 못했습니다.")),
+                                        new Action(ShowRemoteFrameDisplayFailedToast),
                                         DispatcherPriority.Background);
                         }
                 }
@@ -679,9 +678,9 @@ public partial class MainWindow : Window
                                 if (readyIncrementalQueue.Count > 0)
                                 {
                                         drainedReady = new List<ReadyIncrementalRenderItem>(readyIncrementalQueue.Count);
-                                        foreach (var r in readyIncrementalQueue)
+                                        foreach (var item in readyIncrementalQueue)
                                         {
-                                                drainedReady.Add(r);
+                                                drainedReady.Add(item);
                                         }
                                         readyIncrementalQueue.Clear();
                                 }

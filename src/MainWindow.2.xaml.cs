@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             var needEndExistingHost = false;
             // Runs on the UI thread. Host state is inspected there, and the client and enrollment
             // are captured together so the relay start uses one consistent configuration.
-            var operatorRoleActive = await Dispatcher.InvokeAsync(() =>
+            var canStartUnattendedHost = await Dispatcher.InvokeAsync(() =>
             {
                 if (_closing || !_windowsSessionAvailable || IsOperatorRoleActive()) return false;
                 client = _managementClient;
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
                 }
                 return true;
             }, DispatcherPriority.Normal, cancellationToken);
-            if (!operatorRoleActive || client is null || enrollment is null) return;
+            if (!canStartUnattendedHost || client is null || enrollment is null) return;
 
             // Terminate any local ad-hoc host before publishing the relay
             // route. Otherwise the server could authorize the authenticated
@@ -752,8 +752,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Parses as (Waiting or Connecting) && !_hostEnding, so a host that is already ending is
-        // not stopped a second time.
+        // Parses as (Waiting or ApprovalPending) && !_hostEnding, so a host that is already
+        // ending is not stopped a second time.
         if (_hostState is HostUiState.Waiting or HostUiState.ApprovalPending && !_hostEnding)
         {
             // 현재 접속 대기 중인 호스트가 있으면 해당 대기만 종료하고 기다립니다.

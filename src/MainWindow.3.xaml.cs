@@ -260,14 +260,13 @@ namespace RemoteSupport.App
                 // Combo index order is Fit, Actual, 150%, 200%. Any other preference, including
                 // Fill and Uniform, selects index 0, while the scale mode below keeps the exact
                 // preference.
-                var selectedMode = _userStartupSettings.PreferredRemoteView switch
+                RemoteScaleModeCombo.SelectedIndex = _userStartupSettings.PreferredRemoteView switch
                 {
                     RemoteViewPreference.Actual => 1,
                     RemoteViewPreference.Zoom150 => 2,
                     RemoteViewPreference.Zoom200 => 3,
                     _ => 0
                 };
-                RemoteScaleModeCombo.SelectedIndex = selectedMode;
                 _remoteViewScaleMode = ToRemoteViewScaleMode(_userStartupSettings.PreferredRemoteView);
             }
             finally

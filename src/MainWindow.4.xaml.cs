@@ -115,17 +115,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        var productionPin = QuickSupportClient.NormalizeSixDigitPin(OperatorInvitationBox.Text);
-        if (productionPin is not null)
+        var invitationPin = QuickSupportClient.NormalizeSixDigitPin(OperatorInvitationBox.Text);
+        if (invitationPin is not null)
         {
-            await ConnectByQuickSupportPinCoreAsync(productionPin);
+            await ConnectByQuickSupportPinCoreAsync(invitationPin);
             return;
         }
 
-        var managedInvitationPin = QuickSupportClient.NormalizeSixDigitPin(OperatorCodeBox.Text);
-        if (managedInvitationPin is not null)
+        var codePin = QuickSupportClient.NormalizeSixDigitPin(OperatorCodeBox.Text);
+        if (codePin is not null)
         {
-            await ConnectByQuickSupportPinCoreAsync(managedInvitationPin);
+            await ConnectByQuickSupportPinCoreAsync(codePin);
             return;
         }
 
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             relayRouteId = NormalizeRelayRouteId(OperatorAddressBox.Text);
             // Relay route IDs must be 22-character base64url identifiers. The relay host and port
             // 443 are fixed, not parsed from the address box.
-            validAddress = RelayProtocol.IsBase64UrlIdentifier(relayRouteId, 22);
+            validAddress = RelayProtocol.IsBase64UrlIdentifier(relayRouteId, RelayProtocol.RouteIdLength);
             error = validAddress ? null : "인터넷 연결 ID를 정확히 입력하세요.";
             host = DefaultRelayUri.Host;
             port = 443;
@@ -393,8 +393,8 @@ public partial class MainWindow : Window
 
     private static DecodedBgr24Frame DecodeRemoteKeyFrame(CapturedScreenFrame frame)
     {
-        using var source = new MemoryStream(frame.ImageBytes, writable: false);
-        var decoder = BitmapDecoder.Create(source, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
+        using var stream = new MemoryStream(frame.ImageBytes, writable: false);
+        var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
         // The decoded image must match the size announced in the frame header, because the stride
         // and buffer are derived from the header values.
         if (decoder.Frames.Count == 0 ||
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
         }
 
         // Non-Bgr24 sources are converted, so the buffer layout is always 3 bytes per pixel.
-        BitmapSource source64 = decoder.Frames[0].Format == PixelFormats.Bgr24
+        BitmapSource source = decoder.Frames[0].Format == PixelFormats.Bgr24
             ? decoder.Frames[0]
             : new FormatConvertedBitmap(decoder.Frames[0], PixelFormats.Bgr24, null, 0);
         // The size is checked arithmetic: width 1920 gives a stride of 5760 bytes, and 1080 rows
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         var pixels = GC.AllocateUninitializedArray<byte>(checked(stride * frame.PixelHeight), pinned: false);
         try
         {
-            source64.CopyPixels(pixels, stride, 0);
+            source.CopyPixels(pixels, stride, 0);
             return new DecodedBgr24Frame(frame.PixelWidth, frame.PixelHeight, stride, pixels);
         }
         catch
@@ -468,8 +468,8 @@ public partial class MainWindow : Window
             _remoteTileLastSequence = null;
             _remoteTileLastSequenceTileSize = 0;
             EnsureRemoteTileSequenceMap(decoded.Width, decoded.Height, 64, receivedFrame.Frame.Sequence);
-            _remoteTileDirtyIndices!.Clear();
-            _remoteTileNextDirtyIndices!.Clear();
+            _remoteTileDirtyIndices.Clear();
+            _remoteTileNextDirtyIndices.Clear();
             layoutChanged = _displayedRemoteFrameWidth != decoded.Width ||
                 _displayedRemoteFrameHeight != decoded.Height;
             _displayedRemoteFrameWidth = decoded.Width;

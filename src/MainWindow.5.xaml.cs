@@ -113,9 +113,8 @@ public partial class MainWindow : Window
 
                             for (var idx = 0; idx < mergedList.Length; idx++)
                             {
-                                var winner = mergedList[idx];
-                                var (tileIndex, itemIdx, subBatchIndex, patchTileIndex) = winner;
-                                var item = items[startIndex + itemIdx];
+                                var (tileIndex, itemIndex, subBatchIndex, patchTileIndex) = mergedList[idx];
+                                var item = items[startIndex + itemIndex];
                                 var frame = item.Frames[subBatchIndex].Frame;
                                 // A tile already drawn from this frame's sequence or a newer one
                                 // is left alone. An index outside the sequence map fails the
@@ -272,7 +271,7 @@ public partial class MainWindow : Window
                 if (copyRects is not null && copyRects.Count > 0)
                 {
                     // At most 32 copy rectangles are accepted per frame.
-                    if (copyRects.Count > 32)
+                    if (copyRects.Count > DesktopCopyRect.MaxPerPatch)
                     {
                         throw new InvalidDataException("Too many desktop copy rectangles.");
                     }
@@ -440,9 +439,10 @@ public partial class MainWindow : Window
         var applied = false;
         try
         {
-            ((hasCopyRects
-                ? new Func<Guid, long, Action, bool>(_operator.TryPresentCurrentFrame)
-                : _operator.TryPresentIncrementalPatch))(
+            Func<Guid, long, Action, bool> presentDirtyTiles = hasCopyRects
+                ? _operator.TryPresentCurrentFrame
+                : _operator.TryPresentIncrementalPatch;
+            presentDirtyTiles(
                 lastReceivedFrame.SessionId,
                 lastReceivedFrame.Frame.Sequence,
                 () =>
@@ -479,10 +479,10 @@ public partial class MainWindow : Window
                                         ApplyCopyRectToRemoteBackBuffer(_remoteTileBitmap, copyRect);
                                         if (copyRect.DestinationX < copyDirtyMinX) copyDirtyMinX = copyRect.DestinationX;
                                         if (copyRect.DestinationY < copyDirtyMinY) copyDirtyMinY = copyRect.DestinationY;
-                                        var rectR = copyRect.DestinationX + copyRect.Width;
-                                        var rectB = copyRect.DestinationY + copyRect.Height;
-                                        if (rectR > copyDirtyMaxX) copyDirtyMaxX = rectR;
-                                        if (rectB > copyDirtyMaxY) copyDirtyMaxY = rectB;
+                                        var copyRight = copyRect.DestinationX + copyRect.Width;
+                                        var copyBottom = copyRect.DestinationY + copyRect.Height;
+                                        if (copyRight > copyDirtyMaxX) copyDirtyMaxX = copyRight;
+                                        if (copyBottom > copyDirtyMaxY) copyDirtyMaxY = copyBottom;
                                         if (copyRect.Width > 0 && copyRect.Height > 0)
                                         {
                                             // Each tile touched by the copy destination is stamped
@@ -543,10 +543,10 @@ public partial class MainWindow : Window
                                         }
                                         if (dimensions.X < copyDirtyMinX) copyDirtyMinX = dimensions.X;
                                         if (dimensions.Y < copyDirtyMinY) copyDirtyMinY = dimensions.Y;
-                                        var rectR = dimensions.X + dimensions.Width;
-                                        var rectB = dimensions.Y + dimensions.Height;
-                                        if (rectR > copyDirtyMaxX) copyDirtyMaxX = rectR;
-                                        if (rectB > copyDirtyMaxY) copyDirtyMaxY = rectB;
+                                        var tileRight = dimensions.X + dimensions.Width;
+                                        var tileBottom = dimensions.Y + dimensions.Height;
+                                        if (tileRight > copyDirtyMaxX) copyDirtyMaxX = tileRight;
+                                        if (tileBottom > copyDirtyMaxY) copyDirtyMaxY = tileBottom;
                                     }
                                 }
                                 else
@@ -577,10 +577,10 @@ public partial class MainWindow : Window
                                         }
                                         if (dimensions.X < copyDirtyMinX) copyDirtyMinX = dimensions.X;
                                         if (dimensions.Y < copyDirtyMinY) copyDirtyMinY = dimensions.Y;
-                                        var rectR = dimensions.X + dimensions.Width;
-                                        var rectB = dimensions.Y + dimensions.Height;
-                                        if (rectR > copyDirtyMaxX) copyDirtyMaxX = rectR;
-                                        if (rectB > copyDirtyMaxY) copyDirtyMaxY = rectB;
+                                        var tileRight = dimensions.X + dimensions.Width;
+                                        var tileBottom = dimensions.Y + dimensions.Height;
+                                        if (tileRight > copyDirtyMaxX) copyDirtyMaxX = tileRight;
+                                        if (tileBottom > copyDirtyMaxY) copyDirtyMaxY = tileBottom;
                                     }
                                 }
                             }
@@ -618,15 +618,13 @@ public partial class MainWindow : Window
                             foreach (var (tileIndex, frameIndex, patchTileIndex) in winningTiles)
                             {
                                 var frame = batch[frameIndex].Frame;
-                                var skip = false;
                                 // Tiles already showing this sequence or a newer one are skipped.
                                 // Out-of-range indices bypass the check.
                                 if ((uint)tileIndex < (uint)tileSequences.Length
                                     && frame.Sequence <= tileSequences[tileIndex])
                                 {
-                                    skip = true;
+                                    continue;
                                 }
-                                if (skip) continue;
 
                                 var dimensions = Bgr24TileDeltaEncoder.GetTileDimensions(
                                     frame.PixelWidth,

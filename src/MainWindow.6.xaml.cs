@@ -91,10 +91,7 @@ public partial class MainWindow : Window
                 rowBytes);
         }
     }
-}
 
-public partial class MainWindow
-{
     private async Task RequestRemoteScreenResyncAsync()
     {
         try
@@ -123,13 +120,13 @@ public partial class MainWindow
 
         // For the first two consecutive failures ask only for an extra H.264
         // key frame; after that fall back to a full screen resync.
-        bool priority = Interlocked.Increment(
+        bool h264KeyFrameOnly = Interlocked.Increment(
             ref _consecutiveH264OnlyResyncFailures) <= 2
             && _operator.H264HybridStreamV1Enabled;
         try
         {
             await _operator.RequestScreenResyncAsync(
-                h264KeyFrameOnlyIfSupported: priority);
+                h264KeyFrameOnlyIfSupported: h264KeyFrameOnly);
         }
         catch (Exception exception)
         when (!IsFatalException(exception))
@@ -461,9 +458,9 @@ public partial class MainWindow
         }
 
         // Commit the merged dirty rectangles once for the whole batch.
-        ScreenFrameReceivedEventArgs authenticatedFrame = batch[lastDisplayableIndex];
-        Guid sessionId = authenticatedFrame.SessionId;
-        CapturedScreenFrame targetFrame = authenticatedFrame.Frame;
+        ScreenFrameReceivedEventArgs targetReceived = batch[lastDisplayableIndex];
+        Guid sessionId = targetReceived.SessionId;
+        CapturedScreenFrame targetFrame = targetReceived.Frame;
         int screenStride;
         int requiredBytes;
         bool applied = false;
@@ -521,16 +518,16 @@ public partial class MainWindow
 
                             // With many rectangles, publish one bounding dirty
                             // rectangle instead of one per rectangle.
-                            const int UnsafeRectLimit = 8;
+                            const int MaxSeparateDirtyRects = 8;
                             // Above eight rectangles, one union dirty rectangle replaces
                             // per-rectangle dirty marks. Example: (0,0,64,64) and (640,320,64,64)
                             // become (0,0,704,384).
-                            bool useManagedPublication =
-                                mergedDirtyRects.Length > UnsafeRectLimit;
-                            int atomicDirtyLeft = int.MaxValue;
-                            int atomicDirtyTop = int.MaxValue;
-                            int atomicDirtyRight = 0;
-                            int atomicDirtyBottom = 0;
+                            bool coalesceDirty =
+                                mergedDirtyRects.Length > MaxSeparateDirtyRects;
+                            int dirtyLeft = int.MaxValue;
+                            int dirtyTop = int.MaxValue;
+                            int dirtyRight = 0;
+                            int dirtyBottom = 0;
 
                             for (int rectIndex = 0;
                                  rectIndex < mergedDirtyRects.Length;
@@ -594,28 +591,28 @@ public partial class MainWindow
                                     }
                                 }
 
-                                if (useManagedPublication)
+                                if (coalesceDirty)
                                 {
-                                    if (rect.X < atomicDirtyLeft)
+                                    if (rect.X < dirtyLeft)
                                     {
-                                        atomicDirtyLeft = rect.X;
+                                        dirtyLeft = rect.X;
                                     }
 
-                                    if (rect.Y < atomicDirtyTop)
+                                    if (rect.Y < dirtyTop)
                                     {
-                                        atomicDirtyTop = rect.Y;
+                                        dirtyTop = rect.Y;
                                     }
 
                                     int right = rect.X + rect.Width;
                                     int bottom = rect.Y + rect.Height;
-                                    if (right > atomicDirtyRight)
+                                    if (right > dirtyRight)
                                     {
-                                        atomicDirtyRight = right;
+                                        dirtyRight = right;
                                     }
 
-                                    if (bottom > atomicDirtyBottom)
+                                    if (bottom > dirtyBottom)
                                     {
-                                        atomicDirtyBottom = bottom;
+                                        dirtyBottom = bottom;
                                     }
                                 }
                                 else
@@ -629,16 +626,16 @@ public partial class MainWindow
                                 }
                             }
 
-                            if (useManagedPublication
-                                && atomicDirtyRight > atomicDirtyLeft
-                                && atomicDirtyBottom > atomicDirtyTop)
+                            if (coalesceDirty
+                                && dirtyRight > dirtyLeft
+                                && dirtyBottom > dirtyTop)
                             {
                                 _remoteTileBitmap.AddDirtyRect(
                                     new Int32Rect(
-                                        atomicDirtyLeft,
-                                        atomicDirtyTop,
-                                        atomicDirtyRight - atomicDirtyLeft,
-                                        atomicDirtyBottom - atomicDirtyTop));
+                                        dirtyLeft,
+                                        dirtyTop,
+                                        dirtyRight - dirtyLeft,
+                                        dirtyBottom - dirtyTop));
                             }
                         }
                         finally
@@ -1028,10 +1025,9 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            RemoteSessionState st = _operator.State;
             // The visuals are only restored if the session did not move to Ending or Ended.
             // Otherwise the session-ended handler completes the UI.
-            if (st is not RemoteSessionState.Ending
+            if (_operator.State is not RemoteSessionState.Ending
                     and not RemoteSessionState.Ended)
             {
                 _operatorLocalEndCompletionMessage = null;

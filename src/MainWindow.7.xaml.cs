@@ -56,7 +56,7 @@ public partial class MainWindow
         try
         {
             var supporter = ResolveOperatorDisplayName();
-            for (var attempt = 1; attempt <= 6; attempt++)
+            for (var attempt = 1; attempt <= AutoReconnectPolicy.MaxAttempts; attempt++)
             {
                 if (_closing || reconnectCancellation.IsCancellationRequested)
                 {
@@ -64,7 +64,7 @@ public partial class MainWindow
                 }
 
                 OperatorEndingText.Text =
-                    $"네트워크 순단 감지 · 자동 재연결 중 ({attempt}/{6})…";
+                    $"네트워크 순단 감지 · 자동 재연결 중 ({attempt}/{AutoReconnectPolicy.MaxAttempts})…";
                 UpdateGlobalSessionBanner();
                 // The delay sits outside the inner try. Cancelling during the wait throws
                 // OperationCanceledException, which the outer catch turns into false without
@@ -148,7 +148,7 @@ public partial class MainWindow
                     AgentDiagnosticsLog.WriteException(
                         "OperatorAutoReconnectAttempt",
                         error,
-                        $"Attempt={attempt}/{6}, Device={device.Id}");
+                        $"Attempt={attempt}/{AutoReconnectPolicy.MaxAttempts}, Device={device.Id}");
                     if (AutoReconnectPolicy.IsNonRetryableReconnectError(error))
                     {
                         return false;

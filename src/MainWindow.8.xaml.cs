@@ -283,8 +283,8 @@ public partial class MainWindow : Window
     {
         // Only the first MaxRenderedFrameDimension characters are typed; the rest of the text is
         // silently dropped.
-        var max = Math.Min(text.Length, MaxRenderedFrameDimension);
-        var runBuilder = new StringBuilder(Math.Min(max, 256));
+        var textLength = Math.Min(text.Length, MaxRenderedFrameDimension);
+        var runBuilder = new StringBuilder(Math.Min(textLength, WindowsRemoteInputService.MaxTextLength));
 
         void FlushPrintableRun()
         {
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
             runBuilder.Clear();
         }
 
-        for (var i = 0; i < max; i++)
+        for (var i = 0; i < textLength; i++)
         {
             var ch = text[i];
             // Windows clipboard/edit controls commonly use CRLF. Send a single
@@ -306,9 +306,9 @@ public partial class MainWindow : Window
             if (ch == '\r')
             {
                 FlushPrintableRun();
-                // The i + 1 < max bound means a CRLF split by the length cap sends Return for the
-                // CR, and the LF is never read.
-                if (i + 1 < max && text[i + 1] == '\n')
+                // The i + 1 < textLength bound means a CRLF split by the length cap sends Return for
+                // the CR, and the LF is never read.
+                if (i + 1 < textLength && text[i + 1] == '\n')
                 {
                     i++;
                 }
@@ -343,9 +343,9 @@ public partial class MainWindow : Window
             {
                 // Keep a complete surrogate pair in one run; flush first if the
                 // run cannot fit it.
-                if (i + 1 < max && char.IsLowSurrogate(text[i + 1]))
+                if (i + 1 < textLength && char.IsLowSurrogate(text[i + 1]))
                 {
-                    if (runBuilder.Length + 2 > 256)
+                    if (runBuilder.Length + 2 > WindowsRemoteInputService.MaxTextLength)
                     {
                         FlushPrintableRun();
                     }
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            if (runBuilder.Length + 1 > 256)
+            if (runBuilder.Length + 1 > WindowsRemoteInputService.MaxTextLength)
             {
                 FlushPrintableRun();
             }

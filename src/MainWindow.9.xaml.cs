@@ -485,10 +485,9 @@ public partial class MainWindow : Window
                 ? Environment.MachineName
                 : QuickSupportRequesterNameBox.Text.Trim();
             // No push token is sent from this path.
-            string? fcmToken = null;
             var registration = await _quickSupportClient.RegisterWaitingRoomAsync(
                 ResolveQuickSupportRelayUri(), routeId, accessCode,
-                displayName, Environment.MachineName, fcmToken,
+                displayName, Environment.MachineName, fcmToken: null,
                 _pendingWebRequestId, _pendingWebSecret,
                 CancellationToken.None);
             // The result is dropped if the window is closing, the server returned nothing, or the
@@ -684,8 +683,7 @@ public partial class MainWindow : Window
     {
         _selectedQuickSupportRequest = item;
         SelectedQuickSupportTargetText.Text = $"선택된 요청자: {item.DisplayTitle}";
-        var hint = $"'{item.RequesterName}' 화면에 표시된 6자리 숫자를 입력하고 [6자리 번호로 연결]을 누르세요.";
-        SelectedQuickSupportHintText.Text = hint;
+        SelectedQuickSupportHintText.Text = $"'{item.RequesterName}' 화면에 표시된 6자리 숫자를 입력하고 [6자리 번호로 연결]을 누르세요.";
         QuickSupportOperatorPinBox.Focus();
         QuickSupportOperatorPinBox.SelectAll();
     }

@@ -30,7 +30,7 @@ public partial class MainWindow
         await DeleteManagedDeviceAsync(e.Device);
     }
 
-    private async Task DeleteManagedDeviceAsync(ManagedDevice device, CancellationToken ct = default)
+    private async Task DeleteManagedDeviceAsync(ManagedDevice device, CancellationToken cancellationToken = default)
     {
         if (device == null || _closing)
         {
@@ -46,8 +46,8 @@ public partial class MainWindow
 
         var client = _managementClient;
         var credential = _managementConfiguration?.OperatorCredential;
-        var management = _managementOperationCancellation;
-        if (client is null || credential is null || management is null)
+        var cancellation = _managementOperationCancellation;
+        if (client is null || credential is null || cancellation is null)
         {
             ShowToast("장치 삭제에는 관리 서버 및 운영자 API 키 설정이 필요합니다.");
             return;
@@ -69,7 +69,7 @@ public partial class MainWindow
         try
         {
             // A management stop also aborts the delete.
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(management.Token, ct);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token, cancellationToken);
             linked.CancelAfter(TimeSpan.FromSeconds(15));
             await client.DeleteDeviceAsync(credential, device.Id, linked.Token);
         }

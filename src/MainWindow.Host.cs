@@ -484,7 +484,7 @@ public partial class MainWindow
         if ((_pendingDeferredUpdate || wasConnected) && !_closing)
         {
             // Check for updates now that the session has ended.
-            QueueAutoUpdateCheckAsync(manual: false);
+            _ = QueueAutoUpdateCheckAsync(manual: false);
         }
         }
         catch (Exception ex) when (!IsFatalException(ex))

@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using System.Runtime.InteropServices;
 using WpfColor = System.Windows.Media.Color;
 using WpfDuration = System.Windows.Duration;
-using WpfKey = System.Windows.Input.Key;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 using WpfQuadraticEase = System.Windows.Media.Animation.QuadraticEase;
@@ -39,7 +38,7 @@ public partial class MainWindow
 
         // Cancelled before the release is queued so a trailing move cannot follow it.
         CancelPendingTrailingRemoteMouseMove();
-        var mappedRelease = _forwardedRemoteMouseButtons.Remove(button);
+        var hadButtonDown = _forwardedRemoteMouseButtons.Remove(button);
         // The pointer is recorded even when nothing is sent, so a release sent on focus loss uses
         // the latest position.
         if (TryGetNormalizedPointer(e.GetPosition(RemoteScreenImage), out var normalizedX, out var normalizedY))
@@ -50,7 +49,7 @@ public partial class MainWindow
 
         try
         {
-            if (!CanSendRemoteInput() || !mappedRelease)
+            if (!CanSendRemoteInput() || !hadButtonDown)
             {
                 return;
             }
@@ -176,7 +175,7 @@ public partial class MainWindow
             _isTextCompositionActive,
             virtualKey,
             IsModifierKey(key),
-            e.Key is WpfKey.ImeProcessed or WpfKey.DeadCharProcessed,
+            e.Key is Key.ImeProcessed or Key.DeadCharProcessed,
             IsInputMethodKey(key),
             HasCommandModifier(),
             IsTextProducingKey(key));
@@ -227,8 +226,8 @@ public partial class MainWindow
         // Shift alone.
         var isVPaste = (modifiers & ModifierKeys.Control) != 0 &&
                        (modifiers & (ModifierKeys.Alt | ModifierKeys.Windows)) == 0 &&
-                       key == WpfKey.V;
-        var isShiftInsertPaste = modifiers == ModifierKeys.Shift && key == WpfKey.Insert;
+                       key == Key.V;
+        var isShiftInsertPaste = modifiers == ModifierKeys.Shift && key == Key.Insert;
 
         if (isVPaste || isShiftInsertPaste)
         {
@@ -251,7 +250,7 @@ public partial class MainWindow
 
                 // else: fall through to forward Ctrl+V / Shift+Insert unchanged
             }
-            else if (((modifiers == ModifierKeys.Control && key == WpfKey.V) || isShiftInsertPaste) &&
+            else if (((modifiers == ModifierKeys.Control && key == Key.V) || isShiftInsertPaste) &&
                      TryPasteClipboardViaLegacyTextInput(virtualKey))
             {
                 return;
@@ -864,9 +863,9 @@ public partial class MainWindow
     {
         return e.Key switch
         {
-            WpfKey.System => e.SystemKey,
-            WpfKey.ImeProcessed when e.ImeProcessedKey != WpfKey.None => e.ImeProcessedKey,
-            WpfKey.DeadCharProcessed when e.DeadCharProcessedKey != WpfKey.None => e.DeadCharProcessedKey,
+            Key.System => e.SystemKey,
+            Key.ImeProcessed when e.ImeProcessedKey != Key.None => e.ImeProcessedKey,
+            Key.DeadCharProcessed when e.DeadCharProcessedKey != Key.None => e.DeadCharProcessedKey,
             _ => e.Key
         };
     }
@@ -965,7 +964,7 @@ public partial class MainWindow
 
                 await _operator.SendActionBatchAsync(actions, cancellationToken).ConfigureAwait(false);
             },
-            MaxRenderedFrameDimension);
+            LowLatencyInputSender.DefaultMaxReliableEvents);
         sender.Failed += (_, _) =>
         {
             _ = Dispatcher.BeginInvoke(

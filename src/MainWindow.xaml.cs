@@ -130,7 +130,7 @@ public partial class MainWindow : Window
     private readonly ManagementSettingsStore _managementSettingsStore;
     private UserStartupSettings _userStartupSettings = UserStartupSettings.Disabled;
     private bool _windowsSessionAvailable = true;
-    private MainWindow.RemoteViewScaleMode _remoteViewScaleMode;
+    private RemoteViewScaleMode _remoteViewScaleMode;
     private bool _remoteFullScreenActive;
     private bool _localFullScreenShortcutPressed;
     private WindowState _windowStateBeforeRemoteFullScreen;
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
     private bool _managementServicesStopping;
     private bool _managementDeviceUnauthorized;
     private SystemTrayIcon? _trayIcon;
-    private MainWindow.UnattendedHostGrantState? _activeUnattendedGrant;
+    private UnattendedHostGrantState? _activeUnattendedGrant;
     private string _currentRemoteCursorShape = "Arrow";
     private DateTimeOffset _lastRemoteClipboardToastUtc = DateTimeOffset.MinValue;
     private bool _runtimeInitialized;
