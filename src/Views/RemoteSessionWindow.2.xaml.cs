@@ -58,7 +58,7 @@ public partial class RemoteSessionWindow : Window
 
         try
         {
-            for (var attempt = 1; attempt <= 6; attempt++)
+            for (var attempt = 1; attempt <= AutoReconnectPolicy.MaxAttempts; attempt++)
             {
                 if (_closing || reconnectCancellation.IsCancellationRequested)
                 {
@@ -66,7 +66,7 @@ public partial class RemoteSessionWindow : Window
                 }
 
                 OperatorEndingText.Text =
-                    $"자동 재연결 중 ({attempt}/{6})…";
+                    $"자동 재연결 중 ({attempt}/{AutoReconnectPolicy.MaxAttempts})…";
                 await Task.Delay(
                         AutoReconnectPolicy.GetRetryDelay(attempt),
                         reconnectCancellation.Token)
@@ -127,7 +127,7 @@ public partial class RemoteSessionWindow : Window
                     AgentDiagnosticsLog.WriteException(
                         "OperatorAutoReconnectAttempt",
                         exception,
-                        $"Attempt={attempt}/{6}, Device={_managedDevice.Id}");
+                        $"Attempt={attempt}/{AutoReconnectPolicy.MaxAttempts}, Device={_managedDevice.Id}");
                     if (AutoReconnectPolicy.IsNonRetryableReconnectError(exception))
                     {
                         return false;
@@ -358,10 +358,10 @@ public partial class RemoteSessionWindow : Window
                     CryptographicOperations.ZeroMemory(_remoteTileKeyFramePixels);
                     _remoteTileKeyFramePixels = null;
                 }
-                var formatChanged = _remoteTileBitmap is null ||
+                var sizeChanged = _remoteTileBitmap is null ||
                     _remoteTileBitmap.PixelWidth != decoded.Width ||
                     _remoteTileBitmap.PixelHeight != decoded.Height;
-                var bitmap = formatChanged
+                var bitmap = sizeChanged
                     ? new WriteableBitmap(
                         decoded.Width,
                         decoded.Height,
@@ -443,7 +443,7 @@ public partial class RemoteSessionWindow : Window
                     !_closing &&
                     !HasPendingFullReplacementFrame())
                 {
-                    RequestRemoteScreenResyncAsync();
+                    _ = RequestRemoteScreenResyncAsync();
                 }
                 return;
             }
@@ -493,7 +493,7 @@ public partial class RemoteSessionWindow : Window
                     !_closing &&
                     !HasPendingFullReplacementFrame())
                 {
-                    RequestRemoteScreenResyncAsync();
+                    _ = RequestRemoteScreenResyncAsync();
                     return;
                 }
 
@@ -583,7 +583,7 @@ public partial class RemoteSessionWindow : Window
                 {
                     if (mergedList.Length != 0)
                     {
-                        var lastSeq = EnsureRemoteTileSequenceMap(
+                        var tileSequenceMap = EnsureRemoteTileSequenceMap(
                             firstFrame.PixelWidth,
                             firstFrame.PixelHeight,
                             firstPatch.TileSize,
@@ -605,8 +605,8 @@ public partial class RemoteSessionWindow : Window
                                 var (tileIndex, position, frameIndex, sourceTileIndex) = mergedList[i];
                                 var targetItem = items[startIndex + position];
                                 var capturedFrame = targetItem.Frames[frameIndex].Frame;
-                                if ((uint)tileIndex >= (uint)lastSeq.Length ||
-                                    capturedFrame.Sequence > lastSeq[tileIndex])
+                                if ((uint)tileIndex >= (uint)tileSequenceMap.Length ||
+                                    capturedFrame.Sequence > tileSequenceMap[tileIndex])
                                 {
                                     var tile = Bgr24TileDeltaEncoder.GetTileDimensions(
                                         capturedFrame.PixelWidth,
@@ -641,9 +641,9 @@ public partial class RemoteSessionWindow : Window
                                             checked(tile.Width * 3),
                                             tile);
                                     }
-                                    if ((uint)tileIndex < (uint)lastSeq.Length)
+                                    if ((uint)tileIndex < (uint)tileSequenceMap.Length)
                                     {
-                                        lastSeq[tileIndex] = capturedFrame.Sequence;
+                                        tileSequenceMap[tileIndex] = capturedFrame.Sequence;
                                     }
                                     enclosedAny = true;
                                     if (deferBatchDirtyMarking)

@@ -66,7 +66,7 @@ namespace RemoteSupport.App.Views
                     {
                         // At most 32 copy rectangles are accepted per frame, and each must lie
                         // inside the frame.
-                        if (copyRects.Count > 32)
+                        if (copyRects.Count > DesktopCopyRect.MaxPerPatch)
                         {
                             throw new InvalidDataException("Too many desktop copy rectangles.");
                         }
@@ -300,14 +300,14 @@ namespace RemoteSupport.App.Views
                                                 int tileRow = tileY * tileColumns;
                                                 for (int tileX = tileX0; tileX <= tileX1; tileX++)
                                                 {
-                                                    int tileOrdinal = tileRow + tileX;
+                                                    int tileIndex = tileRow + tileX;
                                                     // The sequence map only moves forward. The uint cast
-                                                    // rejects negative and too-large ordinals in one
+                                                    // rejects negative and too-large indices in one
                                                     // compare.
-                                                    if ((uint)tileOrdinal < (uint)tileSequenceMap.Length &&
-                                                        frame.Sequence > tileSequenceMap[tileOrdinal])
+                                                    if ((uint)tileIndex < (uint)tileSequenceMap.Length &&
+                                                        frame.Sequence > tileSequenceMap[tileIndex])
                                                     {
-                                                        tileSequenceMap[tileOrdinal] = frame.Sequence;
+                                                        tileSequenceMap[tileIndex] = frame.Sequence;
                                                     }
                                                 }
                                             }

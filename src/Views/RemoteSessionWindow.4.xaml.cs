@@ -50,7 +50,7 @@ public partial class RemoteSessionWindow : Window
                 continue;
             }
 
-            IReadOnlyList<ScreenDirtyRect>? dirtyRects = batch[index].Frame.H264Patch?.DirtyRects;
+            IReadOnlyList<ScreenDirtyRect>? dirtyRects = framePatch?.DirtyRects;
             // A frame with no patch or an empty rect list counts as a full-screen change. Every
             // tile is marked and the loop stops, because later frames cannot add anything;
             // modifiedTileCount then equals gridLength.
@@ -211,10 +211,10 @@ public partial class RemoteSessionWindow : Window
                         // EnsureRemoteTileSequenceMap discard the map.
                         int tileColumns = Bgr24TileDeltaEncoder.DivideRoundUp(targetFrame.PixelWidth, 64);
                         int tileRows = Bgr24TileDeltaEncoder.DivideRoundUp(targetFrame.PixelHeight, 64);
-                        long[] lastSequence = EnsureRemoteTileSequenceMap(targetFrame.PixelWidth,
-                                                                          targetFrame.PixelHeight,
-                                                                          64,
-                                                                          _remoteTileBaseFrameSequence);
+                        long[] tileSequenceMap = EnsureRemoteTileSequenceMap(targetFrame.PixelWidth,
+                                                                             targetFrame.PixelHeight,
+                                                                             64,
+                                                                             _remoteTileBaseFrameSequence);
                         // Past 8 rectangles, one bounding box is marked dirty instead of each
                         // rectangle. This means fewer calls, but the box can include unchanged
                         // pixels. For example, tiles at the top-left and bottom-right corners
@@ -256,10 +256,10 @@ public partial class RemoteSessionWindow : Window
                                         // A tile's sequence only moves forward. The uint cast
                                         // rejects negative and too-large indices with one
                                         // comparison.
-                                        if ((uint)tileIndex < (uint)lastSequence.Length &&
-                                            targetFrame.Sequence > lastSequence[tileIndex])
+                                        if ((uint)tileIndex < (uint)tileSequenceMap.Length &&
+                                            targetFrame.Sequence > tileSequenceMap[tileIndex])
                                         {
-                                            lastSequence[tileIndex] = targetFrame.Sequence;
+                                            tileSequenceMap[tileIndex] = targetFrame.Sequence;
                                         }
                                     }
                                 }
@@ -925,8 +925,7 @@ public partial class RemoteSessionWindow : Window
 
         // Only existing files are kept. Folders fail File.Exists, so a drop of only folders gets
         // the zip hint, and folders in a mixed drop are left out without a message.
-        string[] filePaths = System.Linq.Enumerable.ToArray(
-            System.Linq.Enumerable.Where(paths, System.IO.File.Exists));
+        string[] filePaths = paths.Where(File.Exists).ToArray();
         if (filePaths.Length == 0)
         {
             ShowToast("폴더는 직접 전송할 수 없습니다. 압축(.zip)하거나 파일을 선택해 주세요.");

@@ -104,11 +104,11 @@ public partial class RemoteSessionWindow : Window
                 {
                     long now = Environment.TickCount64;
                     // Throttle UI to 120ms intervals to prevent excessive dispatcher queuing on large transfers
-                    if (p.BytesSent < p.TotalBytes && now - System.Threading.Interlocked.Read(in lastUiUpdateTicks) < 120)
+                    if (p.BytesSent < p.TotalBytes && now - Interlocked.Read(in lastUiUpdateTicks) < 120)
                     {
                         return;
                     }
-                    System.Threading.Interlocked.Exchange(ref lastUiUpdateTicks, now);
+                    Interlocked.Exchange(ref lastUiUpdateTicks, now);
 
                     // Example: 52,428,800 of 104,857,600 bytes gives 50. An empty file (TotalBytes
                     // 0) shows 100.
@@ -170,8 +170,8 @@ public partial class RemoteSessionWindow : Window
 
         // While any forwarded button is held the jitter filter is skipped, so drags are sent
         // exactly. The filter applies only after a hover position has been recorded.
-        var isDown = _forwardedRemoteMouseButtons.Count > 0;
-        if (!isDown && _lastSentHoverPointerX >= 0 &&
+        var dragging = _forwardedRemoteMouseButtons.Count > 0;
+        if (!dragging && _lastSentHoverPointerX >= 0 &&
             Math.Abs(x - _lastSentHoverPointerX) < HoverMouseMoveJitterThreshold &&
             Math.Abs(y - _lastSentHoverPointerY) < HoverMouseMoveJitterThreshold)
         {
@@ -184,15 +184,15 @@ public partial class RemoteSessionWindow : Window
         _lastRemotePointerY = y;
 
         long now = Stopwatch.GetTimestamp();
-        var inRelayTransport = _operator.TransportKind == SessionTransportKind.InternetRelay;
+        var relayTransport = _operator.TransportKind == SessionTransportKind.InternetRelay;
         // Tile mode uses separate drag and hover intervals, each with a relay variant. Drags over
         // relay use the relay interval only while UDP media transport is inactive.
-        var minigInterval = _operator.ScreenTransferMode == ScreenTransferMode.TileDeltaBgr24V1
-            ? isDown
-                ? inRelayTransport && !_operator.IsUdpMediaTransportActive
+        var interval = _operator.ScreenTransferMode == ScreenTransferMode.TileDeltaBgr24V1
+            ? dragging
+                ? relayTransport && !_operator.IsUdpMediaTransportActive
                     ? RelayTileModeDragMouseMoveInterval
                     : TileModeDragMouseMoveInterval
-                : inRelayTransport
+                : relayTransport
                     ? RelayTileModeHoverMouseMoveInterval
                     : TileModeHoverMouseMoveInterval
             : LegacyMouseMoveInterval;
@@ -200,12 +200,12 @@ public partial class RemoteSessionWindow : Window
         // Inside the interval the move is deferred. The timer is started only if it is idle and
         // never restarted, so the deferred move fires at most one interval after the first
         // suppressed one.
-        if (_lastMouseMoveSentTimestamp != 0 && Stopwatch.GetElapsedTime(_lastMouseMoveSentTimestamp, now) < minigInterval)
+        if (_lastMouseMoveSentTimestamp != 0 && Stopwatch.GetElapsedTime(_lastMouseMoveSentTimestamp, now) < interval)
         {
             _hasPendingTrailingMouseMove = true;
             if (!_trailingMouseMoveTimer.IsEnabled)
             {
-                _trailingMouseMoveTimer.Interval = minigInterval;
+                _trailingMouseMoveTimer.Interval = interval;
                 _trailingMouseMoveTimer.Start();
             }
             return;

@@ -242,7 +242,7 @@ public partial class RemoteSessionWindow : Window
             }
 
             await _operator.SendActionBatchAsync(actions, cancellationToken).ConfigureAwait(false);
-        }, MaxRenderedFrameDimension);
+        }, LowLatencyInputSender.DefaultMaxReliableEvents);
         sender.Failed += (_, _) => Dispatcher.BeginInvoke(() =>
         {
             // Failed can fire after this sender has been replaced or stopped. The reference check
@@ -505,7 +505,7 @@ public partial class RemoteSessionWindow : Window
     private void EnqueueUnicodeTextChunks(string text)
     {
         int textLength = Math.Min(text.Length, MaxRenderedFrameDimension);
-        StringBuilder runBuilder = new(Math.Min(textLength, 256));
+        StringBuilder runBuilder = new(Math.Min(textLength, WindowsRemoteInputService.MaxTextLength));
 
         void FlushPrintableRun()
         {
@@ -552,7 +552,7 @@ public partial class RemoteSessionWindow : Window
                 // skipped, as are other control characters.
                 if (index + 1 < textLength && char.IsLowSurrogate(text[index + 1]))
                 {
-                    if (runBuilder.Length + 2 > 256)
+                    if (runBuilder.Length + 2 > WindowsRemoteInputService.MaxTextLength)
                     {
                         FlushPrintableRun();
                     }
@@ -568,7 +568,7 @@ public partial class RemoteSessionWindow : Window
             else
             {
                 // Example: 300 plain chars go out as a run of 256 followed by a run of 44.
-                if (runBuilder.Length + 1 > 256)
+                if (runBuilder.Length + 1 > WindowsRemoteInputService.MaxTextLength)
                 {
                     FlushPrintableRun();
                 }
@@ -677,10 +677,10 @@ public partial class RemoteSessionWindow : Window
         }
 
         // Text is preferred over an image when the clipboard holds both.
-        if (_clipboardService.TryGetUnicodeText(out string textClipboardText))
+        if (_clipboardService.TryGetUnicodeText(out string clipboardText))
         {
             string normalized = RemoteClipboardTextValidator.NormalizeWindowsNewlines(
-                RemoteClipboardTextValidator.SanitizeOutgoing(textClipboardText));
+                RemoteClipboardTextValidator.SanitizeOutgoing(clipboardText));
             if (!string.IsNullOrEmpty(normalized))
             {
                 // Held keys and buttons are released first so the paste does not combine with

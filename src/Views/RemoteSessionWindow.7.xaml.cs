@@ -104,7 +104,7 @@ public partial class RemoteSessionWindow : Window
     private sealed class PreparedIncrementalTileBatch : IDisposable
     {
         public PreparedIncrementalTileBatch(
-            IReadOnlyList<(int ScreenIndex, int DecodedWidth, int DecodedHeight)> winningTiles,
+            IReadOnlyList<(int TileIndex, int BatchIndex, int TileOrdinal)> winningTiles,
             int[][] bgr24TileOffsets,
             PooledBgr24Atlas?[] decodedJpegAtlases,
             bool hasCopyRects = false)
@@ -115,7 +115,7 @@ public partial class RemoteSessionWindow : Window
             HasCopyRects = hasCopyRects;
         }
 
-        public IReadOnlyList<(int ScreenIndex, int DecodedWidth, int DecodedHeight)> WinningTiles { get; }
+        public IReadOnlyList<(int TileIndex, int BatchIndex, int TileOrdinal)> WinningTiles { get; }
         public int[][] Bgr24TileOffsets { get; }
         public PooledBgr24Atlas?[] DecodedJpegAtlases { get; }
         /// <summary>

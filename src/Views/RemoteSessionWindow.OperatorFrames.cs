@@ -74,7 +74,7 @@ public partial class RemoteSessionWindow
                 var h264Batch = default(List<ScreenFrameReceivedEventArgs>);
                 var abortRemainingIncrementalFrames = false;
                 var abortRemainingH264Frames = false;
-                var inconsistentProduction = false;
+                var awaitPendingFlushes = false;
                 lock (_remoteFrameGate)
                 {
                     if (_closing)
@@ -96,7 +96,7 @@ public partial class RemoteSessionWindow
 
                         // 생산은 끝났지만 아직 mailbox에서 프레임을 dequeue하지 않은 in-flight UI dispatcher가
                         // 남아 있다. 이를 단독 소유 경로로 가로채지 않고 순서대로 대기한다.
-                        inconsistentProduction = true;
+                        awaitPendingFlushes = true;
                     }
                     else
                     {
@@ -164,7 +164,7 @@ public partial class RemoteSessionWindow
                     }
                 }
 
-                if (inconsistentProduction)
+                if (awaitPendingFlushes)
                 {
                     await WaitForIncrementalUiFlushAsync();
                     await WaitForH264UiFlushAsync();
@@ -227,11 +227,11 @@ public partial class RemoteSessionWindow
                         // requested; otherwise an H.264-only resync is enough.
                         if (_remoteTileBitmap is null)
                         {
-                            RequestRemoteScreenResyncAsync();
+                            _ = RequestRemoteScreenResyncAsync();
                         }
                         else
                         {
-                            RequestRemoteH264ResyncAsync();
+                            _ = RequestRemoteH264ResyncAsync();
                         }
 
                         continue;
@@ -263,22 +263,22 @@ public partial class RemoteSessionWindow
                         }
 
                         var batchToPresent = h264Batch;
-                        var lastDisplayIdx = decodeResult.LastDisplayableIndex;
+                        var lastDisplayableIndex = decodeResult.LastDisplayableIndex;
                         var dirtyRects = decodeResult.MergedDirtyRects;
                         var tileCount = decodeResult.ModifiedTileCount;
                         // These fields track the highest sequence handed to the dispatcher for the
                         // current session. A new session resets it instead of comparing against
                         // another session's numbers.
-                        if (pendingRemoteH264SessionId != batchToPresent[lastDisplayIdx].SessionId)
+                        if (pendingRemoteH264SessionId != batchToPresent[lastDisplayableIndex].SessionId)
                         {
-                            pendingRemoteH264SessionId = batchToPresent[lastDisplayIdx].SessionId;
-                            pendingRemoteH264MaxSequence = batchToPresent[lastDisplayIdx].Frame.Sequence;
+                            pendingRemoteH264SessionId = batchToPresent[lastDisplayableIndex].SessionId;
+                            pendingRemoteH264MaxSequence = batchToPresent[lastDisplayableIndex].Frame.Sequence;
                         }
                         else
                         {
                             pendingRemoteH264MaxSequence = Math.Max(
                                 pendingRemoteH264MaxSequence,
-                                batchToPresent[lastDisplayIdx].Frame.Sequence);
+                                batchToPresent[lastDisplayableIndex].Frame.Sequence);
                         }
 
                         var presentOperation = Dispatcher.InvokeAsync(() =>
@@ -287,7 +287,7 @@ public partial class RemoteSessionWindow
                             {
                                 // False means the surface was not seeded or no longer matches,
                                 // so the host is asked for a fresh frame.
-                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayIdx, dirtyRects, tileCount) && !_closing)
+                                if (!DisplayRemoteH264Batch(batchToPresent, lastDisplayableIndex, dirtyRects, tileCount) && !_closing)
                                 {
                                     _ = RequestRemoteScreenResyncAsync();
                                 }
@@ -348,8 +348,7 @@ public partial class RemoteSessionWindow
                 {
                     await WaitForH264UiFlushAsync();
 
-                    var shouldPresentIncremental = CanDisplayRemoteFrame(receivedFrame!) && !abortRemainingIncrementalFrames;
-                    if (!shouldPresentIncremental)
+                    if (!CanDisplayRemoteFrame(receivedFrame!) || abortRemainingIncrementalFrames)
                     {
                         // 창이 닫히는 중에도 취소된 세션 디코드 요청을 발행하지 않고 payload만 폐기한다.
                         foreach (var receivedBatchFrame in incrementalBatch)
@@ -377,11 +376,11 @@ public partial class RemoteSessionWindow
                     }
 
                     var allowHalfScale = _operator.JpegTileMotionHalfScaleV1Enabled;
-                    var decodeResult = hasJpegTiles
+                    var preparedBatch = hasJpegTiles
                         ? await Task.Run(() => PrepareIncrementalTileBatch(incrementalBatch, allowHalfScale))
                         : PrepareIncrementalTileBatch(incrementalBatch, allowHalfScale);
 
-                    var readyItem = new ReadyIncrementalRenderItem(incrementalBatch, decodeResult);
+                    var readyItem = new ReadyIncrementalRenderItem(incrementalBatch, preparedBatch);
                     currentRemoteBatch = null;
                     currentRemoteFrame = null;
 
@@ -471,7 +470,7 @@ public partial class RemoteSessionWindow
                     // superseded, and never while closing.
                     if (!patchApplied && !patchSuperseded && !_closing)
                     {
-                        RequestRemoteScreenResyncAsync();
+                        _ = RequestRemoteScreenResyncAsync();
                     }
 
                     currentRemoteFrame = null;
@@ -519,7 +518,7 @@ public partial class RemoteSessionWindow
                     // case also requests a resync unless the window is closing.
                     if (!installed && !_closing)
                     {
-                        RequestRemoteScreenResyncAsync();
+                        _ = RequestRemoteScreenResyncAsync();
                     }
 
                     currentRemoteFrame = null;
@@ -560,7 +559,7 @@ public partial class RemoteSessionWindow
                     receivedBatchFrame.MarkAccepted();
                 }
 
-                RequestRemoteScreenResyncAsync();
+                _ = RequestRemoteScreenResyncAsync();
             }
             else if (currentRemoteFrame is not null)
             {
@@ -572,14 +571,14 @@ public partial class RemoteSessionWindow
                     || currentRemoteFrame.Frame.TilePatch is not null
                     || _operator.ScreenTransferMode == ScreenTransferMode.TileDeltaBgr24V1)
                 {
-                    RequestRemoteScreenResyncAsync();
+                    _ = RequestRemoteScreenResyncAsync();
                 }
             }
 
             if (!_closing)
             {
                 Dispatcher.BeginInvoke(
-                    new Action(() => ShowToast("수신한 화면 프레임을 표시하지 못했습니다.")),
+                    new Action(ShowRemoteFrameDisplayFailedToast),
                     DispatcherPriority.Background);
             }
         }

@@ -37,7 +37,7 @@ public partial class RemoteSessionWindow : Window
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     private string _peerDisplayName;
-    private RemoteSupport.App.Models.ManagedDevice? _managedDevice;
+    private ManagedDevice? _managedDevice;
     private Func<CancellationToken, Task<ManagedSessionConnectionGrant>>? _managedGrantProvider;
     private OperatorConnectionOptions? _directConnectionOptions;
     private DateTimeOffset? _operatorSessionStartedAt;
@@ -304,7 +304,7 @@ public partial class RemoteSessionWindow : Window
         => TryGetNormalizedPointer(pointOnImage, out x, out y);
 
     public async Task StartManagedSessionAsync(
-        RemoteSupport.App.Models.ManagedDevice device,
+        ManagedDevice device,
         bool requestControl,
         Func<CancellationToken, Task<ManagedSessionConnectionGrant>> grantProvider,
         string supporterName,
@@ -552,7 +552,7 @@ public partial class RemoteSessionWindow : Window
 
             PlaceholderDetailText.Text = $"{_peerDisplayName} 실시간 화면 스트림을 연결하는 중…";
             var options = MainWindow.CreateOperatorConnectionOptions(
-                Services.SessionTransportKind.InternetRelay,
+                SessionTransportKind.InternetRelay,
                 grant.RelayUri.Host,
                 grant.RelayUri.IsDefaultPort
                     ? (string.Equals(grant.RelayUri.Scheme, "wss", StringComparison.OrdinalIgnoreCase) ? 443 : 80)
@@ -560,7 +560,7 @@ public partial class RemoteSessionWindow : Window
                 grant.RelayUri,
                 grant.RouteId,
                 grant.AccessCode,
-                new Services.OperatorIdentity(_supporterName, _deviceFingerprint),
+                new OperatorIdentity(_supporterName, _deviceFingerprint),
                 SessionPermissions.ViewScreen | (_managedRequestControl && grant.ControlGranted ? SessionPermissions.ControlInput : SessionPermissions.None));
             var result = await _operator.ConnectAsync(options, connectCancellation.Token);
 

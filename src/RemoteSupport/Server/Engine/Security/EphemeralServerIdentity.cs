@@ -61,7 +61,7 @@ public sealed class EphemeralServerIdentity : IDisposable
         var binding = OneTimeCodeService.CreateCertificateBinding(accessCode.Code, subjectPublicKeyInfo);
         CryptographicOperations.ZeroMemory(subjectPublicKeyInfo);
         request.CertificateExtensions.Add(new X509Extension(
-            new System.Security.Cryptography.Oid(OneTimeCodeService.CertificateBindingOid),
+            new Oid(OneTimeCodeService.CertificateBindingOid),
             binding,
             critical: false));
         CryptographicOperations.ZeroMemory(binding);
